@@ -1,0 +1,148 @@
+using System.Runtime.InteropServices;
+using Veil.Core;
+
+namespace Veil.Formats;
+
+/// <summary>
+/// One object inside a PDF, seen through qpdf. A light handle: the underlying object belongs
+/// to the document (Q) and lives exactly as long as it does.
+/// </summary>
+public readonly struct O
+{
+    public readonly Q Q; public readonly uint H;
+    public O(Q q, uint h) { Q = q; H = h; }
+    IntPtr P => Q.P;
+
+    // ── kind ─────────────────────────────────────────────────────
+
+    public bool IsNull => N.qpdf_oh_is_null(P, H) != 0 || N.qpdf_oh_is_initialized(P, H) == 0;
+    public bool IsDict => N.qpdf_oh_is_dictionary(P, H) != 0;
+    public bool IsStream => N.qpdf_oh_is_stream(P, H) != 0;
+    /// <summary>A stream has a dictionary too. Every key and <see cref="D"/> reach into it.</summary>
+    public bool HasKeys => IsDict || IsStream;
+    public bool IsArray => N.qpdf_oh_is_array(P, H) != 0;
+    public bool IsName => N.qpdf_oh_is_name(P, H) != 0;
+    public bool IsString => N.qpdf_oh_is_string(P, H) != 0;
+    public bool IsInt => N.qpdf_oh_is_integer(P, H) != 0;
+    public bool IsReal => N.qpdf_oh_is_real(P, H) != 0;
+    public bool IsNumber => N.qpdf_oh_is_number(P, H) != 0;
+    public bool IsBool => N.qpdf_oh_is_bool(P, H) != 0;
+    public bool IsIndirect => N.qpdf_oh_is_indirect(P, H) != 0;
+    public int Id => N.qpdf_oh_get_object_id(P, H);
+
+    /// <summary>The dictionary this object hangs off (the stream's own, or itself).</summary>
+    public O D => IsStream ? Q.Own(N.qpdf_oh_get_dict(P, H)) : this;
+
+    /// <summary>Null when the key is absent or this is not a dictionary, so chains read
+    /// as straight lines: o["Parent"]["Kids"].</summary>
+    public O this[string key]
+    {
+        get { var d = D; return d.IsDict ? Q.Own(N.qpdf_oh_get_key(P, d.H, N.Z(key))) : Q.Null(); }
+    }
+
+    public bool Has(string key) => D is { IsDict: true } d && N.qpdf_oh_has_key(P, d.H, N.Z(key)) != 0;
+
+    /// <summary>Visit the keys of a dictionary or the dictionary part of a stream, which is the
+    /// part that holds the metadata worth looking for.</summary>
+    public List<string> Keys
+    {
+        get
+        {
+            var keys = new List<string>();
+            var d = D;
+            if (!d.IsDict) return keys;
+            N.qpdf_oh_begin_dict_key_iter(P, d.H);
+            while (N.qpdf_oh_dict_more_keys(P) != 0)
+                keys.Add(N.S(N.qpdf_oh_dict_next_key(P)));
+            return keys;
+        }
+    }
+
+    // ── arrays ───────────────────────────────────────────────────
+
+    public int Count => IsArray ? N.qpdf_oh_get_array_n_items(P, H) : 0;
+    public O At(int i) => Q.Own(N.qpdf_oh_get_array_item(P, H, i));
+    /// <summary>Every element; or, for a value that is not an array at all, just that one thing.</summary>
+    public IEnumerable<O> Items
+    {
+        get
+        {
+            if (!IsArray) { if (!IsNull) yield return this; yield break; }
+            int c = Count;
+            for (int i = 0; i < c; i++) yield return At(i);
+        }
+    }
+
+    // ── scalar values ────────────────────────────────────────────
+
+    public long Int(long otherwise = 0) => IsInt ? N.qpdf_oh_get_int_value(P, H) : IsReal ? (long)N.qpdf_oh_get_numeric_value(P, H) : otherwise;
+    public double Num(double otherwise = 0) => IsNumber ? N.qpdf_oh_get_numeric_value(P, H) : otherwise;
+    public bool Bool(bool otherwise = false) => IsBool ? N.qpdf_oh_get_bool_value(P, H) != 0 : otherwise;
+    public string Name => IsName ? N.S(N.qpdf_oh_get_name(P, H)) : "";
+
+    /// <summary>Decoded document text: UTF-16 with BOM (or a UTF-8 BOM) or, for a document
+    /// that has neither, PDFDocEncoding.</summary>
+    public string Text
+    {
+        get
+        {
+            if (!IsString) return "";
+            var a = N.qpdf_oh_get_binary_utf8_value(P, H, out var n);
+            return a != IntPtr.Zero && n != 0 ? Marshal.PtrToStringUTF8(a, (int)n) : "";
+        }
+    }
+    /// <summary>The bytes as they are in the file: an ID, or image data read back out of a stream.</summary>
+    public byte[] Bytes
+    {
+        get
+        {
+            if (!IsString) return [];
+            var a = N.qpdf_oh_get_binary_string_value(P, H, out var n);
+            var c = new byte[(int)n];
+            if (n > 0) Marshal.Copy(a, c, 0, c.Length);
+            return c;
+        }
+    }
+    /// <summary>A number's own text, with no reformatting.</summary>
+    public string RealText => IsReal ? N.S(N.qpdf_oh_get_real_value(P, H)) : "";
+
+    /// <summary>The object back out as one line of PDF syntax, for diagnostics.</summary>
+    public string Unparse => N.S(N.qpdf_oh_unparse(P, H));
+    public string UnparseResolved => N.S(N.qpdf_oh_unparse_resolved(P, H));
+
+    // ── writing ──────────────────────────────────────────────────
+
+    public O Set(string key, O value) { N.qpdf_oh_replace_key(P, D.H, N.Z(key), value.H); return this; }
+    public O Set(string key, string name) => Set(key, Q.Name(name));
+    public O Set(string key, long value) => Set(key, Q.Int(value));
+    public void Remove(string key) { var d = D; if (d.IsDict) N.qpdf_oh_remove_key(P, d.H, N.Z(key)); }
+    public O Add(O item) { N.qpdf_oh_append_item(P, H, item.H); return this; }
+    public void Insert(int at, O item) => N.qpdf_oh_insert_item(P, H, at, item.H);
+    public void SetAt(int at, O item) => N.qpdf_oh_set_array_item(P, H, at, item.H);
+    public void Erase(int at) => N.qpdf_oh_erase_item(P, H, at);
+
+    /// <summary>Give a direct value an object number of its own, so page content or an image
+    /// can be rebuilt against it. Returns the handle that now refers to the same value.</summary>
+    public O Indirect() => Q.Own(N.qpdf_make_indirect_object(P, H));
+
+    // ── streams ──────────────────────────────────────────────────
+
+    /// <summary>The stream's data at qpdf's decode level <paramref name="level"/>; decoded says
+    /// whether the filters were undone.</summary>
+    public byte[] Data(int level, out bool decoded)
+    {
+        Q.Check(N.qpdf_oh_get_stream_data(P, H, level, out int was, out var b, out var n));
+        decoded = was != 0; var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) N.qpdf_oh_free_buffer(ref b); return d;
+    }
+    /// <summary>What a page actually draws: the /Contents streams joined.</summary>
+    public byte[] PageContent()
+    {
+        Q.Check(N.qpdf_oh_get_page_content_data(P, H, out var b, out var n));
+        var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) N.qpdf_oh_free_buffer(ref b); return d;
+    }
+    /// <summary>Replace a stream's data, raw or through a filter. Filter names are without
+    /// the leading slash: "FlateDecode".</summary>
+    public void Replace(byte[] data, string? filter = null, O? parms = null)
+        => N.qpdf_oh_replace_stream_data(P, H, data.Length == 0 ? [(byte)0] : data, (nuint)data.Length,
+               filter == null ? Q.Null().H : Q.Name(filter).H, parms is { } p ? p.H : Q.Null().H);
+}
