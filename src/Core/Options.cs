@@ -39,3 +39,9 @@ public sealed class Result
     public List<Field> Remaining = new();
     public int Removed;
 }
+
+public enum Dest { Beside, Folder, InPlace }
+
+public enum ExistsKind { Ask, AddNumber, Replace, Skip }
+
+public enum Outcome { Cleaned, Partly, Copied, NothingToDo, Skipped, Failed }

@@ -53,3 +53,5 @@ public sealed class Report
     /// <summary>The fields a plan will remove.</summary>
     public IEnumerable<Field> Hit(Plan plan) => Fields.Where(f => plan.Removes(f.Cat));
 }
+
+public enum FileKind { Unknown, Photo, Raw, Video, Audio, Document }

@@ -24,7 +24,7 @@ public sealed class Settings
 
     /// <summary>The level wins when it is one of the three; anything else takes the custom plan.</summary>
     public Plan PlanFor(string level) =>
-        Enum.TryParse<Level>(level, out var l) && l is Veil.Core.Level.Personal or Veil.Core.Level.Strict or Veil.Core.Level.Place
+        Enum.TryParse<Level>(level, out var l) && l is Veil.Core.Level.Personal or Veil.Core.Level.Everything or Veil.Core.Level.Location
             ? Plan.For(l) : Plan.Load(Custom.Length > 0 ? Custom : Plan.For(Veil.Core.Level.Personal).Save());
 }
 

@@ -95,7 +95,8 @@ public sealed class Gif : ByteHandler
 
     public override void Read(byte[] d, Report r)
     {
-        foreach (var b in Parse(d, out _, out int end))
+        int end;
+        foreach (var b in Parse(d, out _, out end))
             switch (b.What)
             {
                 case What.Comment:

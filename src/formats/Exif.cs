@@ -36,5 +36,7 @@ public static class Exif
         }
 
     /// <summary>A valid EXIF block holding nothing.</summary>
+    public static byte[]? Clean(byte[]? tiff, Core.Plan plan) => throw new NotImplementedException(); // TEMPORARY placeholder
+
     private static byte[] Blank() => [0x49, 0x49, 0x2A, 0, 8, 0, 0, 0, 0, 0, 0, 0, 0, 0];
     }

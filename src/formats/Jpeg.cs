@@ -258,7 +258,7 @@ public sealed class Jpeg : ByteHandler
                 case What.Quality: r.Add(Cat.Technical, "Saved-quality note", Fmt.Size(s.DataLength), prefix + "JPEG", "APP12 Ducky"); break;
                 case What.Mpf:
                     if (prefix.Length == 0) extras = Extras(d, s, out _, out _, out _);
-                    r.Add(Cat.Structural, "Index of further pictures in this file", Fmt.Count(extras.Count + 1, "picture"), prefix + "JPEG", "APP2 MPF");
+                    r.Add(Cat.Structural, "Index of further pictures in this file", Fmt.Count(extras.Count + 1, "picture", "pictures"), prefix + "JPEG", "APP2 MPF");
                     break;
                 case What.Other:
                     r.Add(Cat.Other, $"Application block {s.Marker - 0xE0}", Bin.Blob(body), prefix + "JPEG", $"APP{s.Marker - 0xE0}");

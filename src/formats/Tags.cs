@@ -19,6 +19,9 @@ public static class Tags
     /// <summary>Windows Explorer's Author, kept as UTF-16LE, NUL-terminated, in tag 0x9C9D.</summary>
     public const ushort XpAuthor = 0x9C9D;
     public const ushort UserComment = 37510;
+    public const ushort GpsVersion = 0;
+    /// <summary>The TIFF field types the writer uses.</summary>
+    public const ushort Byte = 1, Ascii = 2, Rational = 5;
 
     // Image-description tags that lay the file out: dimensions, strip/tile layout, bit depth,
     // compression, photometric interpretation, plane layout, predictor, sample format and the
@@ -180,13 +183,13 @@ public static class Tags
         // The file's and every SubIFD's image-description tags form the one picture layout;
         // the primary IFD's are the capture device's geometry.
         if (Needed.Contains(tag))
-            return ($"Picture layout tag {tag}", isFile || kind == IfdKind.Sub ? Cat.Structural : Cat.CameraGeometry);
+            return ($"Picture layout tag {tag}", isFile || kind == IfdKind.Sub ? Cat.Structural : Cat.Technical);
         if (Main.TryGetValue(tag, out var m)) return m;
         if (ExifTags.TryGetValue(tag, out var x)) return x;
         // A public TIFF-compatible tag on the picture structure (a TIFF's layout, or the SubIFD a
         // non-TIFF file carries its main picture in) is part of the picture; one on the primary
         // IFD or in a private range is the capture device.
-        return ($"Tag 0x{tag:X4}", (isFile || kind == IfdKind.Sub) && tag < 32768 ? Cat.Structural : Cat.Camera);
+        return ($"Tag 0x{tag:X4}", (isFile || kind == IfdKind.Sub) && tag < 32768 ? Cat.Structural : Cat.Device);
     }
 
     public static string OrientationText(int v) => v switch

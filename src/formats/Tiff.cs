@@ -30,7 +30,7 @@ public sealed class Tiff
 
     long End => _canGrow ? _s.Length : _limit;
 
-    public static Tiff Parse(Stream s, long @base, long length, bool isFile, bool canGrow, IfdKind rootKind = IfdKind.Main)
+    public static Tiff Parse(Stream s, long @base, long length, bool isFile = false, bool canGrow = false, IfdKind rootKind = IfdKind.Main)
     {
         var t = new Tiff(s, @base, length, isFile, canGrow) { _rootKind = rootKind };
         t.Load();
@@ -531,14 +531,14 @@ public sealed class Tiff
         if (edits.SetDate is { } d)
         {
             var s = Z(d.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture));
-            Set(IfdKind.Exif, Tags.DateTimeOriginal, Tags.Ascii, s);
-            Set(IfdKind.Exif, Tags.DateTimeDigitized, Tags.Ascii, s);
+            Set(IfdKind.Exif, Tags.DateOriginal, Tags.Ascii, s);
+            Set(IfdKind.Exif, Tags.DateDigitized, Tags.Ascii, s);
             Set(IfdKind.Exif, 0x9011, Tags.Ascii, null);
             Set(IfdKind.Exif, 0x9012, Tags.Ascii, null);
         }
         else if (edits.ShiftDate is { } sh)
         {
-            foreach (var (kind, tag) in new[] { (IfdKind.Exif, Tags.DateTimeOriginal), (IfdKind.Exif, Tags.DateTimeDigitized), (IfdKind.Main, (ushort)0x0132) })
+            foreach (var (kind, tag) in new[] { (IfdKind.Exif, Tags.DateOriginal), (IfdKind.Exif, Tags.DateDigitized), (IfdKind.Main, (ushort)0x0132) })
             {
                 var e = Of(kind)?.Find(tag);
                 if (e == null) continue;
@@ -642,5 +642,9 @@ public sealed class Tiff
 
     static readonly int[] TypeSize = [0, 1, 1, 2, 4, 8, 1, 1, 2, 4, 8, 4, 8, 4];
 
+    public void Describe(Report r, string source) => throw new NotImplementedException(); // TEMPORARY placeholder
+
     static readonly string[] KindName = ["", "EXIF", "GPS", "Compatibility", "Preview", "Sub-picture"];
 }
+
+public enum IfdKind { Main, Exif, Gps, Interop, Thumb, Sub }

@@ -89,7 +89,7 @@ public sealed class Webp : ByteHandler
                     Exif.Read(ExifOf(d, c), r);
                     break;
                 case "XMP ":
-                    try { Xmp.Read(body.ToArray(), r); }
+                    try { Xmp.Read(body.ToArray(), r, "XMP"); }
                     catch (VeilException) { r.Add(Cat.Other, "XMP block that cannot be read", Fmt.Size(c.DataLength), "XMP"); }
                     break;
                 case "ICCP":

@@ -302,7 +302,7 @@ public static class Xmp
     /// </summary>
     static double? Coordinate(string text)
     {
-        double P(Group g) => g.Success ? double.Parse(g.Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
+        double P(System.Text.RegularExpressions.Group g) => g.Success ? double.Parse(g.Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
         var m = Regex.Match(text.Trim(), @"^(\d+(?:\.\d+)?)(?:,(\d+(?:\.\d+)?))?(?:,(\d+(?:\.\d+)?))?\s*([NSEW])?$");
         if (!m.Success)
             return null;

@@ -6,6 +6,8 @@ namespace Veil.Core;
 /// <summary>How Veil writes numbers, sizes, times, and categories.</summary>
 public static class Fmt
 {
+    public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
     /// <summary>2 400 000 → "2.29 MB". Binary sizes, for people.</summary>
     public static string Size(double bytes)
     {

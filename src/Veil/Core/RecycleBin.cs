@@ -35,6 +35,13 @@ public static partial class RecycleBin
         return null;
     }
 
+    /// <summary>Whether the drive the path is on has a Recycle Bin.</summary>
+    public static bool Covers(string path)
+    {
+        var info = new SHQUERYRBINFO { cbSize = (uint)Marshal.SizeOf<SHQUERYRBINFO>() };
+        return SHQueryRecycleBinW(Path.GetPathRoot(Path.GetFullPath(path))!, ref info) == 0;
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
     private struct SHQUERYRBINFO
     {

@@ -107,7 +107,7 @@ public static class Session
                     .WithDegreeOfParallelism(Math.Clamp(Environment.ProcessorCount, 2, 6))
                     .Select(f =>
                     {
-                        var report = Registry.Inspect(f, out var handler, light: true);
+                        var report = Registry.Inspect(f, out var handler, compareThumbnail: false);
                         return new Item { Path = f, Report = report, Handler = handler };
                     }).ToList());
 
@@ -234,7 +234,7 @@ public static class Session
             var quiet = new BatchReport
             {
                 Plan = settings.PlanFor(settings.WatchLevel),
-                Results = [r],
+                Results = { r },
                 Source = "Share folder",
             };
             if (Enum.TryParse(settings.WatchLevel, out Level watchLevel))

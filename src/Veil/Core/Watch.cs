@@ -155,7 +155,7 @@ public sealed class Watcher : IDisposable
         catch (IOException) { Again(path, state.size, state.tries); return; }
         catch (UnauthorizedAccessException) { Again(path, state.size, state.tries); return; }
 
-        var before = Registry.Inspect(path, out var format, ignoreRatios: false);
+        var before = Registry.Inspect(path, out var format);
         var result = new Result { Source = path, Before = before };
         var plan = _plan();
 
@@ -185,7 +185,7 @@ public sealed class Watcher : IDisposable
             File.SetCreationTimeUtc(path, created);          // timestamps kept
             File.SetLastWriteTimeUtc(path, written);
             result.Output = path;
-            result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partial;
+            result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partly;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

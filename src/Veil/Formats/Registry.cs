@@ -143,7 +143,7 @@ public static class Registry
             r.ViewOnly ??= handler.ViewOnly;
             r.CanClean = r.ViewOnly == null;
             r.CanEdit = r.CanClean && handler.CanEdit;
-            if (compareThumbnail && r.Thumbnail != null && r.Kind == FileKind.Image)
+            if (compareThumbnail && r.Thumbnail != null && r.Kind == FileKind.Photo)
                 r.ThumbDiffers = Preview.Differs(path, r.Thumbnail);
         }
         catch (VeilException ex) { Fail(r, ex.Message); }

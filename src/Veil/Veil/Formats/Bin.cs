@@ -11,7 +11,7 @@ public static class Bin
     public static ushort U16(ReadOnlySpan<byte> b, int at, bool be) =>
         be ? BinaryPrimitives.ReadUInt16BigEndian(b[at..]) : BinaryPrimitives.ReadUInt16LittleEndian(b[at..]);
 
-    public static uint U32(ReadOnlySpan<byte> b, int at, bool be) =>
+    public static uint U32(ReadOnlySpan<byte> b, int at, bool be = true) =>
         be ? BinaryPrimitives.ReadUInt32BigEndian(b[at..]) : BinaryPrimitives.ReadUInt32LittleEndian(b[at..]);
 
     public static ulong U64(ReadOnlySpan<byte> b, int at, bool be) =>
@@ -23,7 +23,7 @@ public static class Bin
         else BinaryPrimitives.WriteUInt16LittleEndian(b[at..], v);
     }
 
-    public static void W32(Span<byte> b, int at, uint v, bool be)
+    public static void W32(Span<byte> b, int at, uint v, bool be = true)
     {
         if (be) BinaryPrimitives.WriteUInt32BigEndian(b[at..], v);
         else BinaryPrimitives.WriteUInt32LittleEndian(b[at..], v);
@@ -36,7 +36,7 @@ public static class Bin
     }
 
     public static byte[] B16(ushort v, bool be) { var b = new byte[2]; W16(b, 0, v, be); return b; }
-    public static byte[] B32(uint v, bool be) { var b = new byte[4]; W32(b, 0, v, be); return b; }
+    public static byte[] B32(uint v, bool be = true) { var b = new byte[4]; W32(b, 0, v, be); return b; }
 
     public static bool StartsWith(ReadOnlySpan<byte> data, int at, string ascii)
     {
