@@ -39,7 +39,9 @@ public static class Paths
         // Unique to the data directory, so naming it needs no normalising:
         // "D" and "d" are the same directory and the same hash. An override
         // only: the default data directory stays on the plain names.
-        (Overridden ? "." + Math.Abs(StringComparer.OrdinalIgnoreCase.GetHashCode(Path.GetFullPath(DataDir))) : "");
+        // String hashes differ from process to process, so the hash is SHA-256's.
+        (Overridden ? "." + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(DataDir).ToUpperInvariant())))[..16] : "");
     public static string InboxDir => Path.Combine(DataDir, "Inbox");
     public static string TempDir => Path.Combine(DataDir, "Temp");
 
