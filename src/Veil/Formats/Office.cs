@@ -116,7 +116,7 @@ public sealed class Office(string what) : Handler
             if (w) changes += doc.Descendants().Count(x => x.Name == W + "ins" || x.Name == W + "del");
         }
         if (comments > 0)
-            r.Notes.Add($"Comments: {Fmt.Count(comments, "comment", "comments")} with their authors' names. They are part of the document and stay; delete them in the document if they should not go with it.");
+            r.Notes.Add($"Comments: {Fmt.Count(comments, "comment", "comments")}, with the names of who wrote them. They are part of the document and stay; delete them in the document if they should not go with it.");
         if (changes > 0 || zip.Entries.Any(e => e.FullName.StartsWith("xl/revisions/", StringComparison.Ordinal)))
             r.Notes.Add("Tracked changes: the document keeps changes with the names of who made them. They are part of the document and stay; accept or reject them in the document if they should not go with it.");
     }
