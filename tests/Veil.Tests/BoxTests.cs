@@ -22,7 +22,7 @@ public class BoxTests
 
     static byte[] Movie(string brand) =>
     [
-        .. B("ftyp", U(brand), Full, U("isom")),
+        .. brand.Length == 0 ? [] : B("ftyp", U(brand), Full, U("isom")),
         .. B("moov",
             B("mvhd", Full, N32(-0x2B00_0000), N32(-0x2A00_0000), new byte[8]),
             B("udta",
@@ -40,6 +40,7 @@ public class BoxTests
     [Theory]
     [InlineData("isom", "a.mp4", "MP4", FileKind.Video)]
     [InlineData("M4A ", "a.m4a", "M4A", FileKind.Audio)]
+    [InlineData("", "a.mov", "MOV", FileKind.Video)]
     public void Movie_IsInspected_AndCleanedInPlace(string brand, string name, string format, FileKind kind)
     {
         using var t = new Temp();
