@@ -35,8 +35,29 @@ public static class Exif
         catch (EndOfStreamException) { return 0; }
         }
 
+    /// <summary>
+    /// The block with what the plan removes taken out and its edits written in: the same array when
+    /// nothing changes, null when nothing is left. A block too damaged to read goes when the plan
+    /// removes anything that could be hiding in it, and stays as it is otherwise.
+    /// </summary>
+    public static byte[]? Clean(byte[]? tiff, Core.Plan plan)
+        {
+        var edits = plan.Edits is { Any: true } e ? e : null;
+        if (tiff == null && edits == null) return null;
+        var ms = new MemoryStream();
+        ms.Write(tiff ?? Blank());
+        Tiff t;
+        try { t = Tiff.Parse(ms, 0, ms.Length, false, true); }
+        catch (Exception ex) when (ex is Core.VeilException or EndOfStreamException)
+            { return plan.Removes(Core.Cat.Other) || plan.Removes(Core.Cat.Gps) ? null : tiff; }
+        t.Strip(plan);
+        if (edits != null) t.Apply(edits);
+        if (!t.Changed) return tiff;
+        if (t.Empty) return null;
+        return t.Rebuild() ?? ms.ToArray();
+        }
+
     /// <summary>A valid EXIF block holding nothing.</summary>
-    public static byte[]? Clean(byte[]? tiff, Core.Plan plan) => throw new NotImplementedException(); // TEMPORARY placeholder
 
     private static byte[] Blank() => [0x49, 0x49, 0x2A, 0, 8, 0, 0, 0, 0, 0, 0, 0, 0, 0];
     }

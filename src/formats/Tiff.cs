@@ -642,7 +642,32 @@ public sealed class Tiff
 
     static readonly int[] TypeSize = [0, 1, 1, 2, 4, 8, 1, 1, 2, 4, 8, 4, 8, 4];
 
-    public void Describe(Report r, string source) => throw new NotImplementedException(); // TEMPORARY placeholder
+    /// <summary>Every entry of every directory into the report, with the blocks held inside, the preview and the position.</summary>
+    public void Describe(Report r, string source)
+    {
+        foreach (var i in All())
+        {
+            var where = (source + " " + KindName[(int)i.Kind]).TrimEnd();
+            foreach (var e in i.Entries)
+            {
+                if (i.Kind is IfdKind.Main or IfdKind.Sub && e.Tag is Tags.Xmp or Tags.Iptc or Tags.Photoshop && e.Size > 0)
+                {
+                    try
+                    {
+                        if (e.Tag == Tags.Xmp) Xmp.Read(Data(e), r, "XMP");
+                        else if (e.Tag == Tags.Iptc) Iptc.Read(Data(e), r);
+                        else Irb.Read(Data(e), r);
+                    }
+                    catch (VeilException) { r.Add(Cat.Other, "Block that cannot be read", Fmt.Size(e.Size), where, $"0x{e.Tag:X4}"); }
+                    continue;
+                }
+                var (label, cat) = Tags.Lookup(i.Kind, e.Tag, _isFile);
+                r.Add(cat, label, Text(i.Kind, e), where, $"0x{e.Tag:X4}");
+            }
+        }
+        r.Thumbnail ??= Thumbnail();
+        if (Position() is { } p && Geo.Valid(p.Lat, p.Lon)) { r.Lat ??= p.Lat; r.Lon ??= p.Lon; }
+    }
 
     static readonly string[] KindName = ["", "EXIF", "GPS", "Compatibility", "Preview", "Sub-picture"];
 }
