@@ -61,21 +61,110 @@ public class ExifTests
         Gps(deg),
         [new(259, 3, [6, 0]), new(513, 4, Thumb), L(514, (uint)Thumb.Length)]);
 
+    static byte[] Iim(params (int Id, string V)[] sets)
+        => [.. sets.SelectMany(s => (byte[])[0x1C, 2, (byte)s.Id, 0, (byte)s.V.Length, .. Encoding.Latin1.GetBytes(s.V)])];
+    static byte[] Ps(byte[] iim) => Seg(0xED, "Photoshop 3.0\0", [.. "8BIM"u8, 4, 4, 0, 0, .. Bin.B32((uint)iim.Length), .. iim, .. new byte[iim.Length & 1]]);
+    static readonly byte[] People = Iim((0, "\0\u0004"), (80, "Ann"), (90, "Paris"), (116, "(c) Ann"), (25, "holiday"), (55, "20200102"));
+    static readonly byte[] XmpPacket = Encoding.UTF8.GetBytes(
+        "<x:xmpmeta xmlns:x='adobe:ns:meta/'><rdf:RDF xmlns:rdf='http://www.w3.org/1999/02/22-rdf-syntax-ns#'>" +
+        "<rdf:Description rdf:about='' xmlns:photoshop='http://ns.adobe.com/photoshop/1.0/' xmlns:xmp='http://ns.adobe.com/xap/1.0/'" +
+        " photoshop:City='Paris' photoshop:DateCreated='2020-01-02' xmp:CreatorTool='Cam 1.0'/></rdf:RDF></x:xmpmeta>");
+
+    /// <summary>The MPF index, its second entry giving the further picture's length and place from the index.</summary>
+    static byte[] Mpf(int size, int off)
+        => Seg(0xE2, "MPF\0", Tif(0, [new E(0xB002, 7, [.. new byte[20], .. BitConverter.GetBytes(size), .. BitConverter.GetBytes(off), 0, 0, 0, 0])]));
+
+    /// <summary>A phone's JPEG: EXIF, XMP, IPTC inside Photoshop, a comment, a further picture with its own position, and a trailer.</summary>
+    static byte[] Photo()
+    {
+        var extra = Jpg(App1(Tif(0, [P(34853, 1)], Gps(40))));
+        byte[][] segs = [App1(CameraExif()), Seg(0xE1, Xmp.JpegHeader, XmpPacket), Ps(People), Seg(0xFE, "", "a comment"u8.ToArray())];
+        int index = 2 + segs.Sum(s => s.Length) + 8, length = Jpg([.. segs, Mpf(0, 0)]).Length;
+        return [.. Jpg([.. segs, Mpf(extra.Length, length - index)]), .. extra, .. "TRAILER-DATA"u8];
+    }
+
+    static readonly byte[] Pixels = "PIXELS!!"u8.ToArray();
+    static byte[] TiffPicture() => Tif(0,
+        [L(256, 2), L(257, 1), new(259, 3, [1, 0]), new(273, 4, Pixels), L(279, 8), A(271, "Acme"), A(315, "Ann"),
+         new(33723, 7, Iim((90, "Paris"), (55, "20200102"))), new(700, 1, XmpPacket), P(34665, 1), P(34853, 2)],
+        [A(36867, "2020:01:02 03:04:05")], Gps(48));
+
+    static string Clean(string src, Plan plan, string name)
+    {
+        var dst = Path.Combine(Path.GetDirectoryName(src)!, name);
+        Registry.For(src, out _)!.Clean(src, dst, plan);
+        return dst;
+    }
+
+    /// <summary>Cleans at each level and reads back: what the level removes is gone, everything else is as it was.</summary>
+    static Dictionary<Level, Report> Levels(string src)
+    {
+        var before = Registry.Inspect(src);
+        Assert.Null(before.Problem);
+        Assert.Equal(48.5, before.Lat);
+        var res = new Dictionary<Level, Report>();
+        foreach (var level in new[] { Level.Location, Level.Personal, Level.Everything })
+        {
+            var plan = Plan.For(level);
+            var after = res[level] = Registry.Inspect(Clean(src, plan, level + Path.GetExtension(src)));
+            IEnumerable<string> Kept(Report r) => r.Fields.Where(f => f.Cat is not (Cat.Structural or Cat.Thumbnail) && !plan.Removes(f.Cat)).Select(f => f.ToString()).Order();
+            Assert.Null(after.Problem);
+            Assert.NotEmpty(before.Hit(plan));
+            Assert.Empty(after.Hit(plan));
+            Assert.Equal(Kept(before), Kept(after));
+            Assert.Null(after.Lat);
+        }
+        return res;
+    }
+
     [Fact]
     public void JpegAtLevels()
     {
         using var t = new Temp();
-        var src = t.File("a.jpg", Jpg(App1(CameraExif())));
-        foreach (var level in new[] { Level.Location, Level.Personal, Level.Everything })
+        var r = Levels(t.File("a.jpg", Photo()));
+        Assert.Equal(Thumb, r[Level.Location].Thumbnail);
+        Assert.Contains(r[Level.Location].Fields, f => f.Source == "IPTC" && f.Value == "Ann");
+        Assert.All(r.Values, a => Assert.Contains(a.Fields, f => f.Name == "Picture 2 in this file" && f.Value.Contains("phones")));
+    }
+
+    [Fact]
+    public void TiffAtLevels()
+    {
+        using var t = new Temp();
+        var src = t.File("a.tif", TiffPicture());
+        var r = Levels(src);
+        Assert.Equal("TIFF", r[Level.Personal].Format);
+        Assert.Contains(r[Level.Personal].Fields, f => f.Source == "IPTC" && f.Cat == Cat.DateTaken);
+        foreach (var level in r.Keys)
+            Assert.Equal(File.ReadAllBytes(src).AsSpan().IndexOf(Pixels), File.ReadAllBytes(Path.Combine(t.Dir, level + ".tif")).AsSpan().IndexOf(Pixels));
+    }
+
+    [Fact]
+    public void RawReadAndRefused()
+    {
+        using var t = new Temp();
+        var src = t.File("a.dng", Tif(0, [A(271, "Acme"), L(256, 2), P(34853, 1)], Gps(48)));
+        var r = Registry.Inspect(src);
+        Assert.Equal(("RAW (DNG)", FileKind.Raw, false), (r.Format, r.Kind, r.CanClean));
+        Assert.Contains(r.Fields, f => f.Cat == Cat.Device && f.Value == "Acme");
+        Assert.Equal(48.5, r.Lat);
+        Assert.Throws<VeilException>(() => Clean(src, Plan.For(Level.Everything), "b.dng"));
+    }
+
+    [Fact]
+    public void EditsWrittenAndReadBack()
+    {
+        using var t = new Temp();
+        var set = new Plan { Level = Level.EditOnly, Remove = [], Edits = new() { Author = "Zoe", Copyright = "CC0", SetDate = new(2021, 5, 6, 7, 8, 9), Gps = (51.5, -0.25) } };
+        var shift = new Plan { Level = Level.EditOnly, Remove = [], Edits = new() { ShiftDate = TimeSpan.FromDays(1) } };
+        // The plain JPEG has no EXIF block: one is made for the edits.
+        foreach (var (name, data) in new[] { ("a.jpg", Photo()), ("b.jpg", Jpg(Seg(0xFE, "", "hi"u8.ToArray()))), ("c.tif", TiffPicture()) })
         {
-            var plan = Plan.For(level);
-            var before = Registry.Inspect(src);
-            var dst = Path.Combine(t.Dir, $"{level}.jpg");
-            Registry.For(src, out _)!.Clean(src, dst, plan);
-            var after = Registry.Inspect(dst);
-            Assert.Null(after.Problem);
-            Assert.NotEmpty(before.Hit(plan));
-            Assert.Empty(after.Hit(plan));
+            var once = Clean(t.File(name, data), set, "1" + name);
+            Assert.Equal("2021:05:06 07:08:09", Registry.Inspect(once).Fields.Single(f => f.Cat == Cat.DateTaken).Value);
+            var r = Registry.Inspect(Clean(once, shift, "2" + name));
+            Assert.Equal(["Zoe", "CC0", "2021:05:07 07:08:09"], new[] { Cat.Author, Cat.Copyright, Cat.DateTaken }.Select(c => r.Fields.Single(f => f.Cat == c).Value));
+            Assert.Equal((51.5, -0.25), (Math.Round(r.Lat!.Value, 5), Math.Round(r.Lon!.Value, 5)));
         }
     }
 }
