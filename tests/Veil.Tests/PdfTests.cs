@@ -51,7 +51,7 @@ public class PdfTests
         Assert.Contains(r.Fields, f => f is { Cat: Cat.Software, Value: "Writer 1.0" });
         Assert.Contains(r.Fields, f => f is { Cat: Cat.DateTaken, Value: "D:20240102030405Z" });
         Assert.Contains(r.Fields, f => f is { Cat: Cat.History, Value: "0102030405060708", Fixed: true });
-        Assert.StartsWith("Comments: 1 comment", Assert.Single(r.Notes));
+        Assert.StartsWith("Comments: the pages carry 1 comment", Assert.Single(r.Notes));
 
         // Personal: the names and programs go, the dates stay; the ID is rewritten by qpdf, never removed.
         var personal = Run(path, Plan.For(Level.Personal), Path.Combine(t.Dir, "p"));

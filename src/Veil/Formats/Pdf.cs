@@ -55,6 +55,7 @@ public sealed class Pdf : Handler
         {
             throw new VeilException(e.WrongPassword
                 ? "The PDF is locked with a password. Open it, save a copy without the password and clean that."
+                // 2 is qpdf_e_system: the disk or the file system said no
                 : e.Code == 2 ? "The PDF could not be read or written: " + e.Message
                 : "The file is damaged or cut short, so Veil cannot read it.");
         }
@@ -84,7 +85,7 @@ public sealed class Pdf : Handler
         for (int i = 0; i < q.PageCount; i++)
             comments += q.Page(i)["/Annots"].Items.Count(a => a["/Subtype"].Name is not ("/Link" or "/Popup" or "/Widget"));
         if (comments > 0)
-            r.Notes.Add($"Comments: {Fmt.Count(comments, "comment or other note", "comments and other notes")} on the pages stay, since they are part of what the document shows.");
+            r.Notes.Add($"Comments: the pages carry {Fmt.Count(comments, "comment or other note", "comments and other notes")}; they stay, since they are part of what the document shows.");
         int Files(O node) => node["/Names"].Count / 2 + node["/Kids"].Items.Sum(Files);
         int files = Files(q.Root["/Names"]["/EmbeddedFiles"]);
         if (files > 0)
@@ -108,7 +109,7 @@ public sealed class Pdf : Handler
             var xmp = meta.Data(1, out _);
             byte[]? kept;
             try { kept = Xmp.Filter(xmp, plan); }
-            catch (VeilException) { kept = plan.Removes(Cat.Other) ? null : xmp; }
+            catch (VeilException) { kept = plan.Removes(Cat.Other) || plan.Removes(Cat.Gps) ? null : xmp; }
             if (kept == null) q.Root.Remove("/Metadata");
             else if (kept != xmp) meta.Replace(kept);
         }
