@@ -24,10 +24,10 @@ internal static class N
 
     /// <summary>qpdf has no call of its own for this: the buffers qpdf_oh_get_stream_data and
     /// qpdf_oh_get_page_content_data give are malloc'd for the caller, so they go back through the
-    /// C runtime. Called through reflection, since the core is built without unsafe code.</summary>
-    public static void qpdf_oh_free_buffer(ref IntPtr buffer)
+    /// C runtime.</summary>
+    public static unsafe void qpdf_oh_free_buffer(ref IntPtr buffer)
     {
-        typeof(NativeMemory).GetMethod(nameof(NativeMemory.Free))!.Invoke(null, [buffer]);
+        NativeMemory.Free((void*)buffer);
         buffer = IntPtr.Zero;
     }
 
