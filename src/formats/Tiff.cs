@@ -652,13 +652,14 @@ public sealed class Tiff
             {
                 if (i.Kind is IfdKind.Main or IfdKind.Sub && e.Tag is Tags.Xmp or Tags.Iptc or Tags.Photoshop && e.Size > 0)
                 {
+                    var what = e.Tag == Tags.Xmp ? "XMP" : e.Tag == Tags.Iptc ? "IPTC" : "Photoshop";
                     try
                     {
-                        if (e.Tag == Tags.Xmp) Xmp.Read(Data(e), r, "XMP");
+                        if (e.Tag == Tags.Xmp) Xmp.Read(Data(e), r, what);
                         else if (e.Tag == Tags.Iptc) Iptc.Read(Data(e), r);
                         else Irb.Read(Data(e), r);
                     }
-                    catch (VeilException) { r.Add(Cat.Other, "Block that cannot be read", Fmt.Size(e.Size), where, $"0x{e.Tag:X4}"); }
+                    catch (VeilException) { r.Add(Cat.Other, what + " block that cannot be read", Fmt.Size(e.Size), what); }
                     continue;
                 }
                 var (label, cat) = Tags.Lookup(i.Kind, e.Tag, _isFile);

@@ -167,4 +167,40 @@ public class ExifTests
             Assert.Equal((51.5, -0.25), (Math.Round(r.Lat!.Value, 5), Math.Round(r.Lon!.Value, 5)));
         }
     }
+
+    [Fact]
+    public void DamagedBlocksGoOnlyWhenThePlanRemovesWhatTheyMayHide()
+    {
+        using var t = new Temp();
+        byte[] exif = App1("II*\0\0\u0001\0\0junk"u8.ToArray()), iptc = Ps([0x1C, 2, 80, 0, 99, (byte)'A']), com = Seg(0xFE, "", "hi"u8.ToArray());
+        var src = t.File("a.jpg", Jpg(exif, iptc, com));
+        Assert.Equal(["EXIF block that cannot be read", "Photoshop block that cannot be read", "Comment"], Registry.Inspect(src).Fields.Select(f => f.Name));
+        Assert.Equal(Jpg(exif, iptc), File.ReadAllBytes(Clean(src, new Plan { Level = Level.Custom, Remove = [Cat.Comment] }, "b.jpg")));
+        Assert.Equal(Jpg(com), File.ReadAllBytes(Clean(src, Plan.For(Level.Location), "c.jpg")));
+        // Inside a TIFF, a damaged XMP entry is reported as such and goes the same way.
+        var tif = t.File("a.tif", Tif(0, [L(256, 2), new(700, 1, "<not xmp>"u8.ToArray())]));
+        Assert.Contains(Registry.Inspect(tif).Fields, f => f.Name == "XMP block that cannot be read");
+        Assert.DoesNotContain(Registry.Inspect(Clean(tif, Plan.For(Level.Location), "b.tif")).Fields, f => f.Cat == Cat.Other);
+    }
+
+    [Fact]
+    public void ExifBlockKeptWholeDroppedOrBlankedInPlace()
+    {
+        using var t = new Temp();
+        var personal = Plan.For(Level.Personal);
+        // Nothing the level removes: the file comes back as it was.
+        var same = Jpg(App1(Tif(0, [new(274, 3, [1, 0]), P(34665, 1)], [R(33434, 1, 100)])), Ps(Iim((0, "\0\u0004"), (55, "20200102"))));
+        Assert.Equal(same, File.ReadAllBytes(Clean(t.File("a.jpg", same), personal, "a2.jpg")));
+        // Nothing left: the EXIF block goes, and so does IPTC with only its version left.
+        var bare = Jpg(App1(Tif(0, [A(271, "Acme")])), Ps(Iim((0, "\0\u0004"), (80, "Ann"))));
+        Assert.Equal(Jpg(), File.ReadAllBytes(Clean(t.File("b.jpg", bare), personal, "b2.jpg")));
+        // The block is rebuilt smaller, except around a maker note, which cannot be moved: there the position is blanked where it lies.
+        foreach (var tag in new ushort[] { 37500, 37510 })
+        {
+            var src = Jpg(App1(Tif(0, [P(34665, 1), P(34853, 2)], [new(tag, 7, "Nikon\0notes"u8.ToArray())], Gps(48))));
+            var r = Registry.Inspect(Clean(t.File($"{tag}.jpg", src), Plan.For(Level.Location), $"{tag}-2.jpg"));
+            Assert.Equal(tag == 37500, r.Size == src.Length);
+            Assert.True(r.Size <= src.Length && r.Lat == null && !r.Has(Cat.Gps) && r.Fields.Count == 2);
+        }
+    }
 }
