@@ -58,6 +58,5 @@ public static class Exif
         }
 
     /// <summary>A valid EXIF block holding nothing.</summary>
-
     private static byte[] Blank() => [0x49, 0x49, 0x2A, 0, 8, 0, 0, 0, 0, 0, 0, 0, 0, 0];
     }
