@@ -91,7 +91,7 @@ public sealed class Flac : ByteHandler
         "LYRICS" or "TRACKNUMBER" or "TOTALTRACKS" or "COMPILATION" or "LANGUAGE"
             or "DISCTOTAL" or "TITLE" or "ALBUM" or "GENRE" or "VERSION"
             or "TRACKTOTAL" or "DISCNUMBER" or "TOTALDISCS" or "ISRC" or "BPM" => Cat.Technical,
-        _ => key.StartsWith("REPLAYGAIN_", StringComparison.Ordinal) ? Cat.Technical : Cat.Other
+        _ => key.StartsWith("REPLAYGAIN_", StringComparison.OrdinalIgnoreCase) ? Cat.Technical : Cat.Other
     };
 
     // The vendor string and every comment in a Vorbis block.
