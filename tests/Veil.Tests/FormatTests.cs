@@ -23,6 +23,7 @@ public class FormatTests
     const string Rdf = "<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">"
         + "<rdf:Description xmlns:exif=\"http://ns.adobe.com/exif/1.0/\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" "
         + "exif:GPSLatitude=\"48,51.3456N\" exif:GPSLongitude=\"2,17.67E\" xmp:CreatorTool=\"Snap 1.0\"/></rdf:RDF></x:xmpmeta>";
+    const string Broken = "<x:xmpmeta><?xpacket end=\"w\"?>";
     const string Packet = "<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>" + Rdf + "<?xpacket end=\"w\"?>";
 
     // An EXIF block: Artist "Ann" and a GPS directory at 48°51'20.74" N, 2°17'40.20" E.
@@ -30,6 +31,14 @@ public class FormatTests
     static readonly byte[] ExifBlock = B("II*\0", L32(8), L16(2), Entry(315, 2, 4, "Ann\0"), Entry(34853, 4, 1, L32(38)), L32(0),
         L16(4), Entry(1, 2, 2, "N\0\0\0"), Entry(2, 5, 3, L32(92)), Entry(3, 2, 2, "E\0\0\0"), Entry(4, 5, 3, L32(116)), L32(0),
         L32(48), L32(1), L32(51), L32(1), L32(2074), L32(100), L32(2), L32(1), L32(17), L32(1), L32(4020), L32(100));
+
+    // A colour profile whose description is in the V4 form (UTF-16) and says what it is called.
+    static byte[] Icc(string name)
+    {
+        var n = Encoding.BigEndianUnicode.GetBytes(name);
+        return B(new byte[128], Bin.B32(1), "desc", Bin.B32(144), Bin.B32((uint)n.Length + 28), "mluc", new byte[4], Bin.B32(1), Bin.B32(12),
+            "enUS", Bin.B32((uint)n.Length), Bin.B32(28), n);
+    }
 
     static byte[] Chunk(string type, params object[] data)
     {
@@ -39,6 +48,7 @@ public class FormatTests
     static byte[] Png(params byte[][] chunks) =>
         B([new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, Chunk("IHDR", new byte[13]), .. chunks, Chunk("IDAT", 1, 2), Chunk("IEND")]);
 
+    static readonly byte[] Magic = B(1, Enumerable.Range(0, 256).Select(i => (byte)(255 - i)).ToArray(), 0);
     static byte[] Riff(params byte[][] chunks) { var b = B(chunks); return B("RIFF", L32(b.Length + 4), "WEBP", b); }
     static byte[] Rc(string type, params object[] data) { var d = B(data); return B(type, L32(d.Length), d, new byte[d.Length % 2]); }
     static readonly byte[] Vp8 = Rc("VP8 ", 0, 0, 0, 0x9D, 1, 0x2A, 16, 0, 8, 0);
@@ -94,14 +104,26 @@ public class FormatTests
     public void GifCommentXmpAndApplicationBlocksGoByLevel()
     {
         using var t = new Temp();
-        var magic = B(1, Enumerable.Range(0, 256).Select(i => (byte)(255 - i)).ToArray(), 0);
         var src = t.File("a.gif", B("GIF89a", 1, 0, 1, 0, 0x80, 0, 0, new byte[6], 0x21, 0xF9, 4, 0, 0, 0, 0, 0,
-            0x21, 0xFE, 5, "hello", 0, 0x21, 0xFF, 11, "XMP DataXMP", Packet, magic, 0x21, 0xFF, 11, "XYZAPP01abc", 3, "abc", 0,
+            0x21, 0xFE, 5, "hello", 0, 0x21, 0xFF, 11, "XMP DataXMP", Packet, Magic, 0x21, 0xFF, 11, "XYZAPP01abc", 3, "abc", 0,
             0x21, 0xFF, 11, "ICCRGBG1012", 2, 0, 0, 0, 0x2C, new byte[8], 0, 2, 2, 0x44, 1, 0, 0x3B));
         var r = Registry.Inspect(src);
         Assert.Equal("Gps,Software,Comment,Other,Colour", Cats(r));
         Assert.Equal("hello", r.Fields.Single(f => f.Cat == Cat.Comment).Value);
         Assert.Equal(["Software,Comment,Other,Colour", "Colour", "Colour"], Levels(src));
+    }
+
+    [Fact]
+    public void WebpXmpProfileAndChunksGoByLevelWithTheFlagsFollowing()
+    {
+        using var t = new Temp();
+        var src = t.File("a.webp", B(Riff(Rc("VP8X", 0x24, new byte[9]), Rc("ICCP", Icc("Display P3")), Vp8, Rc("ZZZZ", "odd"), Rc("XMP ", Packet)), "junk"));
+        var r = Registry.Inspect(src);
+        Assert.Equal("Gps,Software,Trailer,Other,Colour", Cats(r));
+        Assert.Equal("Display P3", r.Fields.Single(f => f.Cat == Cat.Colour).Value);
+        Assert.Equal(["Software,Trailer,Other,Colour", "Colour", "Colour"], Levels(src));
+        // The header's flags say what is still there: colour profile and XMP, then the colour profile alone.
+        Assert.Equal([0x24, 0x20], new[] { "Location", "Personal" }.Select(l => File.ReadAllBytes(Path.Combine(t.Dir, l + ".webp"))[20]));
     }
 
     [Fact]
@@ -133,6 +155,31 @@ public class FormatTests
         // Nothing at the location level: the copy is the same bytes.
         Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(Path.Combine(t.Dir, "Location.mp3")));
         Assert.Equal("Song,2024", string.Join(",", Clean(src, Plan.For(Level.Personal), "p").Fields.Where(f => f.Source == "ID3v1").Select(f => f.Value)));
+    }
+
+    [Fact]
+    public void UnreadableBlocksAreReportedAndGoWhenLocationGoes()
+    {
+        using var t = new Temp();
+        string Raw(string kind, string hex) => $"Raw profile type {kind}\0\n{kind}\n {hex.Length / 2}\n{hex}";
+        (string Name, byte[] Data, string All, string Left)[] cases =
+        [
+            // Converter profiles: one with a GPS directory, one that cannot be read, one that has none.
+            ("a.png", Png(Chunk("iTXt", "XML:com.adobe.xmp\0\0\0\0\0", Broken), Chunk("tEXt", Raw("exif", Convert.ToHexString(ExifBlock))),
+                Chunk("tEXt", Raw("iptc", "zz")), Chunk("tEXt", Raw("exif", Convert.ToHexString(B("II*\0", L32(8), L16(1), Entry(315, 2, 4, "Ann\0"), L32(0)))))),
+                "Gps,Other", "Other"),
+            ("a.gif", B("GIF89a", 1, 0, 1, 0, 0, 0, 0, 0x21, 0xFF, 11, "XMP DataXMP", Broken, Magic, 0x3B), "Other", ""),
+            ("a.webp", Riff(Vp8, Rc("XMP ", Broken), Rc("ICCP", B(new byte[128], Bin.B32(1), "desc", Bin.B32(144), Bin.B32(99)))), "Other,Colour", "Colour"),
+            ("a.mp3", B(Id3(Frame("TIT2", 0, "Song"), B("TPE1", Bin.B32(500), 0, 0, "Ann")), Sound), "Other,Technical", "Technical"),
+            ("a.flac", B("fLaC", Fb(0, new byte[34]), Fb(0x84, L32(1000), "x"), Sound), "Other", ""),
+        ];
+        foreach (var (name, data, all, left) in cases)
+        {
+            var src = t.File(name, data);
+            Assert.Equal(all, Cats(Registry.Inspect(src)));
+            Assert.Equal(left, Cats(Clean(src, Plan.For(Level.Location), "l")));
+            Assert.Equal(all, Cats(Clean(src, Plan.For(Level.EditOnly), "e")));
+        }
     }
 
     [Fact]
