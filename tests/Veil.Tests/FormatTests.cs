@@ -68,6 +68,7 @@ public class FormatTests
     static readonly byte[] Sound = B(0xFF, 0xFB, 0x90, 0x00, new byte[200]);
     static byte[] Field(string s, int n) => B(s, new byte[n - s.Length]);
 
+    static string Exif(Report r) => string.Join(",", r.Fields.Where(f => f.Source.StartsWith("EXIF")).Select(f => f.Name));
     static string Cats(Report r) => string.Join(",", r.Fields.Select(f => f.Cat).Distinct().Order());
 
     /// <summary>Cleans as the program does and reads the copy back.</summary>
@@ -81,7 +82,8 @@ public class FormatTests
     }
 
     static string[] Levels(string src) =>
-        [.. new[] { Level.Location, Level.Personal, Level.Everything }.Select(l => Cats(Clean(src, Plan.For(l), l.ToString())))];
+        [.. new[] { Level.Location, Level.Personal, Level.Everything }.Select(l => Clean(src, Plan.For(l), l.ToString()))
+            .Select(r => string.Join(" / ", new[] { Cats(r), Exif(r) }.Where(s => s.Length > 0)))];
 
     [Fact]
     public void PngTextChunksAndXmpGoByLevel()
@@ -89,14 +91,15 @@ public class FormatTests
         using var t = new Temp();
         var src = t.File("a.png", B(Png(Chunk("gAMA", 0, 0, 0xB1, 0x8F), Chunk("pHYs", new byte[9]), Chunk("tIME", 7, 0xE8, 5, 1, 12, 0, 0),
             Chunk("tEXt", "Author\0Ann"), Chunk("zTXt", "Comment\0", 0, Deflate("hello")), Chunk("iTXt", "Location\0\0\0\0\0Paris"),
-            Chunk("iTXt", "XML:com.adobe.xmp\0\0\0\0\0", Packet), Chunk("tEXt", "Creation Time\02024")), "junk"));
+            Chunk("iTXt", "XML:com.adobe.xmp\0\0\0\0\0", Packet), Chunk("tEXt", "Creation Time\02024"), Chunk("eXIf", ExifBlock)), "junk"));
         var r = Registry.Inspect(src);
         Assert.Equal("PNG", r.Format);
         Assert.Equal("Gps,Place,Software,Author,DateTaken,DateOther,Comment,Trailer,Technical,Colour", Cats(r));
         Assert.Equal("hello", r.Fields.Single(f => f.Cat == Cat.Comment).Value);
         Assert.Equal("2024-05-01 12:00:00 UTC", r.Fields.Single(f => f.Cat == Cat.DateOther).Value);
         Assert.Equal(48.8558, r.Lat!.Value, 4);
-        Assert.Equal(["Software,Author,DateTaken,DateOther,Comment,Trailer,Technical,Colour", "DateTaken,DateOther,Technical,Colour", "Colour"],
+        Assert.Equal("Artist,GPS block,Latitude hemisphere,Latitude,Longitude hemisphere,Longitude", Exif(r));
+        Assert.Equal(["Software,Author,DateTaken,DateOther,Comment,Trailer,Technical,Colour / Artist", "DateTaken,DateOther,Technical,Colour", "Colour"],
             Levels(src));
     }
 
@@ -117,13 +120,14 @@ public class FormatTests
     public void WebpXmpProfileAndChunksGoByLevelWithTheFlagsFollowing()
     {
         using var t = new Temp();
-        var src = t.File("a.webp", B(Riff(Rc("VP8X", 0x24, new byte[9]), Rc("ICCP", Icc("Display P3")), Vp8, Rc("ZZZZ", "odd"), Rc("XMP ", Packet)), "junk"));
+        var src = t.File("a.webp", B(Riff(Rc("VP8X", 0x2C, new byte[9]), Rc("ICCP", Icc("Display P3")), Vp8, Rc("ZZZZ", "odd"), Rc("EXIF", ExifBlock), Rc("XMP ", Packet)), "junk"));
         var r = Registry.Inspect(src);
-        Assert.Equal("Gps,Software,Trailer,Other,Colour", Cats(r));
+        Assert.Equal("Gps,Software,Author,Trailer,Other,Colour", Cats(r));
         Assert.Equal("Display P3", r.Fields.Single(f => f.Cat == Cat.Colour).Value);
-        Assert.Equal(["Software,Trailer,Other,Colour", "Colour", "Colour"], Levels(src));
-        // The header's flags say what is still there: colour profile and XMP, then the colour profile alone.
-        Assert.Equal([0x24, 0x20], new[] { "Location", "Personal" }.Select(l => File.ReadAllBytes(Path.Combine(t.Dir, l + ".webp"))[20]));
+        Assert.Equal("Artist,GPS block,Latitude hemisphere,Latitude,Longitude hemisphere,Longitude", Exif(r));
+        Assert.Equal(["Software,Author,Trailer,Other,Colour / Artist", "Colour", "Colour"], Levels(src));
+        // The header's flags say what is still there: colour profile, EXIF and XMP, then the colour profile alone.
+        Assert.Equal([0x2C, 0x20], new[] { "Location", "Personal" }.Select(l => File.ReadAllBytes(Path.Combine(t.Dir, l + ".webp"))[20]));
     }
 
     [Fact]
