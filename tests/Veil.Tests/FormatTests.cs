@@ -131,6 +131,28 @@ public class FormatTests
     }
 
     [Fact]
+    public void EditsAreWrittenIntoPngAndWebpAndReadBack()
+    {
+        using var t = new Temp();
+        static string Said(Report r) => string.Join("|", r.Fields.Where(f => f.Cat is Cat.Author or Cat.Copyright or Cat.DateTaken).Select(f => f.Value));
+        var set = new Plan { Level = Level.EditOnly, Remove = [], Edits = new() { Author = "Jo", Copyright = "Jo 2020", SetDate = new(2020, 1, 2, 3, 4, 5), Gps = (-33.8568, 151.2153) } };
+        var shift = new Plan { Level = Level.EditOnly, Remove = [], Edits = new() { ShiftDate = TimeSpan.FromDays(1) } };
+        foreach (var src in new[] { t.File("a.png", Png()), t.File("a.webp", Riff(Vp8)) })
+        {
+            // A new EXIF block is made for the edits; a second edit changes the one now there.
+            var r = Clean(src, set, "set");
+            Assert.Equal("Jo|Jo 2020|2020:01:02 03:04:05", Said(r));
+            Assert.Equal(-33.8568, r.Lat!.Value, 4);
+            Assert.Equal(151.2153, r.Lon!.Value, 4);
+            Assert.Equal("Jo|Jo 2020|2020:01:03 03:04:05", Said(Clean(Path.Combine(t.Dir, "set" + Path.GetExtension(src)), shift, "shifted")));
+        }
+        // The WebP gained the header a picture with EXIF needs: EXIF flagged, the canvas 16 by 8.
+        var w = File.ReadAllBytes(Path.Combine(t.Dir, "set.webp"));
+        Assert.Equal("VP8X", Encoding.ASCII.GetString(w, 12, 4));
+        Assert.Equal([8, 15, 7], new[] { w[20], w[24], w[27] });
+    }
+
+    [Fact]
     public void FlacTagsCoverAndVendorGoByLevel()
     {
         using var t = new Temp();
