@@ -109,11 +109,11 @@ public class FormatTests
         using var t = new Temp();
         var src = t.File("a.gif", B("GIF89a", 1, 0, 1, 0, 0x80, 0, 0, new byte[6], 0x21, 0xF9, 4, 0, 0, 0, 0, 0,
             0x21, 0xFE, 5, "hello", 0, 0x21, 0xFF, 11, "XMP DataXMP", Packet, Magic, 0x21, 0xFF, 11, "XYZAPP01abc", 3, "abc", 0,
-            0x21, 0xFF, 11, "ICCRGBG1012", 2, 0, 0, 0, 0x2C, new byte[8], 0, 2, 2, 0x44, 1, 0, 0x3B));
+            0x21, 0xFF, 11, "ICCRGBG1012", 2, 0, 0, 0, 0x2C, new byte[8], 0, 2, 2, 0x44, 1, 0, 0x3B, "junk"));
         var r = Registry.Inspect(src);
-        Assert.Equal("Gps,Software,Comment,Other,Colour", Cats(r));
+        Assert.Equal("Gps,Software,Comment,Trailer,Other,Colour", Cats(r));
         Assert.Equal("hello", r.Fields.Single(f => f.Cat == Cat.Comment).Value);
-        Assert.Equal(["Software,Comment,Other,Colour", "Colour", "Colour"], Levels(src));
+        Assert.Equal(["Software,Comment,Trailer,Other,Colour", "Colour", "Colour"], Levels(src));
     }
 
     [Fact]
@@ -137,7 +137,9 @@ public class FormatTests
         static string Said(Report r) => string.Join("|", r.Fields.Where(f => f.Cat is Cat.Author or Cat.Copyright or Cat.DateTaken).Select(f => f.Value));
         var set = new Plan { Level = Level.EditOnly, Remove = [], Edits = new() { Author = "Jo", Copyright = "Jo 2020", SetDate = new(2020, 1, 2, 3, 4, 5), Gps = (-33.8568, 151.2153) } };
         var shift = new Plan { Level = Level.EditOnly, Remove = [], Edits = new() { ShiftDate = TimeSpan.FromDays(1) } };
-        foreach (var src in new[] { t.File("a.png", Png()), t.File("a.webp", Riff(Vp8)) })
+        // The author and place said elsewhere in the file go with the edit, so only the new ones are read back.
+        foreach (var src in new[] { t.File("a.png", Png(Chunk("tEXt", "Author\0Ann"), Chunk("iTXt", "XML:com.adobe.xmp\0\0\0\0\0", Packet))),
+            t.File("a.webp", Riff(Vp8, Rc("XMP ", Packet))) })
         {
             // A new EXIF block is made for the edits; a second edit changes the one now there.
             var r = Clean(src, set, "set");
@@ -146,10 +148,11 @@ public class FormatTests
             Assert.Equal(151.2153, r.Lon!.Value, 4);
             Assert.Equal("Jo|Jo 2020|2020:01:03 03:04:05", Said(Clean(Path.Combine(t.Dir, "set" + Path.GetExtension(src)), shift, "shifted")));
         }
-        // The WebP gained the header a picture with EXIF needs: EXIF flagged, the canvas 16 by 8.
+        // The WebP gained the header a picture with EXIF needs: EXIF and XMP flagged, the canvas 16 by 8, EXIF before XMP.
         var w = File.ReadAllBytes(Path.Combine(t.Dir, "set.webp"));
         Assert.Equal("VP8X", Encoding.ASCII.GetString(w, 12, 4));
-        Assert.Equal([8, 15, 7], new[] { w[20], w[24], w[27] });
+        Assert.Equal([0x0C, 15, 7], new[] { w[20], w[24], w[27] });
+        Assert.True(Bin.IndexOf(w, "EXIF"u8) < Bin.IndexOf(w, "XMP "u8));
     }
 
     [Fact]
