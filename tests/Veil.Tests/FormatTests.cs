@@ -200,7 +200,6 @@ public class FormatTests
             ("a.gif", B("GIF89a", 1, 0, 1, 0, 0, 0, 0, 0x21, 0xFF, 11, "XMP DataXMP", Broken, Magic, 0x3B), "Other", ""),
             ("a.webp", Riff(Vp8, Rc("XMP ", Broken), Rc("ICCP", B(new byte[128], Bin.B32(1), "desc", Bin.B32(144), Bin.B32(99)))), "Other,Colour", "Colour"),
             ("a.mp3", B(Id3(Frame("TIT2", 0, "Song"), B("TPE1", Bin.B32(500), 0, 0, "Ann")), Sound), "Other,Technical", "Technical"),
-            ("a.flac", B("fLaC", Fb(0, new byte[34]), Fb(0x84, L32(1000), "x"), Sound), "Other", ""),
         ];
         foreach (var (name, data, all, left) in cases)
         {

@@ -234,7 +234,7 @@ public sealed class Flac : ByteHandler
                     }
                     catch (VeilException)
                     {
-                        if (!plan.Removes(Cat.Other) && !plan.Removes(Cat.Gps)) break;
+                        if (!plan.Removes(Cat.Other)) break;
                         changed = true;
                         continue;
                     }
