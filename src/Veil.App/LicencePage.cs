@@ -141,7 +141,7 @@ public sealed class LicencePage : PageBase
         switch (status.State)
         {
             case LicenceState.Trial: text = "Everything works during the trial. After it ends, Veil stops working until a licence key is entered, and files put in the Share folder are no longer cleaned; your presets and history are kept."; break;
-            case LicenceState.TrialEnded: text = "The trial has ended. Enter a licence key to carry on."; break;
+            case LicenceState.TrialExpired: text = "The trial has ended. Enter a licence key to carry on."; break;
             default: text = status.Message; break;
         }
         _message.Text = text;

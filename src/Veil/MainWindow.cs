@@ -433,7 +433,7 @@ public sealed class TrialEndedScreen : Grid
     Task Check() => Busy(async () =>
     {
         var r = await Licensing.Client.RefreshAsync(force: true);
-        if (r.Outcome == Mint.Client.CheckOutcome.Failed) Say("The licence server could not be reached, so nothing changed.");
+        if (r.Outcome == Mint.Client.CheckOutcome.Unreachable) Say("The licence server could not be reached, so nothing changed.");
         Licensing.Set(r.Status);
     });
 }

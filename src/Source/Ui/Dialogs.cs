@@ -140,7 +140,7 @@ public sealed class ResultDialog : Dialog
     /// </summary>
     public static string Verified(BatchReport report)
     {
-        var outputs = report.Results.Where(r => r.After is not null && r.Outcome is Outcome.Clean or Outcome.Edited or Outcome.NothingToChange).ToList();
+        var outputs = report.Results.Where(r => r.After is not null && r.Outcome is Outcome.Cleaned or Outcome.Partly or Outcome.Copied or Outcome.NothingToDo).ToList();
         if (outputs.Count == 0) return "";
         // Only the headline groups the batch was asked to remove.
         var wanted = Cats.Groups.Where(g => Cats.All.Any(c => Cats.GroupOf(c) == g && report.Plan.Removes(c))).ToList();
@@ -194,10 +194,10 @@ public sealed class ResultDialog : Dialog
         // One row per file: if a file is missing or is busy, that is what it says. Counting
         // every group blamed on it would report five problems that are one.
         Section("Skipped (the batch carried on without them; nothing was changed)", Kit.Watch,
-            report.Results.Where(r => r.Outcome is Outcome.Missing or Outcome.Failed).Select(r => (r.Source, r.Why)));
+            report.Results.Where(r => r.Outcome is Outcome.Skipped or Outcome.Failed).Select(r => (r.Source, r.Why)));
 
         Section("Left in the files on purpose: content, not metadata", Kit.Watch,
-            report.Results.Where(r => r.Outcome is Outcome.Clean or Outcome.Edited or Outcome.NothingToChange).SelectMany(r =>
+            report.Results.Where(r => r.Outcome is Outcome.Cleaned or Outcome.Partly or Outcome.Copied or Outcome.NothingToDo).SelectMany(r =>
                 r.Before!.Notes.Select(n => (Path.GetFileName(r.Source), n[..Math.Min(n.Length, n.IndexOf(':') is var i && i > 0 ? i : Math.Min(n.Length, 40))]))));
 
         var renamed = Kit.T("", 12.5, Kit.Good, wrap: true);
