@@ -222,13 +222,13 @@ public sealed class App : Application
     {
         var settings = Session.Data!.LoadSettings();
         Open();
-        if (settings.SendToLevel == "Ask" || !Licensing.Full)
+        var items = await _window.AddFiles(paths);
+        if (settings.SendToLevel == "Ask")
         {
-            _asking.AddRange(await _window.AddFiles(paths));
+            _asking.AddRange(items);
             Tray();
             return;
         }
-        var items = await Session.AddAsync(paths);
         while (Session.Running) await Task.Delay(200);
         var report = await Session.RunAsync(items, settings.PlanFor(settings.SendToLevel), Options.From(settings), "Send to");
         if (report is not null) ResultDialog.Show(_window, report);
