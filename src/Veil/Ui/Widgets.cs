@@ -170,6 +170,59 @@ public sealed class CustomDialog : Dialog
 
     private CustomDialog(Window owner, UIElement body) : base(owner, "Choose what to remove", body, "Use this", 760) { }
 
+    /// <summary>The plan chosen, starting from <paramref name="current"/>, or null if it was cancelled.</summary>
+    public static Plan? Ask(Window owner, Plan current)
+    {
+        var body = new StackPanel();
+        var d = new CustomDialog(owner, body);
+
+        var save = Kit.Ghost("Save as a preset…", () =>
+        {
+            var names = Session.Data!.Presets().Select(p => p.Name).ToList();
+            var name = NameDialog.Ask(d, "Save as a preset", "The choice on this page is kept under this name, to be picked again later.",
+                d._presets.SelectedItem as string ?? "", "Save",
+                n => names.Contains(n, StringComparer.OrdinalIgnoreCase) ? "A preset of that name is already there: saving replaces it." : null);
+            if (name is null) return;
+            Session.Data.SavePreset(name, d.Value.Save());
+            d.FillPresets();
+            d._presets.SelectedItem = d._presets.Items.Cast<string>().FirstOrDefault(n => n.Equals(name, StringComparison.OrdinalIgnoreCase));
+        });
+        var delete = Kit.Ghost("Delete", () =>
+        {
+            if (d._presets.SelectedItem is not string name ||
+                !Confirm(d, "Delete the preset?", $"\"{name}\" is deleted. Nothing else changes.", "Delete")) return;
+            Session.Data!.DeletePreset(name);
+            d.FillPresets();
+        });
+        d._presets.SelectionChanged += (_, _) =>
+        {
+            delete.IsEnabled = d._presets.SelectedItem is string;
+            if (d._presets.SelectedItem is string name && Session.Data!.Presets().FirstOrDefault(p => p.Name == name) is { } preset)
+                d.Load(Plan.Load(preset.Plan));
+        };
+        body.Children.Add(Kit.Inline(10, Kit.T("Preset", 13, null, false, false), d._presets, save, delete));
+
+        var groups = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new(0, 12, 0, 0) };
+        foreach (var (band, cats) in Layout)
+        {
+            var kids = new List<UIElement> { Kit.T(Cats.Name(band), 13, bold: true), Kit.T(Cats.Explain(band), 12, Kit.Faint) };
+            foreach (var cat in cats) kids.Add(d._boxes[cat] = Kit.Check(Cats.Name(cat)));
+            var box = Box([.. kids]);
+            box.Margin = new(0, 0, 8, 8);
+            groups.Children.Add(box);
+        }
+        body.Children.Add(groups);
+
+        d._orientation.Click += (_, _) => d.Warn();
+        d._colour.Click += (_, _) => d.Warn();
+        body.Children.Add(Box(Kit.T(Cats.Name(Group.Display), 13, bold: true), Kit.T(Cats.Explain(Group.Display), 12, Kit.Faint), d._orientation, d._colour, d._warning));
+
+        d.FillPresets();
+        delete.IsEnabled = false;
+        d.Load(current);
+        return d.ShowDialog() == true ? d.Value : null;
+    }
+
     /// <summary>The choices on the page as a custom plan.</summary>
     public Plan Value
     {
