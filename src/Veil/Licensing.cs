@@ -12,8 +12,9 @@ public static class Licensing
     /// <summary>The days of the free trial.</summary>
     public const int TrialDays = 14;
 
-    public const string StoreUrl = "https://store.mintmark.app/veil";
-    public const string ManageUrl = "https://store.mintmark.app/account";
+    // The code names no store: these addresses wait for the real ones.
+    public const string StoreUrl = "https://veil.example/buy";
+    public const string ManageUrl = "https://veil.example/account";
 
     public static readonly string Version = typeof(Licensing).Assembly.GetName().Version!.ToString(3);
 
