@@ -31,13 +31,14 @@ public sealed class SharePage : PageBase
         _on.Click += (_, _) =>
         {
             Settings settings = Session.Data.LoadSettings();
-            if (_on.IsChecked == true && settings.WatchFolder.Length == 0)
+            bool on = _on.IsChecked == true;
+            if (on && settings.WatchFolder.Length == 0)
             {
                 Choose();
                 settings = Session.Data.LoadSettings();
                 if (settings.WatchFolder.Length == 0) { _on.IsChecked = false; return; }
             }
-            settings.WatchOn = _on.IsChecked == true;
+            settings.WatchOn = on;
             Save(settings);
         };
 

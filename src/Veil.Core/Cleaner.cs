@@ -11,7 +11,7 @@ public sealed class BatchReport
     public string Source = "Window";                    // where the files came from, for the history
 
     public int Cleaned => Results.Count(r => r.Outcome is Outcome.Cleaned or Outcome.Partly);
-    public int Untouched => Results.Count(r => r.Outcome == Outcome.NothingToDo);
+    public int Untouched => Results.Count(r => r.Outcome is Outcome.Copied or Outcome.NothingToDo);
     public int Skipped => Results.Count(r => r.Outcome is Outcome.Skipped or Outcome.Failed);
     public int WithLocation => Results.Count(r => r.Before.HasLocation);
     public int FieldsRemoved => Results.Sum(r => r.Removed);

@@ -88,6 +88,14 @@ public class CleanerTests
     }
 
     [Fact]
+    public void FilesCopiedAsTheyAreCountAsHavingNothingToRemove()
+    {
+        using var t = new Temp();
+        var report = Run(new Options(), t.File("a.gif", Gif(null)), t.File("b.gif", Gif(null)));
+        Assert.Equal((0, 2), (report.Cleaned, report.Untouched));
+    }
+
+    [Fact]
     public void AFileThatCannotBeReadIsSkippedAndTheRestGoOn()
     {
         using var t = new Temp();
