@@ -149,6 +149,10 @@ public class ExifTests
         Assert.Contains(r.Fields, f => f.Cat == Cat.Device && f.Value == "Acme");
         Assert.Equal(48.5, r.Lat);
         Assert.Throws<VeilException>(() => Clean(src, Plan.For(Level.Everything), "b.dng"));
+        // Olympus raws begin "IIRO" where TIFF has its 42.
+        var orf = Tif(0, [A(271, "Acme")]);
+        (orf[2], orf[3]) = ((byte)'R', (byte)'O');
+        Assert.Equal("RAW (ORF)", Registry.Inspect(t.File("a.orf", orf)).Format);
     }
 
     [Fact]

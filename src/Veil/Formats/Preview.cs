@@ -28,7 +28,7 @@ public static class Preview
             return img;
         }
         catch (Exception ex) when (ex is NotSupportedException or IOException or ArgumentException
-            or InvalidOperationException or COMException or OverflowException)
+            or InvalidOperationException or COMException or OverflowException or FileFormatException)
         {
             if (Environment.GetEnvironmentVariable("VEIL_TRACE") != null) Console.WriteLine("Preview: " + ex);
             return null;
