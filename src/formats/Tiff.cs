@@ -40,8 +40,8 @@ public sealed class Tiff
     /// <summary>Whether bytes might begin a TIFF.</summary>
     public static bool LooksLike(ReadOnlySpan<byte> b)
         => b.Length >= 8 &&
-           ((b[0] == 'I' && b[1] == 'I' && (b[3] << 8 | b[2]) is 42 or 0x55 or 0x4F52 or 0x5352) ||
-            (b[0] == 'M' && b[1] == 'M' && (b[2] << 8 | b[3]) is 42 or 0x55 or 0x4F52 or 0x5352));
+           ((b[0] == 'I' && b[1] == 'I') || (b[0] == 'M' && b[1] == 'M')) &&
+           Bin.U16(b, 2, b[0] == 'M') is 42 or 0x55 or 0x4F52 or 0x5352;
 
     void Load()
     {
