@@ -73,7 +73,7 @@ public sealed class Flac : ByteHandler
 
     // The field names Vorbis comments are keyed by, which every tagger
     // writes in its own way. Any key not listed is still someone's work.
-    private static Cat Comment(string key) => key.ToUpperInvariant() switch
+    private static Cat CatOf(string key) => key.ToUpperInvariant() switch
     {
         "ARTIST" or "AUTHOR" or "ALBUMARTIST" or "ALBUM ARTIST" or "ORGANIZATION"
             or "COMPOSER" or "LYRICIST" or "PERFORMER" or "CONDUCTOR"
@@ -151,7 +151,7 @@ public sealed class Flac : ByteHandler
                         if (vendor.Length > 0) r.Add(Cat.Software, "Encoder", vendor, "FLAC tags", "vendor");
 
                         foreach (var c in comments)
-                            r.Add(Comment(KeyOf(c)), KeyOf(c), c[Math.Min(c.Length, KeyOf(c).Length + 1)..], "FLAC tags", KeyOf(c));
+                            r.Add(CatOf(KeyOf(c)), KeyOf(c), c[Math.Min(c.Length, KeyOf(c).Length + 1)..], "FLAC tags", KeyOf(c));
                     }
                     catch (VeilException)
                     {
@@ -208,7 +208,7 @@ public sealed class Flac : ByteHandler
                     try
                     {
                         var (vendor, comments) = Vorbis(data);
-                        var keep = comments.Where(c => !plan.Removes(Comment(KeyOf(c)))).ToList();
+                        var keep = comments.Where(c => !plan.Removes(CatOf(KeyOf(c)))).ToList();
                         var vendorGoes = vendor.Length > 0 && plan.Removes(Cat.Software);
 
                         if (keep.Count == comments.Count && !vendorGoes) break;
