@@ -54,8 +54,8 @@ public sealed class Heif(string format) : Handler
 
                 var at = d[0] == 2 ? 8 : 10;
                 var type = Bin.Ascii(d.AsSpan(at, 4));
-                var name = d.AsSpan(at + 4).IndexOf((byte)0);
-                var mime = name < 0 ? "" : Bin.Text(d.AsSpan(at + 5 + name));
+                var nameEnd = d.AsSpan(at + 4).IndexOf((byte)0);
+                var mime = nameEnd < 0 ? "" : Bin.Text(d.AsSpan(at + 5 + nameEnd));
 
                 if (type == "Exif" || (type == "mime" && mime == "application/rdf+xml"))
                     kinds[d[0] == 2 ? Bin.U16(d, 4, true) : Bin.U32(d, 4)] = type == "Exif";
