@@ -67,9 +67,9 @@ namespace Veil.Formats
             {
                 uint n = Bin.U32(d, end - 32 + 12, false);
                 bool hasHeader = (Bin.U32(d, end - 32 + 20, false) & 0x80000000u) != 0;
-                int psz = (int)n + (hasHeader ? 32 : 0);
-                if (psz >= 32 && end - psz >= p)
-                { l.Ape = end - psz; l.ApeLength = psz; end -= psz; }
+                int apeLength = (int)n + (hasHeader ? 32 : 0);
+                if (apeLength >= 32 && end - apeLength >= p)
+                { l.Ape = end - apeLength; l.ApeLength = apeLength; end -= apeLength; }
             }
             if (end - p >= 15 && Bin.StartsWith(d, end - 9, "LYRICS200")
                 && int.TryParse(Bin.Ascii(d.AsSpan(end - 15, 6)), out int lz) && end - 15 - lz >= p)
