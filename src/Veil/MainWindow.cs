@@ -261,7 +261,7 @@ public sealed class MainWindow : Window
             _fill.Visibility = Visibility.Collapsed;
         }
         _current.Shown();
-        _current.Catch();
+        _current.CatchUp();
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public sealed class HistoryPage : PageBase
             Invalidate();
             if (IsVisible)
             {
-                Catch();
+                CatchUp();
             }
         };
     }

@@ -27,7 +27,7 @@ public abstract class PageBase : UserControl
     public void Invalidate() => _stale = true;
 
     /// <summary>Refreshes the page if it was marked out of date.</summary>
-    public void Catch()
+    public void CatchUp()
     {
         if (!_stale) return;
         _stale = false;

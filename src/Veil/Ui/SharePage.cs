@@ -107,7 +107,7 @@ public sealed class SharePage : PageBase
             Invalidate();
             if (IsVisible)
             {
-                Catch();
+                CatchUp();
             }
         };
     }
