@@ -19,7 +19,7 @@ public sealed class MainWindow : Window
     readonly ScrollViewer _scroll;
     readonly Border _fill;
     readonly TextBlock _title;
-    readonly TextBlock _where, _status;
+    readonly TextBlock _count, _status;
     readonly Ellipse _statusDot;
     readonly TextBlock _licence;
     readonly DispatcherTimer _licenceTimer;
@@ -40,7 +40,7 @@ public sealed class MainWindow : Window
         };
         _fill = new Border { Padding = new Thickness(26, 0, 16, 16) };
         _title = Kit.T("", 22, bold: true);
-        _where = Kit.T("", 12.5, Kit.Dim);
+        _count = Kit.T("", 12.5, Kit.Dim);
         _status = Kit.T("Ready", 12, Kit.Dim, center: true);
         _statusDot = Kit.Dot(Kit.Grey, 9);
         _licence = Kit.T("", 12, Kit.Dim, bold: true);
@@ -167,10 +167,10 @@ public sealed class MainWindow : Window
         side.Children.Add(stack);
 
         var head = new DockPanel { Margin = new Thickness(26, 18, 26, 12) };
-        _where.VerticalAlignment = VerticalAlignment.Bottom;
-        _where.Margin = new Thickness(0, 0, 0, 4);
-        DockPanel.SetDock(_where, Dock.Right);
-        head.Children.Add(_where);
+        _count.VerticalAlignment = VerticalAlignment.Bottom;
+        _count.Margin = new Thickness(0, 0, 0, 4);
+        DockPanel.SetDock(_count, Dock.Right);
+        head.Children.Add(_count);
         head.Children.Add(_title);
 
         var main = new DockPanel();
@@ -229,7 +229,7 @@ public sealed class MainWindow : Window
             : Session.Watch?.Running == true ? "Watching the Share folder"
             : Session.Items.Count == 0 ? "No files yet"
             : "Ready";
-        _where.Text = Session.Items.Count == 0 ? "" : Fmt.Count(Session.Items.Count, "file", "files") + " in the list";
+        _count.Text = Session.Items.Count == 0 ? "" : Fmt.Count(Session.Items.Count, "file", "files") + " in the list";
     }
 
     public IEnumerable<string> PageKeys => _pages.Keys;
