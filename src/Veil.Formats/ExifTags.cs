@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Veil.Formats;
 
 /// <summary>An IFD entry, either parsed from a file or created for one we write.</summary>
-public sealed class TEntry
+public sealed class IfdEntry
 {
     public ushort Tag, Type;
     public uint Count;
@@ -25,6 +25,6 @@ public sealed class Ifd
     public long Pos;
     /// <summary>The next IFD in the chain, or null.</summary>
     public Ifd? Next;
-    public List<TEntry> Entries = new();
-    public TEntry? Find(ushort tag) => Entries.Find(e => e.Tag == tag);
+    public List<IfdEntry> Entries = new();
+    public IfdEntry? Find(ushort tag) => Entries.Find(e => e.Tag == tag);
 }

@@ -79,7 +79,7 @@ public sealed class Tiff
         var dir = new Ifd { Kind = kind, Pos = p };
         for (int i = 0; i < n; i++)
         {
-            var e = new TEntry
+            var e = new IfdEntry
             {
                 Tag = Bin.U16(raw, i * 12, BE),
                 Type = Bin.U16(raw, i * 12 + 2, BE),
@@ -138,7 +138,7 @@ public sealed class Tiff
 
     public Ifd Of(IfdKind kind) => All().FirstOrDefault(i => i.Kind == kind);
 
-    public byte[] Data(TEntry e, int max = 16 << 20)
+    public byte[] Data(IfdEntry e, int max = 16 << 20)
         => e.Size > 0 ? Bin.Read(_s, e.DataPos, (int)Math.Min(e.Size, max)) : [];
 
     /// <summary>A camera manufacturer's private section, which Veil never opens.</summary>
@@ -147,7 +147,7 @@ public sealed class Tiff
     /// <summary>Whether every directory is free of entries.</summary>
     public bool Empty => All().All(i => i.Entries.Count == 0);
 
-    uint[] Numbers(TEntry e, int max = 64)
+    uint[] Numbers(IfdEntry e, int max = 64)
     {
         var data = Data(e, max * 8);
         int unit = e.Type < TypeSize.Length ? TypeSize[e.Type] : 0;
@@ -158,7 +158,7 @@ public sealed class Tiff
         return values;
     }
 
-    double[] Rationals(TEntry e)
+    double[] Rationals(IfdEntry e)
     {
         if (e.Type is not (5 or 10)) return [];
         var data = Data(e, 128);
@@ -187,7 +187,7 @@ public sealed class Tiff
     }
 
     /// <summary>What an entry holds, written out plainly.</summary>
-    public string Text(IfdKind kind, TEntry e)
+    public string Text(IfdKind kind, IfdEntry e)
     {
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         if (e.Type == 0) return "(unreadable)";
@@ -226,7 +226,7 @@ public sealed class Tiff
         var g = Of(IfdKind.Gps);
         var la = g?.Find(2); var lo = g?.Find(4);
         if (la == null || lo == null) return null;
-        double Deg(TEntry e) { var a = Rationals(e); return a.Length < 1 ? double.NaN : a[0] + (a.Length > 1 ? a[1] / 60 : 0) + (a.Length > 2 ? a[2] / 3600 : 0); }
+        double Deg(IfdEntry e) { var a = Rationals(e); return a.Length < 1 ? double.NaN : a[0] + (a.Length > 1 ? a[1] / 60 : 0) + (a.Length > 2 ? a[2] / 3600 : 0); }
         double lat = Deg(la), lon = Deg(lo);
         if (double.IsNaN(lat) || double.IsNaN(lon)) return null;
         if (g.Find(1) is { } s1 && Bin.Text(Data(s1, 4)).StartsWith('S')) lat = -lat;
@@ -277,7 +277,7 @@ public sealed class Tiff
     }
 
     /// <summary>Writes a table of contents in place.</summary>
-    void WriteTable(Ifd ifd, long pos, List<TEntry> entries, uint next)
+    void WriteTable(Ifd ifd, long pos, List<IfdEntry> entries, uint next)
     {
         var data = new byte[2 + 12 * entries.Count + 4];
         Bin.W16(data, 0, (ushort)entries.Count, BE);
@@ -307,7 +307,7 @@ public sealed class Tiff
     }
 
     /// <summary>Stores new content for an entry, whether it is new or replacing what was there.</summary>
-    void SetValue(TEntry e, ushort type, byte[] data, List<(long, long)> drop)
+    void SetValue(IfdEntry e, ushort type, byte[] data, List<(long, long)> drop)
     {
         int unit = TypeSize[type];
         // A run of bytes that is not a whole number of units is padded out.
@@ -338,7 +338,7 @@ public sealed class Tiff
     /// <summary>Strips what must go from one directory, and everything within, returning whether anything remains.</summary>
     bool StripIfd(Ifd ifd, Plan plan, List<(long, long)> drop)
     {
-        var keep = new List<TEntry>();
+        var keep = new List<IfdEntry>();
         bool changed = false;
         foreach (var e in ifd.Entries)
         {
@@ -481,7 +481,7 @@ public sealed class Tiff
             if (e != null) { if (!e.Inline) drop.Add((e.DataPos, e.Size)); keep.Remove(e); }
             else
             {
-                var fresh = new TEntry { Tag = tag, Size = 0 };
+                var fresh = new IfdEntry { Tag = tag, Size = 0 };
                 fresh.DataPos = 0; SetValue(fresh, type, data, new());
                 keep.Add(fresh); keep.Sort((a, b) => a.Tag.CompareTo(b.Tag));
             }
@@ -599,7 +599,7 @@ public sealed class Tiff
         nextField = start + 2 + 12 * entries.Count;
         var table = new byte[2 + 12 * entries.Count];
         Bin.W16(table, 0, (ushort)entries.Count, BE);
-        var pending = new List<(int, TEntry)>();
+        var pending = new List<(int, IfdEntry)>();
         var preview = ifd.Kind == IfdKind.Thumb ? Thumbnail() : null;
         for (int i = 0; i < entries.Count; i++)
         {
