@@ -11,7 +11,7 @@ namespace Veil.Formats;
 /// </summary>
 public sealed class Raw(string format) : Handler
 {
-    string fmt = format; public override string Format => fmt; public override FileKind Kind => FileKind.Raw;
+    public override string Format => format; public override FileKind Kind => FileKind.Raw;
     public override string? ViewOnly => "Camera RAW files can be looked at but not cleaned: Veil will not risk rewriting a camera maker's private format. Export a JPEG or TIFF from it and clean that; exports carry the same hidden details.";
 
     // CR3 is an ISOBMFF with the metadata inside CMT-boxes in a uuid box; the TIFF-based ones are
