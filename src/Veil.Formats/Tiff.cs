@@ -142,7 +142,7 @@ public sealed class Tiff
         => e.Size > 0 ? Bin.Read(_s, e.DataPos, (int)Math.Min(e.Size, max)) : [];
 
     /// <summary>A camera manufacturer's private section, which Veil never opens.</summary>
-    public bool HasMakerNote => Of(IfdKind.Exif)?.Find(37500) != null;
+    public bool HasMakerNote => Of(IfdKind.Exif)?.Find(Tags.MakerNote) != null;
 
     /// <summary>Whether every directory is free of entries.</summary>
     public bool Empty => All().All(i => i.Entries.Count == 0);
@@ -191,13 +191,13 @@ public sealed class Tiff
     {
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         if (e.Type == 0) return "(unreadable)";
-        if (kind == IfdKind.Main && e.Tag == 274)
+        if (kind == IfdKind.Main && e.Tag == Tags.Orientation)
             return Tags.OrientationText((int)Numbers(e, 64).FirstOrDefault());
         if (e.Tag is >= 40091 and <= 40095 && kind == IfdKind.Main)
             return Encoding.Unicode.GetString(Data(e, 4096));
-        if (e.Tag == 37510 || (kind == IfdKind.Gps && e.Tag is 27 or 28))
+        if (e.Tag == Tags.UserComment || (kind == IfdKind.Gps && e.Tag is 27 or 28))
             return Charset(Data(e, 4096));
-        if (kind == IfdKind.Gps && e.Tag == 0)
+        if (kind == IfdKind.Gps && e.Tag == Tags.GpsVersion)
             return string.Join(".", Numbers(e, 64));
         if (kind == IfdKind.Gps && e.Tag == 7)
         {
@@ -237,14 +237,14 @@ public sealed class Tiff
     /// <summary>The orientation flag, 0 when it is not given.</summary>
     public int Orientation
     {
-        get { var e = First?.Find(274); return e == null ? 0 : (int)Numbers(e, 64).FirstOrDefault(); }
+        get { var e = First?.Find(Tags.Orientation); return e == null ? 0 : (int)Numbers(e, 64).FirstOrDefault(); }
     }
 
     /// <summary>The embedded preview picture as a standalone JPEG, when there is one.</summary>
     public byte[] Thumbnail()
     {
         var first = Chain().FirstOrDefault(i => i.Kind == IfdKind.Thumb);
-        var off = first?.Find(0x201); var len = first?.Find(0x202);
+        var off = first?.Find(Tags.ThumbOffset); var len = first?.Find(Tags.ThumbLength);
         if (off == null || len == null) return null;
         long at = _base + (long)Numbers(off, 64).FirstOrDefault();
         long size = Numbers(len, 64).FirstOrDefault();
@@ -363,19 +363,19 @@ public sealed class Tiff
                     changed = true;
                 }
             }
-            else if (strip && e.Tag is 700 or 0x83BB or 34377 && e.Size > 0)
+            else if (strip && e.Tag is Tags.Xmp or Tags.Iptc or Tags.Photoshop && e.Size > 0)
             {
                 var data = Data(e);
                 byte[] kept;
                 try
                 {
-                    kept = e.Tag == 700 ? Xmp.Filter(data, plan)
-                         : e.Tag == 0x83BB ? Iptc.Filter(data, plan)
+                    kept = e.Tag == Tags.Xmp ? Xmp.Filter(data, plan)
+                         : e.Tag == Tags.Iptc ? Iptc.Filter(data, plan)
                          : Irb.Filter(data, plan);
                 }
                 catch (VeilException) { kept = plan.Removes(Cat.Other) || plan.Removes(Cat.Gps) ? null : data; }
                 if (kept == null) { drop.Add((e.DataPos, e.Size)); changed = true; continue; }
-                if (!kept.SequenceEqual(data)) { SetValue(e, e.Tag == 0x83BB && e.Type == 4 ? (ushort)4 : e.Type is 1 or 7 ? e.Type : (ushort)7, kept, drop); changed = true; }
+                if (!kept.SequenceEqual(data)) { SetValue(e, e.Tag == Tags.Iptc && e.Type == 4 ? (ushort)4 : e.Type is 1 or 7 ? e.Type : (ushort)7, kept, drop); changed = true; }
                 keep.Add(e);
             }
             else if (plan.Removes(cat))
@@ -526,7 +526,7 @@ public sealed class Tiff
 
     public void Apply(Edits edits)
     {
-        if (edits.Author is { } a) { Set(IfdKind.Main, Tags.Artist, Tags.Ascii, a.Length == 0 ? null : Z(a)); Set(IfdKind.Main, 40093, 1, null); }
+        if (edits.Author is { } a) { Set(IfdKind.Main, Tags.Artist, Tags.Ascii, a.Length == 0 ? null : Z(a)); Set(IfdKind.Main, Tags.XpAuthor, Tags.Byte, null); }
         if (edits.Copyright is { } c) Set(IfdKind.Main, Tags.Copyright, Tags.Ascii, c.Length == 0 ? null : Z(c));
         if (edits.SetDate is { } d)
         {
@@ -538,7 +538,7 @@ public sealed class Tiff
         }
         else if (edits.ShiftDate is { } sh)
         {
-            foreach (var (kind, tag) in new[] { (IfdKind.Exif, Tags.DateOriginal), (IfdKind.Exif, Tags.DateDigitized), (IfdKind.Main, (ushort)0x0132) })
+            foreach (var (kind, tag) in new[] { (IfdKind.Exif, Tags.DateOriginal), (IfdKind.Exif, Tags.DateDigitized), (IfdKind.Main, Tags.DateTime) })
             {
                 var e = Of(kind)?.Find(tag);
                 if (e == null) continue;
@@ -609,7 +609,7 @@ public sealed class Tiff
             // Where an entry points at a directory of its own, that directory is written
             // afterwards, and its offset recorded once it is known.
             if (e.Children != null) { pending.Add((i, e)); continue; }
-            if (ifd.Kind == IfdKind.Thumb && e.Tag == 513)
+            if (ifd.Kind == IfdKind.Thumb && e.Tag == Tags.ThumbOffset)
             {
                 // The picture itself, copied whole.
                 if (preview == null) throw new VeilException("The preview could not be read.");
