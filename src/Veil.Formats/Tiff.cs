@@ -246,7 +246,7 @@ public sealed class Tiff
         var first = Chain().FirstOrDefault(i => i.Kind == IfdKind.Thumb);
         var off = first?.Find(Tags.ThumbOffset); var len = first?.Find(Tags.ThumbLength);
         if (off == null || len == null) return null;
-        long at = _base + (long)Numbers(off, 64).FirstOrDefault();
+        long at = _base + Numbers(off, 64).FirstOrDefault();
         long size = Numbers(len, 64).FirstOrDefault();
         if (size < 4 || size > 4 << 20 || at + size > End) return null;
         var data = Bin.Read(_s, at, (int)size);
@@ -428,9 +428,8 @@ public sealed class Tiff
         var keep = new List<(long, long)> { (_base, 8) };
         foreach (var c in Chain()) Ranges(c, keep);
         keep.Sort();
-        foreach (var (pos, sizev) in drop)
+        foreach (var (pos, size) in drop)
         {
-            long size = sizev;
             long from = Math.Max(pos, _base + 8), to = Math.Min(pos + size, End);
             foreach (var (kp, ks) in keep)
             {
