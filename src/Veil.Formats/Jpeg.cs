@@ -121,8 +121,8 @@ public sealed class Jpeg : ByteHandler
             case 0xE0: return Is("JFXX\0") ? What.Jfxx : What.Structural;   // JFIF
             case 0xE1:
                 if (Is(ExifHeader)) return What.Exif;
-                if (Is("http://ns.adobe.com/xap/1.0/\0")) return What.Xmp;
-                if (Is("http://ns.adobe.com/xmp/extension/\0")) return What.XmpExtension;
+                if (Is(Xmp.JpegHeader)) return What.Xmp;
+                if (Is(Xmp.JpegExtension)) return What.XmpExtension;
                 return What.Other;
             case 0xE2:
                 if (Is(IccHeader)) return What.Icc;
@@ -131,7 +131,7 @@ public sealed class Jpeg : ByteHandler
                 return What.Other;
             case 0xEB: return What.Credentials;                             // C2PA content credentials
             case 0xEC: return Is("Ducky") ? What.Quality : What.Other;
-            case 0xED: return Is("Photoshop 3.0\0") ? What.Photoshop : What.Other;
+            case 0xED: return Is(Irb.JpegHeader) ? What.Photoshop : What.Other;
             case 0xEE: return What.Structural;                              // Adobe application marker
             case 0xFE: return What.Comment;
         }
@@ -240,7 +240,7 @@ public sealed class Jpeg : ByteHandler
                     else r.Add(Cat.Other, "A further EXIF block", Fmt.Size(s.DataLength), prefix + "JPEG", "APP1");
                     break;
                 case What.Xmp:
-                    try { Xmp.Read(Payload(d, s, "http://ns.adobe.com/xap/1.0/\0"), r, prefix + "XMP"); }
+                    try { Xmp.Read(Payload(d, s, Xmp.JpegHeader), r, prefix + "XMP"); }
                     catch (VeilException) { r.Add(Cat.Other, "XMP block that cannot be read", Fmt.Size(s.DataLength), prefix + "XMP"); }
                     break;
                 case What.XmpExtension: hiddenXmp += s.DataLength; break;
@@ -248,7 +248,7 @@ public sealed class Jpeg : ByteHandler
                     if (!gotIcc) { gotIcc = true; r.Add(Cat.Colour, "Colour profile", body.Length > 14 ? Icc.Name(body[14..]) : "Colour profile", prefix + "JPEG", "APP2 ICC_PROFILE"); }
                     break;
                 case What.Photoshop:
-                    try { Irb.Read(Payload(d, s, "Photoshop 3.0\0"), r); }
+                    try { Irb.Read(Payload(d, s, Irb.JpegHeader), r); }
                     catch (VeilException) { r.Add(Cat.Other, "Photoshop block that cannot be read", Fmt.Size(s.DataLength), prefix + "Photoshop"); }
                     break;
                 case What.Comment: r.Add(Cat.Comment, "Comment", Bin.Text(body), prefix + "JPEG", "COM"); break;
@@ -373,28 +373,28 @@ public sealed class Jpeg : ByteHandler
                 }
                 case What.Xmp:
                 {
-                    var body = Payload(d, s, "http://ns.adobe.com/xap/1.0/\0");
+                    var body = Payload(d, s, Xmp.JpegHeader);
                     byte[]? newBody;
                     try { newBody = Xmp.Filter(body, plan); }
                     catch (VeilException) { newBody = plan.Removes(Cat.Other) || plan.Removes(Cat.Gps) ? null : body; }
                     if (newBody != body)
                     {
                         changed = true;
-                        if (newBody is not null) ms.Write(Segment(0xE1, "http://ns.adobe.com/xap/1.0/\0", newBody, "XMP"));
+                        if (newBody is not null) ms.Write(Segment(0xE1, Xmp.JpegHeader, newBody, "XMP"));
                         continue;
                     }
                     goto default;
                 }
                 case What.Photoshop:
                 {
-                    var body = Payload(d, s, "Photoshop 3.0\0");
+                    var body = Payload(d, s, Irb.JpegHeader);
                     byte[]? newBody;
                     try { newBody = Irb.Filter(body, plan); }
                     catch (VeilException) { newBody = plan.Removes(Cat.Other) || plan.Removes(Cat.Gps) ? null : body; }
                     if (newBody != body)
                     {
                         changed = true;
-                        if (newBody is not null) ms.Write(Segment(0xED, "Photoshop 3.0\0", newBody, "Photoshop"));
+                        if (newBody is not null) ms.Write(Segment(0xED, Irb.JpegHeader, newBody, "Photoshop"));
                         continue;
                     }
                     goto default;
