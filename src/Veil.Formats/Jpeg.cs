@@ -286,7 +286,7 @@ public sealed class Jpeg : ByteHandler
         foreach (var e in parts)
         {
             if (e.Start < from) continue;
-            if (Trailer2(d, ms, from, e.Start - from, plan)) changed = true;
+            if (CleanTrailer(d, ms, from, e.Start - from, plan)) changed = true;
             long start = ms.Position;
             try
             {
@@ -301,7 +301,7 @@ public sealed class Jpeg : ByteHandler
             at.Add((e.Index, start, ms.Position - start));
             from = e.Start + e.Length;
         }
-        if (Trailer2(d, ms, from, d.Length - from, plan)) changed = true;
+        if (CleanTrailer(d, ms, from, d.Length - from, plan)) changed = true;
         if (!changed) return d;
 
         var bytes = ms.ToArray();
@@ -326,7 +326,7 @@ public sealed class Jpeg : ByteHandler
     /// Everything between pictures: left out when trailing data is being removed and it holds anything
     /// but zeros. Says whether it was left out.
     /// </summary>
-    private static bool Trailer2(byte[] d, MemoryStream ms, int at, int length, Plan plan)
+    private static bool CleanTrailer(byte[] d, MemoryStream ms, int at, int length, Plan plan)
     {
         if (length <= 0) return false;
         if (plan.Removes(Cat.Trailer) && d.AsSpan(at, length).IndexOfAnyExcept((byte)0) >= 0) return true;
