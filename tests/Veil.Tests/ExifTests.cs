@@ -5,16 +5,16 @@ namespace Veil.Tests;
 public class ExifTests
 {
     /// <summary>A TIFF entry: its tag, its type and its value as little-endian bytes; Dir, when set, makes it point at that directory.</summary>
-    record E(ushort Tag, ushort Type, byte[] V, int Dir = 0);
+    record Entry(ushort Tag, ushort Type, byte[] V, int Dir = 0);
 
-    static E A(ushort tag, string s) => new(tag, 2, [.. Encoding.ASCII.GetBytes(s), 0]);
-    static E L(ushort tag, uint v) => new(tag, 4, BitConverter.GetBytes(v));
-    static E R(ushort tag, params uint[] v) => new(tag, 5, v.SelectMany(BitConverter.GetBytes).ToArray());
-    static E P(ushort tag, int dir) => new(tag, 4, [], dir);
+    static Entry A(ushort tag, string s) => new(tag, 2, [.. Encoding.ASCII.GetBytes(s), 0]);
+    static Entry L(ushort tag, uint v) => new(tag, 4, BitConverter.GetBytes(v));
+    static Entry R(ushort tag, params uint[] v) => new(tag, 5, v.SelectMany(BitConverter.GetBytes).ToArray());
+    static Entry P(ushort tag, int dir) => new(tag, 4, [], dir);
 
     /// <summary>A little-endian TIFF of the directories in order, the first chained to directory
     /// <paramref name="next"/> (0: none). A LONG longer than 4 bytes is stored after the directories and pointed at.</summary>
-    static byte[] Tif(int next, params E[][] dirs)
+    static byte[] Tif(int next, params Entry[][] dirs)
     {
         var pos = new int[dirs.Length];
         int p = 8;
@@ -52,7 +52,7 @@ public class ExifTests
     static byte[] App1(byte[] tiff) => Seg(0xE1, "Exif\0\0", tiff);
 
     static readonly byte[] Thumb = Jpg();
-    static E[] Gps(uint deg) => [new(0, 1, [2, 3, 0, 0]), A(1, "N"), R(2, deg, 1, 30, 1, 0, 1), A(3, "E"), R(4, 2, 1, 0, 1, 0, 1)];
+    static Entry[] Gps(uint deg) => [new(0, 1, [2, 3, 0, 0]), A(1, "N"), R(2, deg, 1, 30, 1, 0, 1), A(3, "E"), R(4, 2, 1, 0, 1, 0, 1)];
 
     /// <summary>A camera's EXIF: make, artist, copyright, orientation; the date and exposure; a position; a preview.</summary>
     static byte[] CameraExif(uint deg = 48) => Tif(3,
@@ -72,7 +72,7 @@ public class ExifTests
 
     /// <summary>The MPF index, its second entry giving the further picture's length and place from the index.</summary>
     static byte[] Mpf(int size, int off)
-        => Seg(0xE2, "MPF\0", Tif(0, [new E(0xB002, 7, [.. new byte[20], .. BitConverter.GetBytes(size), .. BitConverter.GetBytes(off), 0, 0, 0, 0])]));
+        => Seg(0xE2, "MPF\0", Tif(0, [new Entry(0xB002, 7, [.. new byte[20], .. BitConverter.GetBytes(size), .. BitConverter.GetBytes(off), 0, 0, 0, 0])]));
 
     /// <summary>A phone's JPEG: EXIF, XMP, IPTC inside Photoshop, a comment, a further picture with its own position, and a trailer.</summary>
     static byte[] Photo()
