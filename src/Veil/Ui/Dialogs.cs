@@ -203,7 +203,7 @@ public sealed class ResultDialog : Dialog
         if (report.Options.Where != Dest.InPlace && report.Results.Any(r => r.Output is not null))
         {
             var rename = Kit.Ghost("Rename the cleaned copies to neutral names (photo-001, …)");
-            rename.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            rename.HorizontalAlignment = HorizontalAlignment.Left;
             rename.Margin = new Thickness(0, 8, 0, 0);
             rename.Click += (_, _) =>
             {

@@ -16,8 +16,8 @@ public sealed class SettingsPage : PageBase
 {
     public override string Title => "Settings";
 
-    private readonly System.Windows.Controls.CheckBox _sendTo = Kit.Check("Show \"Clean with Veil\" in Explorer's Send to menu");
-    private readonly System.Windows.Controls.TextBlock _note = Kit.T("", 12.5, Kit.Bad, wrap: true);
+    private readonly CheckBox _sendTo = Kit.Check("Show \"Clean with Veil\" in Explorer's Send to menu");
+    private readonly TextBlock _note = Kit.T("", 12.5, Kit.Bad, wrap: true);
 
     public SettingsPage()
     {
@@ -37,7 +37,7 @@ public sealed class SettingsPage : PageBase
 
         // One switch per setting, and each one applies when it is ticked, like the theme
         // buttons on the same page.
-        System.Windows.Controls.CheckBox Flag(string text, bool on, Action<Settings, bool> set)
+        CheckBox Flag(string text, bool on, Action<Settings, bool> set)
         {
             var box = Kit.Check(text, on);
             box.Click += (_, _) =>
@@ -101,8 +101,8 @@ public sealed class SettingsPage : PageBase
             12.0, Kit.Faint, wrap: true);
 
         var notices = Kit.Ghost("Open the licences of the libraries Veil uses", () =>
-            Kit.OpenPath(System.IO.Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY-NOTICES.txt")));
-        notices.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Kit.OpenPath(Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY-NOTICES.txt")));
+        notices.HorizontalAlignment = HorizontalAlignment.Left;
 
         var privacy = Kit.T(
             "Veil works entirely on this PC. Your files are never uploaded. The only " +
@@ -285,14 +285,14 @@ public sealed class Toast : Window
     {
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
-        Background = System.Windows.Media.Brushes.Transparent;
+        Background = Brushes.Transparent;
         ShowInTaskbar = false;
         ShowActivated = false;
         Topmost = true;
         ResizeMode = ResizeMode.NoResize;
         SizeToContent = SizeToContent.Height;
         Width = 380;
-        FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
+        FontFamily = new FontFamily("Segoe UI");
         UseLayoutRounding = true;
         TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
 
@@ -310,7 +310,7 @@ public sealed class Toast : Window
         var stack = Kit.Stack(6, head, Kit.T(title, 13.5, Kit.Fg, bold: true, wrap: true), Kit.T(text, 12.5, Kit.Dim, wrap: true));
         if (buttons.Length > 0)
         {
-            var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
             for (var i = 0; i < buttons.Length; i++)
             {
                 var (label, act) = buttons[i];
