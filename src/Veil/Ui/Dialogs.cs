@@ -74,7 +74,7 @@ public sealed class EditDialog : Dialog
         dialog._shift.Click += (_, _) => { if (dialog._shift.IsChecked == true) dialog._set.IsChecked = false; };
         dialog._set.Click   += (_, _) => { if (dialog._set.IsChecked == true) dialog._shift.IsChecked = false; };
         foreach (var (box, text) in new[] { (dialog._author, dialog._authorText), (dialog._copyright, dialog._copyrightText), (dialog._set, dialog._date), (dialog._gps, dialog._coords) })
-        { var b = box; text.TextChanged += (_, _) => b.IsChecked = true; }
+        { text.TextChanged += (_, _) => box.IsChecked = true; }
 
         var photos  = targets.Count(t => t.Report.CanEdit && t.Report.Kind == FileKind.Photo);
         var others  = targets.Count(t => t.Report.CanEdit && t.Report.Kind == FileKind.Document);
