@@ -94,19 +94,19 @@ public sealed class NameDialog : Dialog
     {
         var body = new StackPanel();
         var d = new NameDialog(owner, title, body, confirm, warn) { _name = { Text = initial } };
-        d._name.TextChanged += (_, _) => d.Show_();
+        d._name.TextChanged += (_, _) => d.ShowWarning();
         body.Children.Add(Kit.T(lead, 13, Kit.Dim));
         body.Children.Add(new Border { Height = 10 });
         body.Children.Add(d._name);
         d._note.Margin = new(0, 8, 0, 0);
         body.Children.Add(d._note);
-        d.Show_();
+        d.ShowWarning();
 
         d.Loaded += (_, _) => { d._name.Focus(); d._name.SelectAll(); };
         return d.ShowDialog() == true ? d.Value : null;
     }
 
-    private void Show_()
+    private void ShowWarning()
     {
         var complaint = Value.Length == 0 ? null : _warn(Value);
         _note.Text = complaint ?? "";
