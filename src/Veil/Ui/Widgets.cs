@@ -146,13 +146,13 @@ public sealed class ExistsDialog : Dialog
         body.Children.Add(new Border { Height = 8 });
         body.Children.Add(d._all);
 
-        var blank = new Button { Content = "Add a number", Margin = new(10, 0, 0, 0), IsDefault = true, ToolTip = "The new file is saved as \"name (2)\"; the one already there is left alone." };
-        var reusable = Kit.Ghost("Replace it (old file to the Recycle Bin)");
-        reusable.Margin = new(10, 0, 0, 0);
-        blank.Click += (_, _) => { d._what = ExistsKind.AddNumber; d.DialogResult = true; };
-        reusable.Click += (_, _) => { d._what = ExistsKind.Replace; d.DialogResult = true; };
-        d.Buttons.Children.Add(reusable);
-        d.Buttons.Children.Add(blank);
+        var addNumber = new Button { Content = "Add a number", Margin = new(10, 0, 0, 0), IsDefault = true, ToolTip = "The new file is saved as \"name (2)\"; the one already there is left alone." };
+        var replace = Kit.Ghost("Replace it (old file to the Recycle Bin)");
+        replace.Margin = new(10, 0, 0, 0);
+        addNumber.Click += (_, _) => { d._what = ExistsKind.AddNumber; d.DialogResult = true; };
+        replace.Click += (_, _) => { d._what = ExistsKind.Replace; d.DialogResult = true; };
+        d.Buttons.Children.Add(replace);
+        d.Buttons.Children.Add(addNumber);
         return d;
     }
 }
