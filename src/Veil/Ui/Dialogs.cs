@@ -195,9 +195,9 @@ public sealed class ResultDialog : Dialog
 
         var renamed = Kit.T("", 12.5, Kit.Good, wrap: true);
         renamed.Visibility = Visibility.Collapsed;
-        var figures = new StackPanel();
-        figures.Children.Add(Kit.T("What cleaning cannot do", 13, null, bold: true));
-        figures.Children.Add(Kit.T("Veil removes what is hidden inside a file. It does not blur faces, number plates, street signs or anything else that can be " +
+        var limits = new StackPanel();
+        limits.Children.Add(Kit.T("What cleaning cannot do", 13, null, bold: true));
+        limits.Children.Add(Kit.T("Veil removes what is hidden inside a file. It does not blur faces, number plates, street signs or anything else that can be " +
                                    "seen in the picture itself. And a file's name can give things away too.", 12.5, Kit.Dim, wrap: true));
 
         if (report.Options.Where != Dest.InPlace && report.Results.Any(r => r.Output is not null))
@@ -212,10 +212,10 @@ public sealed class ResultDialog : Dialog
                 renamed.Text = "Renamed " + Fmt.Count(n, "cleaned copy", "cleaned copies") + ". The originals keep their names.";
                 renamed.Visibility = Visibility.Visible;
             };
-            figures.Children.Add(rename);
-            figures.Children.Add(renamed);
+            limits.Children.Add(rename);
+            limits.Children.Add(renamed);
         }
-        parts.Add(Dialog.Box(figures));
+        parts.Add(Dialog.Box(limits));
 
         var title = report.Cancelled ? "The batch was cancelled"
             : report.Cleaned == 0 && report.Untouched == 0 ? "Nothing could be done"
