@@ -188,9 +188,9 @@ public sealed class TrayIcons : IDisposable
             {
                 // Paused or not protecting: the mark drawn faded, so the state reads before
                 // any shape does.
-                var greyscale = new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.38f };
+                var fade = new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.38f };
                 using var attrs = new System.Drawing.Imaging.ImageAttributes();
-                attrs.SetColorMatrix(greyscale);
+                attrs.SetColorMatrix(fade);
                 g.DrawImage(_base, new System.Drawing.Rectangle(0, 0, 32, 32),
                     0, 0, 32, 32, System.Drawing.GraphicsUnit.Pixel, attrs);
 
