@@ -221,13 +221,13 @@ public sealed class TrayIcons : IDisposable
                 }
                 using var font = new System.Drawing.Font("Segoe UI", badge.Length > 2 ? 8.5f : 10.5f,
                     System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
-                using var ow = new System.Drawing.SolidBrush(asking ? System.Drawing.Color.Black : System.Drawing.Color.White);
+                using var textBrush = new System.Drawing.SolidBrush(asking ? System.Drawing.Color.Black : System.Drawing.Color.White);
                 using var sf = new System.Drawing.StringFormat
                 {
                     Alignment = System.Drawing.StringAlignment.Center,
                     LineAlignment = System.Drawing.StringAlignment.Center,
                 };
-                g.DrawString(badge, font, ow, new System.Drawing.RectangleF(chip.X, chip.Y, chip.Width, chip.Height + 1), sf);
+                g.DrawString(badge, font, textBrush, new System.Drawing.RectangleF(chip.X, chip.Y, chip.Width, chip.Height + 1), sf);
             }
         }
 
