@@ -15,32 +15,32 @@ public readonly struct O
 
     // ── kind ─────────────────────────────────────────────────────
 
-    public bool IsNull => N.qpdf_oh_is_null(P, H) != 0 || N.qpdf_oh_is_initialized(P, H) == 0;
-    public bool IsDict => N.qpdf_oh_is_dictionary(P, H) != 0;
-    public bool IsStream => N.qpdf_oh_is_stream(P, H) != 0;
+    public bool IsNull => Qpdf.qpdf_oh_is_null(P, H) != 0 || Qpdf.qpdf_oh_is_initialized(P, H) == 0;
+    public bool IsDict => Qpdf.qpdf_oh_is_dictionary(P, H) != 0;
+    public bool IsStream => Qpdf.qpdf_oh_is_stream(P, H) != 0;
     /// <summary>A stream has a dictionary too. Every key and <see cref="D"/> reach into it.</summary>
     public bool HasKeys => IsDict || IsStream;
-    public bool IsArray => N.qpdf_oh_is_array(P, H) != 0;
-    public bool IsName => N.qpdf_oh_is_name(P, H) != 0;
-    public bool IsString => N.qpdf_oh_is_string(P, H) != 0;
-    public bool IsInt => N.qpdf_oh_is_integer(P, H) != 0;
-    public bool IsReal => N.qpdf_oh_is_real(P, H) != 0;
-    public bool IsNumber => N.qpdf_oh_is_number(P, H) != 0;
-    public bool IsBool => N.qpdf_oh_is_bool(P, H) != 0;
-    public bool IsIndirect => N.qpdf_oh_is_indirect(P, H) != 0;
-    public int Id => N.qpdf_oh_get_object_id(P, H);
+    public bool IsArray => Qpdf.qpdf_oh_is_array(P, H) != 0;
+    public bool IsName => Qpdf.qpdf_oh_is_name(P, H) != 0;
+    public bool IsString => Qpdf.qpdf_oh_is_string(P, H) != 0;
+    public bool IsInt => Qpdf.qpdf_oh_is_integer(P, H) != 0;
+    public bool IsReal => Qpdf.qpdf_oh_is_real(P, H) != 0;
+    public bool IsNumber => Qpdf.qpdf_oh_is_number(P, H) != 0;
+    public bool IsBool => Qpdf.qpdf_oh_is_bool(P, H) != 0;
+    public bool IsIndirect => Qpdf.qpdf_oh_is_indirect(P, H) != 0;
+    public int Id => Qpdf.qpdf_oh_get_object_id(P, H);
 
     /// <summary>The dictionary this object hangs off (the stream's own, or itself).</summary>
-    public O D => IsStream ? Q.Own(N.qpdf_oh_get_dict(P, H)) : this;
+    public O D => IsStream ? Q.Own(Qpdf.qpdf_oh_get_dict(P, H)) : this;
 
     /// <summary>Null when the key is absent or this is not a dictionary, so chains read
     /// as straight lines: o["Parent"]["Kids"].</summary>
     public O this[string key]
     {
-        get { var d = D; return d.IsDict ? Q.Own(N.qpdf_oh_get_key(P, d.H, N.Z(key))) : Q.Null(); }
+        get { var d = D; return d.IsDict ? Q.Own(Qpdf.qpdf_oh_get_key(P, d.H, Qpdf.Z(key))) : Q.Null(); }
     }
 
-    public bool Has(string key) => D is { IsDict: true } d && N.qpdf_oh_has_key(P, d.H, N.Z(key)) != 0;
+    public bool Has(string key) => D is { IsDict: true } d && Qpdf.qpdf_oh_has_key(P, d.H, Qpdf.Z(key)) != 0;
 
     /// <summary>Visit the keys of a dictionary or the dictionary part of a stream, which is the
     /// part that holds the metadata worth looking for.</summary>
@@ -51,17 +51,17 @@ public readonly struct O
             var keys = new List<string>();
             var d = D;
             if (!d.IsDict) return keys;
-            N.qpdf_oh_begin_dict_key_iter(P, d.H);
-            while (N.qpdf_oh_dict_more_keys(P) != 0)
-                keys.Add(N.S(N.qpdf_oh_dict_next_key(P)));
+            Qpdf.qpdf_oh_begin_dict_key_iter(P, d.H);
+            while (Qpdf.qpdf_oh_dict_more_keys(P) != 0)
+                keys.Add(Qpdf.S(Qpdf.qpdf_oh_dict_next_key(P)));
             return keys;
         }
     }
 
     // ── arrays ───────────────────────────────────────────────────
 
-    public int Count => IsArray ? N.qpdf_oh_get_array_n_items(P, H) : 0;
-    public O At(int i) => Q.Own(N.qpdf_oh_get_array_item(P, H, i));
+    public int Count => IsArray ? Qpdf.qpdf_oh_get_array_n_items(P, H) : 0;
+    public O At(int i) => Q.Own(Qpdf.qpdf_oh_get_array_item(P, H, i));
     /// <summary>Every element; or, for a value that is not an array at all, just that one thing.</summary>
     public IEnumerable<O> Items
     {
@@ -75,10 +75,10 @@ public readonly struct O
 
     // ── scalar values ────────────────────────────────────────────
 
-    public long Int(long otherwise = 0) => IsInt ? N.qpdf_oh_get_int_value(P, H) : IsReal ? (long)N.qpdf_oh_get_numeric_value(P, H) : otherwise;
-    public double Num(double otherwise = 0) => IsNumber ? N.qpdf_oh_get_numeric_value(P, H) : otherwise;
-    public bool Bool(bool otherwise = false) => IsBool ? N.qpdf_oh_get_bool_value(P, H) != 0 : otherwise;
-    public string Name => IsName ? N.S(N.qpdf_oh_get_name(P, H)) : "";
+    public long Int(long otherwise = 0) => IsInt ? Qpdf.qpdf_oh_get_int_value(P, H) : IsReal ? (long)Qpdf.qpdf_oh_get_numeric_value(P, H) : otherwise;
+    public double Num(double otherwise = 0) => IsNumber ? Qpdf.qpdf_oh_get_numeric_value(P, H) : otherwise;
+    public bool Bool(bool otherwise = false) => IsBool ? Qpdf.qpdf_oh_get_bool_value(P, H) != 0 : otherwise;
+    public string Name => IsName ? Qpdf.S(Qpdf.qpdf_oh_get_name(P, H)) : "";
 
     /// <summary>Decoded document text: UTF-16 with BOM (or a UTF-8 BOM) or, for a document
     /// that has neither, PDFDocEncoding.</summary>
@@ -87,7 +87,7 @@ public readonly struct O
         get
         {
             if (!IsString) return "";
-            var a = N.qpdf_oh_get_binary_utf8_value(P, H, out var n);
+            var a = Qpdf.qpdf_oh_get_binary_utf8_value(P, H, out var n);
             return a != IntPtr.Zero && n != 0 ? Marshal.PtrToStringUTF8(a, (int)n) : "";
         }
     }
@@ -97,33 +97,33 @@ public readonly struct O
         get
         {
             if (!IsString) return [];
-            var a = N.qpdf_oh_get_binary_string_value(P, H, out var n);
+            var a = Qpdf.qpdf_oh_get_binary_string_value(P, H, out var n);
             var c = new byte[(int)n];
             if (n > 0) Marshal.Copy(a, c, 0, c.Length);
             return c;
         }
     }
     /// <summary>A number's own text, with no reformatting.</summary>
-    public string RealText => IsReal ? N.S(N.qpdf_oh_get_real_value(P, H)) : "";
+    public string RealText => IsReal ? Qpdf.S(Qpdf.qpdf_oh_get_real_value(P, H)) : "";
 
     /// <summary>The object back out as one line of PDF syntax, for diagnostics.</summary>
-    public string Unparse => N.S(N.qpdf_oh_unparse(P, H));
-    public string UnparseResolved => N.S(N.qpdf_oh_unparse_resolved(P, H));
+    public string Unparse => Qpdf.S(Qpdf.qpdf_oh_unparse(P, H));
+    public string UnparseResolved => Qpdf.S(Qpdf.qpdf_oh_unparse_resolved(P, H));
 
     // ── writing ──────────────────────────────────────────────────
 
-    public O Set(string key, O value) { N.qpdf_oh_replace_key(P, D.H, N.Z(key), value.H); return this; }
+    public O Set(string key, O value) { Qpdf.qpdf_oh_replace_key(P, D.H, Qpdf.Z(key), value.H); return this; }
     public O Set(string key, string name) => Set(key, Q.Name(name));
     public O Set(string key, long value) => Set(key, Q.Int(value));
-    public void Remove(string key) { var d = D; if (d.IsDict) N.qpdf_oh_remove_key(P, d.H, N.Z(key)); }
-    public O Add(O item) { N.qpdf_oh_append_item(P, H, item.H); return this; }
-    public void Insert(int at, O item) => N.qpdf_oh_insert_item(P, H, at, item.H);
-    public void SetAt(int at, O item) => N.qpdf_oh_set_array_item(P, H, at, item.H);
-    public void Erase(int at) => N.qpdf_oh_erase_item(P, H, at);
+    public void Remove(string key) { var d = D; if (d.IsDict) Qpdf.qpdf_oh_remove_key(P, d.H, Qpdf.Z(key)); }
+    public O Add(O item) { Qpdf.qpdf_oh_append_item(P, H, item.H); return this; }
+    public void Insert(int at, O item) => Qpdf.qpdf_oh_insert_item(P, H, at, item.H);
+    public void SetAt(int at, O item) => Qpdf.qpdf_oh_set_array_item(P, H, at, item.H);
+    public void Erase(int at) => Qpdf.qpdf_oh_erase_item(P, H, at);
 
     /// <summary>Give a direct value an object number of its own, so page content or an image
     /// can be rebuilt against it. Returns the handle that now refers to the same value.</summary>
-    public O Indirect() => Q.Own(N.qpdf_make_indirect_object(P, H));
+    public O Indirect() => Q.Own(Qpdf.qpdf_make_indirect_object(P, H));
 
     // ── streams ──────────────────────────────────────────────────
 
@@ -131,18 +131,18 @@ public readonly struct O
     /// whether the filters were undone.</summary>
     public byte[] Data(int level, out bool decoded)
     {
-        Q.Check(N.qpdf_oh_get_stream_data(P, H, level, out int was, out var b, out var n));
-        decoded = was != 0; var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) N.qpdf_oh_free_buffer(ref b); return d;
+        Q.Check(Qpdf.qpdf_oh_get_stream_data(P, H, level, out int was, out var b, out var n));
+        decoded = was != 0; var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) Qpdf.qpdf_oh_free_buffer(ref b); return d;
     }
     /// <summary>What a page actually draws: the /Contents streams joined.</summary>
     public byte[] PageContent()
     {
-        Q.Check(N.qpdf_oh_get_page_content_data(P, H, out var b, out var n));
-        var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) N.qpdf_oh_free_buffer(ref b); return d;
+        Q.Check(Qpdf.qpdf_oh_get_page_content_data(P, H, out var b, out var n));
+        var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) Qpdf.qpdf_oh_free_buffer(ref b); return d;
     }
     /// <summary>Replace a stream's data, raw or through a filter. Filter names are without
     /// the leading slash: "FlateDecode".</summary>
     public void Replace(byte[] data, string? filter = null, O? parms = null)
-        => N.qpdf_oh_replace_stream_data(P, H, data.Length == 0 ? [(byte)0] : data, (nuint)data.Length,
+        => Qpdf.qpdf_oh_replace_stream_data(P, H, data.Length == 0 ? [(byte)0] : data, (nuint)data.Length,
                filter == null ? Q.Null().H : Q.Name(filter).H, parms is { } p ? p.H : Q.Null().H);
 }

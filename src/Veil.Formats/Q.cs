@@ -13,33 +13,33 @@ public sealed class Q : IDisposable
     private IntPtr _q;
     public string Path { get; private set; } = "";
     public List<string> Warnings { get; } = new();
-    N.ProgressFn? _progress;
+    Qpdf.ProgressFn? _progress;
     readonly List<uint> _live = new();
 
     private Q()
     {
-        _q = N.qpdf_init();
-        N.qpdf_silence_errors(_q);      // read errors through one channel, not two
-        N.qpdf_set_suppress_warnings(_q, 1);
+        _q = Qpdf.qpdf_init();
+        Qpdf.qpdf_silence_errors(_q);      // read errors through one channel, not two
+        Qpdf.qpdf_set_suppress_warnings(_q, 1);
     }
     internal IntPtr P => _q;
 
-    public static string LibraryVersion => N.S(N.qpdf_get_qpdf_version());
+    public static string LibraryVersion => Qpdf.S(Qpdf.qpdf_get_qpdf_version());
 
     public static Q Open(string path, string? password = null)
     {
         if (!File.Exists(path)) throw new PdfException(path + " is no longer there.");
-        var passwords = new List<byte[]?> { password == null ? null : N.Z(password) };
+        var passwords = new List<byte[]?> { password == null ? null : Qpdf.Z(password) };
         // 40-bit RC4 passwords were taken as Latin-1 on both sides, and files with such users
         // are still out there. If the text was not ASCII, it is worth one more try that way.
-        if (password != null && password.Any(c => c > 127 && c < 256)) passwords.Add(N.Z(password, System.Text.Encoding.Latin1));
+        if (password != null && password.Any(c => c > 127 && c < 256)) passwords.Add(Qpdf.Z(password, System.Text.Encoding.Latin1));
         PdfException? last = null;
         foreach (var pw in passwords)
         {
             var d = new Q { Path = path };
             try
             {
-                d.Check(N.qpdf_read(d._q, N.Z(path), pw));
+                d.Check(Qpdf.qpdf_read(d._q, Qpdf.Z(path), pw));
                 return d;
             }
             catch (PdfException ex) { d.Dispose(); last = ex; if (!ex.WrongPassword) break; }
@@ -51,23 +51,23 @@ public sealed class Q : IDisposable
     public static Q Empty()
     {
         var d = new Q();
-        d.Check(N.qpdf_empty_pdf(d._q));
+        d.Check(Qpdf.qpdf_empty_pdf(d._q));
         return d;
     }
 
     public void Dispose()
     {
-        if (_q != IntPtr.Zero) N.qpdf_cleanup(ref _q);
+        if (_q != IntPtr.Zero) Qpdf.qpdf_cleanup(ref _q);
         _q = IntPtr.Zero;
     }
 
     void Drain()
     {
         // Keep the first 40 warnings; the rest are taken off the queue and dropped.
-        while (N.qpdf_more_warnings(_q) != 0)
+        while (Qpdf.qpdf_more_warnings(_q) != 0)
         {
-            var e = N.qpdf_next_warning(_q);
-            var w = N.S(N.qpdf_get_error_full_text(_q, e));
+            var e = Qpdf.qpdf_next_warning(_q);
+            var w = Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, e));
             if (Warnings.Count < 40) Warnings.Add(w);
         }
     }
@@ -76,16 +76,16 @@ public sealed class Q : IDisposable
     {
         Drain();
         if ((code & 2) == 0) return;
-        if (N.qpdf_has_error(_q) == 0) throw new PdfException("The PDF library reported an error it did not describe.");
-        var e = N.qpdf_get_error(_q);
-        throw new PdfException(N.S(N.qpdf_get_error_full_text(_q, e)), N.qpdf_get_error_code(_q, e));
+        if (Qpdf.qpdf_has_error(_q) == 0) throw new PdfException("The PDF library reported an error it did not describe.");
+        var e = Qpdf.qpdf_get_error(_q);
+        throw new PdfException(Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, e)), Qpdf.qpdf_get_error_code(_q, e));
     }
 
     /// <summary>The error left behind by a qpdf_oh_* call, or null when there is none.</summary>
     public string? TakeObjectError()
     {
         Drain();
-        return N.qpdf_has_error(_q) == 0 ? null : N.S(N.qpdf_get_error_full_text(_q, N.qpdf_get_error(_q)));
+        return Qpdf.qpdf_has_error(_q) == 0 ? null : Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, Qpdf.qpdf_get_error(_q)));
     }
 
     internal O Own(uint h) { _live.Add(h); return new O(this, h); }
@@ -104,7 +104,7 @@ public sealed class Q : IDisposable
             if (keep.Length > 0 && System.Array.Exists(keep, k => k.H == h && ReferenceEquals(k.Q, this)))
                 (kept ??= new()).Add(h);
             else
-                N.qpdf_oh_release(_q, h);
+                Qpdf.qpdf_oh_release(_q, h);
         }
         _live.RemoveRange(mark, _live.Count - mark);
         if (kept != null) _live.AddRange(kept);
@@ -112,42 +112,42 @@ public sealed class Q : IDisposable
 
     // ── document structure ───────────────────────────────────────
 
-    public O Root => Own(N.qpdf_get_root(_q));
-    public O Trailer => Own(N.qpdf_get_trailer(_q));
-    public int PageCount => N.qpdf_get_num_pages(_q);
-    public O Page(int index) => Own(N.qpdf_get_page_n(_q, (nuint)index));
-    public O ById(int id, int gen = 0) => Own(N.qpdf_get_object_by_id(_q, id, gen));
+    public O Root => Own(Qpdf.qpdf_get_root(_q));
+    public O Trailer => Own(Qpdf.qpdf_get_trailer(_q));
+    public int PageCount => Qpdf.qpdf_get_num_pages(_q);
+    public O Page(int index) => Own(Qpdf.qpdf_get_page_n(_q, (nuint)index));
+    public O ById(int id, int gen = 0) => Own(Qpdf.qpdf_get_object_by_id(_q, id, gen));
     /// <summary>The page holding the object with this id, so a link target or an outline
     /// destination can be checked for what it points to.</summary>
-    public int FindPage(int id, int gen = 0) => N.qpdf_find_page_by_id(_q, id, gen);
+    public int FindPage(int id, int gen = 0) => Qpdf.qpdf_find_page_by_id(_q, id, gen);
 
-    public string Version => N.S(N.qpdf_get_pdf_version(_q));
-    public bool Encrypted => N.qpdf_is_encrypted(_q) != 0;
+    public string Version => Qpdf.S(Qpdf.qpdf_get_pdf_version(_q));
+    public bool Encrypted => Qpdf.qpdf_is_encrypted(_q) != 0;
 
     // ── permissions ──
     // A document encrypted with an empty user password is why a viewer silently refuses to
     // print: the print bit is off. Reading these now means we can say so when we rewrite it.
-    public bool AllowExtract => N.qpdf_allow_extract_all(_q) != 0;
-    public bool AllowPrintLow => N.qpdf_allow_print_low_res(_q) != 0;
-    public bool AllowPrintHigh => N.qpdf_allow_print_high_res(_q) != 0;
-    public bool AllowAssembly => N.qpdf_allow_modify_assembly(_q) != 0;
-    public bool AllowForm => N.qpdf_allow_modify_form(_q) != 0;
-    public bool AllowAnnotate => N.qpdf_allow_modify_annotation(_q) != 0;
-    public bool AllowModifyOther => N.qpdf_allow_modify_other(_q) != 0;
+    public bool AllowExtract => Qpdf.qpdf_allow_extract_all(_q) != 0;
+    public bool AllowPrintLow => Qpdf.qpdf_allow_print_low_res(_q) != 0;
+    public bool AllowPrintHigh => Qpdf.qpdf_allow_print_high_res(_q) != 0;
+    public bool AllowAssembly => Qpdf.qpdf_allow_modify_assembly(_q) != 0;
+    public bool AllowForm => Qpdf.qpdf_allow_modify_form(_q) != 0;
+    public bool AllowAnnotate => Qpdf.qpdf_allow_modify_annotation(_q) != 0;
+    public bool AllowModifyOther => Qpdf.qpdf_allow_modify_other(_q) != 0;
 
     // ── creating objects ─────────────────────────────────────────
 
-    public O Null() => Own(N.qpdf_oh_new_null(_q));
-    public O Bool(bool v) => Own(N.qpdf_oh_new_bool(_q, v ? 1 : 0));
-    public O Int(long v) => Own(N.qpdf_oh_new_integer(_q, v));
-    public O Real(double v) => Own(N.qpdf_oh_new_real_from_string(_q, N.Z(Num(v))));
-    public O Name(string name) => Own(N.qpdf_oh_new_name(_q, N.Z(name)));
-    public O Dict() => Own(N.qpdf_oh_new_dictionary(_q));
-    public O Array() => Own(N.qpdf_oh_new_array(_q));
-    public O Stream() => Own(N.qpdf_oh_new_stream(_q));
-    public O Parse(string text) => Own(N.qpdf_oh_parse(_q, N.Z(text)));
-    public O Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(N.qpdf_oh_new_binary_unicode_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
-    public O Bytes(byte[] b) => Own(N.qpdf_oh_new_binary_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
+    public O Null() => Own(Qpdf.qpdf_oh_new_null(_q));
+    public O Bool(bool v) => Own(Qpdf.qpdf_oh_new_bool(_q, v ? 1 : 0));
+    public O Int(long v) => Own(Qpdf.qpdf_oh_new_integer(_q, v));
+    public O Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_q, Qpdf.Z(Num(v))));
+    public O Name(string name) => Own(Qpdf.qpdf_oh_new_name(_q, Qpdf.Z(name)));
+    public O Dict() => Own(Qpdf.qpdf_oh_new_dictionary(_q));
+    public O Array() => Own(Qpdf.qpdf_oh_new_array(_q));
+    public O Stream() => Own(Qpdf.qpdf_oh_new_stream(_q));
+    public O Parse(string text) => Own(Qpdf.qpdf_oh_parse(_q, Qpdf.Z(text)));
+    public O Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(Qpdf.qpdf_oh_new_binary_unicode_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
+    public O Bytes(byte[] b) => Own(Qpdf.qpdf_oh_new_binary_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
     public O Rect(double x0, double y0, double x1, double y1) => Parse($"[{Num(x0)} {Num(y0)} {Num(x1)} {Num(y1)}]");
 
     /// <summary>One place the numbers in a content stream are turned into text. Fixed-point,
@@ -164,19 +164,19 @@ public sealed class Q : IDisposable
 
     /// <summary>Bring an object from another open document into this one.</summary>
     public O Copy(Q from, O foreign)
-        => Own(N.qpdf_oh_copy_foreign_object(_q, from._q, foreign.H));
+        => Own(Qpdf.qpdf_oh_copy_foreign_object(_q, from._q, foreign.H));
 
     /// <summary>Splice one page from another document into the page tree at the end, updating
     /// the Pages /Kids and /Count for you.</summary>
     public void AddPage(Q from, O page)
-        => Check(N.qpdf_add_page(_q, from._q, page.H, 0));
+        => Check(Qpdf.qpdf_add_page(_q, from._q, page.H, 0));
 
     /// <summary>Delete a page from the page tree, wherever it sits, rewiring the Pages /Kids and
     /// /Count around it.</summary>
-    public void RemovePage(O page) => Check(N.qpdf_remove_page(_q, page.H));
+    public void RemovePage(O page) => Check(Qpdf.qpdf_remove_page(_q, page.H));
 
     /// <summary>Re-seat every page handle after structural page edits (AddPage/RemovePage).</summary>
-    public void RefreshPages() => Check(N.qpdf_update_all_pages_cache(_q));
+    public void RefreshPages() => Check(Qpdf.qpdf_update_all_pages_cache(_q));
 
     public int MaxId()
     {
@@ -191,31 +191,31 @@ public sealed class Q : IDisposable
     // ── writing ──────────────────────────────────────────────────
     public void Write(string path, WriteOptions o, Action<int>? progress = null)
     {
-        Check(N.qpdf_init_write(_q, N.Z(path)));
-        N.qpdf_set_object_stream_mode(_q, o.ObjectStreams ? 2 : 1);
-        N.qpdf_set_stream_data_mode(_q, 1);   // keep each stream's compression as it is
+        Check(Qpdf.qpdf_init_write(_q, Qpdf.Z(path)));
+        Qpdf.qpdf_set_object_stream_mode(_q, o.ObjectStreams ? 2 : 1);
+        Qpdf.qpdf_set_stream_data_mode(_q, 1);   // keep each stream's compression as it is
 
         if (o.UserPassword != null || o.OwnerPassword != null)
         {
             string user = o.UserPassword ?? "", owner = string.IsNullOrEmpty(o.OwnerPassword) ? user : o.OwnerPassword!;
             int ex = o.AllowCopy ? 1 : 0, mod = o.AllowEdit ? 1 : 0;
-            if (o.OldRevision == 2) N.qpdf_set_r2_encryption_parameters_insecure(_q, N.Z(user, System.Text.Encoding.Latin1), N.Z(owner, System.Text.Encoding.Latin1), o.Print == Print.None ? 0 : 1, mod, ex, mod);
-            else if (o.OldRevision == 3) N.qpdf_set_r3_encryption_parameters_insecure(_q, N.Z(user, System.Text.Encoding.Latin1), N.Z(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print);
-            else if (o.OldRevision == 4) N.qpdf_set_r4_encryption_parameters_insecure(_q, N.Z(user, System.Text.Encoding.Latin1), N.Z(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print, 1, 1);
-            else N.qpdf_set_r6_encryption_parameters2(_q, N.Z(user), N.Z(owner), 1,
+            if (o.OldRevision == 2) Qpdf.qpdf_set_r2_encryption_parameters_insecure(_q, Qpdf.Z(user, System.Text.Encoding.Latin1), Qpdf.Z(owner, System.Text.Encoding.Latin1), o.Print == Print.None ? 0 : 1, mod, ex, mod);
+            else if (o.OldRevision == 3) Qpdf.qpdf_set_r3_encryption_parameters_insecure(_q, Qpdf.Z(user, System.Text.Encoding.Latin1), Qpdf.Z(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print);
+            else if (o.OldRevision == 4) Qpdf.qpdf_set_r4_encryption_parameters_insecure(_q, Qpdf.Z(user, System.Text.Encoding.Latin1), Qpdf.Z(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print, 1, 1);
+            else Qpdf.qpdf_set_r6_encryption_parameters2(_q, Qpdf.Z(user), Qpdf.Z(owner), 1,
                 o.AllowCopy ? 1 : 0, o.AllowEdit ? 1 : 0, o.AllowEdit ? 1 : 0,
                 o.AllowEdit ? 1 : 0, o.AllowEdit ? 1 : 0, (int)o.Print, 1);
         }
-        else if (o.KeepEncryption == false) N.qpdf_set_preserve_encryption(_q, 0);
+        else if (o.KeepEncryption == false) Qpdf.qpdf_set_preserve_encryption(_q, 0);
         // A minimum version, when one is asked for, raises the version the file declares.
-        if (o.MinVersion is { Length: > 0 }) N.qpdf_set_minimum_pdf_version(_q, N.Z(o.MinVersion!));
+        if (o.MinVersion is { Length: > 0 }) Qpdf.qpdf_set_minimum_pdf_version(_q, Qpdf.Z(o.MinVersion!));
 
         if (progress != null)
         {
             _progress = (percent, _) => progress(percent);
-            N.qpdf_register_progress_reporter(_q, _progress, IntPtr.Zero);
+            Qpdf.qpdf_register_progress_reporter(_q, _progress, IntPtr.Zero);
         }
-        Check(N.qpdf_write(_q));
+        Check(Qpdf.qpdf_write(_q));
         GC.KeepAlive(_progress);
     }
 }

@@ -8,7 +8,7 @@ namespace Veil.Formats;
 /// elsewhere the runtime finds libqpdf.so. Handles are qpdf_data (IntPtr) and qpdf_oh (uint);
 /// every text goes in as NUL-terminated bytes (<see cref="Z"/>) and comes out through <see cref="S"/>.
 /// </summary>
-internal static class N
+internal static class Qpdf
 {
     const string L = "qpdf";
 
