@@ -14,7 +14,7 @@ public sealed class PdfException(string message, int code = 0) : Exception(messa
 }
 
 /// <summary>
-/// PDF, read and written through qpdf (Q). The metadata is the document information dictionary, the XMP
+/// PDF, read and written through qpdf (PdfDocument). The metadata is the document information dictionary, the XMP
 /// stream and the document ID; comments, other annotations and attached files are content and stay.
 /// Only the author can be written into a document.
 /// </summary>
@@ -44,11 +44,11 @@ public sealed class Pdf : Handler
     };
 
     /// <summary>The document, or a VeilException with a plain sentence when qpdf cannot open it.</summary>
-    static void With(string path, Action<Q> work)
+    static void With(string path, Action<PdfDocument> work)
     {
         try
         {
-            using var q = Q.Open(path);
+            using var q = PdfDocument.Open(path);
             work(q);
         }
         catch (PdfException e)

@@ -5,12 +5,12 @@ namespace Veil.Formats;
 
 /// <summary>
 /// One object inside a PDF, seen through qpdf. A light handle: the underlying object belongs
-/// to the document (Q) and lives exactly as long as it does.
+/// to the document (PdfDocument) and lives exactly as long as it does.
 /// </summary>
 public readonly struct O
 {
-    public readonly Q Q; public readonly uint H;
-    public O(Q q, uint h) { Q = q; H = h; }
+    public readonly PdfDocument Q; public readonly uint H;
+    public O(PdfDocument q, uint h) { Q = q; H = h; }
     IntPtr P => Q.P;
 
     // ── kind ─────────────────────────────────────────────────────

@@ -1,6 +1,6 @@
 namespace Veil.Formats;
 
-/// <summary>How Q.Write writes a document. The defaults leave its encryption and settings as they were.</summary>
+/// <summary>How PdfDocument.Write writes a document. The defaults leave its encryption and settings as they were.</summary>
 public sealed class WriteOptions
 {
     /// <summary>Pack the objects into object streams; otherwise those the file had are kept.</summary>

@@ -84,7 +84,7 @@ public class PdfTests
         Assert.Equal("The file is damaged or cut short, so Veil cannot read it.", Registry.Inspect(cut).Problem);
 
         var locked = Path.Combine(t.Dir, "locked.pdf");
-        using (var q = Q.Open(t.File("open.pdf", doc))) q.Write(locked, new WriteOptions { UserPassword = "secret" });
+        using (var q = PdfDocument.Open(t.File("open.pdf", doc))) q.Write(locked, new WriteOptions { UserPassword = "secret" });
         var r = Registry.Inspect(locked);
         Assert.Contains("password", r.Problem);
         Assert.False(r.CanClean);

@@ -8,7 +8,7 @@ namespace Veil.Formats;
 /// one of these; close it and they all stop working. The funnel point that turns qpdf's error
 /// slot into a PdfException, so we cannot forget to look.
 /// </summary>
-public sealed class Q : IDisposable
+public sealed class PdfDocument : IDisposable
 {
     private IntPtr _q;
     public string Path { get; private set; } = "";
@@ -16,7 +16,7 @@ public sealed class Q : IDisposable
     Qpdf.ProgressFn? _progress;
     readonly List<uint> _live = new();
 
-    private Q()
+    private PdfDocument()
     {
         _q = Qpdf.qpdf_init();
         Qpdf.qpdf_silence_errors(_q);      // read errors through one channel, not two
@@ -26,7 +26,7 @@ public sealed class Q : IDisposable
 
     public static string LibraryVersion => Qpdf.S(Qpdf.qpdf_get_qpdf_version());
 
-    public static Q Open(string path, string? password = null)
+    public static PdfDocument Open(string path, string? password = null)
     {
         if (!File.Exists(path)) throw new PdfException(path + " is no longer there.");
         var passwords = new List<byte[]?> { password == null ? null : Qpdf.Z(password) };
@@ -36,7 +36,7 @@ public sealed class Q : IDisposable
         PdfException? last = null;
         foreach (var pw in passwords)
         {
-            var d = new Q { Path = path };
+            var d = new PdfDocument { Path = path };
             try
             {
                 d.Check(Qpdf.qpdf_read(d._q, Qpdf.Z(path), pw));
@@ -48,9 +48,9 @@ public sealed class Q : IDisposable
     }
 
     /// <summary>A new document with no pages, for Split to fill.</summary>
-    public static Q Empty()
+    public static PdfDocument Empty()
     {
-        var d = new Q();
+        var d = new PdfDocument();
         d.Check(Qpdf.qpdf_empty_pdf(d._q));
         return d;
     }
@@ -163,12 +163,12 @@ public sealed class Q : IDisposable
     // ── cloning between documents ────────────────────────────────
 
     /// <summary>Bring an object from another open document into this one.</summary>
-    public O Copy(Q from, O foreign)
+    public O Copy(PdfDocument from, O foreign)
         => Own(Qpdf.qpdf_oh_copy_foreign_object(_q, from._q, foreign.H));
 
     /// <summary>Splice one page from another document into the page tree at the end, updating
     /// the Pages /Kids and /Count for you.</summary>
-    public void AddPage(Q from, O page)
+    public void AddPage(PdfDocument from, O page)
         => Check(Qpdf.qpdf_add_page(_q, from._q, page.H, 0));
 
     /// <summary>Delete a page from the page tree, wherever it sits, rewiring the Pages /Kids and
