@@ -86,7 +86,7 @@ public sealed class Pdf : Handler
             comments += q.Page(i)["/Annots"].Items.Count(a => a["/Subtype"].Name is not ("/Link" or "/Popup" or "/Widget"));
         if (comments > 0)
             r.Notes.Add($"Comments: the pages carry {Fmt.Count(comments, "comment or other note", "comments and other notes")}; they stay, since they are part of what the document shows.");
-        int Files(O node) => node["/Names"].Count / 2 + node["/Kids"].Items.Sum(Files);
+        int Files(PdfObject node) => node["/Names"].Count / 2 + node["/Kids"].Items.Sum(Files);
         int files = Files(q.Root["/Names"]["/EmbeddedFiles"]);
         if (files > 0)
             r.Notes.Add($"Attached files: {Fmt.Count(files, "file is", "files are")} attached to the document and stay; each may hold metadata of its own.");

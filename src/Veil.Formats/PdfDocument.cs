@@ -4,7 +4,7 @@ using Veil.Core;
 namespace Veil.Formats;
 
 /// <summary>
-/// A loaded PDF document and the engine that holds it. Every O carries a reference to
+/// A loaded PDF document and the engine that holds it. Every PdfObject carries a reference to
 /// one of these; close it and they all stop working. The funnel point that turns qpdf's error
 /// slot into a PdfException, so we cannot forget to look.
 /// </summary>
@@ -88,13 +88,13 @@ public sealed class PdfDocument : IDisposable
         return Qpdf.qpdf_has_error(_q) == 0 ? null : Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, Qpdf.qpdf_get_error(_q)));
     }
 
-    internal O Own(uint h) { _live.Add(h); return new O(this, h); }
+    internal PdfObject Own(uint h) { _live.Add(h); return new PdfObject(this, h); }
 
     /// <summary>A watermark for the handles we create: marking before and releasing after caps
     /// the handle table on a long session. Handles passed to Release as keep survive it.</summary>
     public int Mark() => _live.Count;
 
-    public void Release(int mark, params O[] keep)
+    public void Release(int mark, params PdfObject[] keep)
     {
         if (mark >= _live.Count) return;
         List<uint>? kept = null;
@@ -112,11 +112,11 @@ public sealed class PdfDocument : IDisposable
 
     // ── document structure ───────────────────────────────────────
 
-    public O Root => Own(Qpdf.qpdf_get_root(_q));
-    public O Trailer => Own(Qpdf.qpdf_get_trailer(_q));
+    public PdfObject Root => Own(Qpdf.qpdf_get_root(_q));
+    public PdfObject Trailer => Own(Qpdf.qpdf_get_trailer(_q));
     public int PageCount => Qpdf.qpdf_get_num_pages(_q);
-    public O Page(int index) => Own(Qpdf.qpdf_get_page_n(_q, (nuint)index));
-    public O ById(int id, int gen = 0) => Own(Qpdf.qpdf_get_object_by_id(_q, id, gen));
+    public PdfObject Page(int index) => Own(Qpdf.qpdf_get_page_n(_q, (nuint)index));
+    public PdfObject ById(int id, int gen = 0) => Own(Qpdf.qpdf_get_object_by_id(_q, id, gen));
     /// <summary>The page holding the object with this id, so a link target or an outline
     /// destination can be checked for what it points to.</summary>
     public int FindPage(int id, int gen = 0) => Qpdf.qpdf_find_page_by_id(_q, id, gen);
@@ -137,18 +137,18 @@ public sealed class PdfDocument : IDisposable
 
     // ── creating objects ─────────────────────────────────────────
 
-    public O Null() => Own(Qpdf.qpdf_oh_new_null(_q));
-    public O Bool(bool v) => Own(Qpdf.qpdf_oh_new_bool(_q, v ? 1 : 0));
-    public O Int(long v) => Own(Qpdf.qpdf_oh_new_integer(_q, v));
-    public O Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_q, Qpdf.Z(Num(v))));
-    public O Name(string name) => Own(Qpdf.qpdf_oh_new_name(_q, Qpdf.Z(name)));
-    public O Dict() => Own(Qpdf.qpdf_oh_new_dictionary(_q));
-    public O Array() => Own(Qpdf.qpdf_oh_new_array(_q));
-    public O Stream() => Own(Qpdf.qpdf_oh_new_stream(_q));
-    public O Parse(string text) => Own(Qpdf.qpdf_oh_parse(_q, Qpdf.Z(text)));
-    public O Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(Qpdf.qpdf_oh_new_binary_unicode_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
-    public O Bytes(byte[] b) => Own(Qpdf.qpdf_oh_new_binary_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
-    public O Rect(double x0, double y0, double x1, double y1) => Parse($"[{Num(x0)} {Num(y0)} {Num(x1)} {Num(y1)}]");
+    public PdfObject Null() => Own(Qpdf.qpdf_oh_new_null(_q));
+    public PdfObject Bool(bool v) => Own(Qpdf.qpdf_oh_new_bool(_q, v ? 1 : 0));
+    public PdfObject Int(long v) => Own(Qpdf.qpdf_oh_new_integer(_q, v));
+    public PdfObject Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_q, Qpdf.Z(Num(v))));
+    public PdfObject Name(string name) => Own(Qpdf.qpdf_oh_new_name(_q, Qpdf.Z(name)));
+    public PdfObject Dict() => Own(Qpdf.qpdf_oh_new_dictionary(_q));
+    public PdfObject Array() => Own(Qpdf.qpdf_oh_new_array(_q));
+    public PdfObject Stream() => Own(Qpdf.qpdf_oh_new_stream(_q));
+    public PdfObject Parse(string text) => Own(Qpdf.qpdf_oh_parse(_q, Qpdf.Z(text)));
+    public PdfObject Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(Qpdf.qpdf_oh_new_binary_unicode_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
+    public PdfObject Bytes(byte[] b) => Own(Qpdf.qpdf_oh_new_binary_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
+    public PdfObject Rect(double x0, double y0, double x1, double y1) => Parse($"[{Num(x0)} {Num(y0)} {Num(x1)} {Num(y1)}]");
 
     /// <summary>One place the numbers in a content stream are turned into text. Fixed-point,
     /// never exponent ("1E-05") or locale ("0,5"): a content stream is an operator sequence,
@@ -163,17 +163,17 @@ public sealed class PdfDocument : IDisposable
     // ── cloning between documents ────────────────────────────────
 
     /// <summary>Bring an object from another open document into this one.</summary>
-    public O Copy(PdfDocument from, O foreign)
+    public PdfObject Copy(PdfDocument from, PdfObject foreign)
         => Own(Qpdf.qpdf_oh_copy_foreign_object(_q, from._q, foreign.H));
 
     /// <summary>Splice one page from another document into the page tree at the end, updating
     /// the Pages /Kids and /Count for you.</summary>
-    public void AddPage(PdfDocument from, O page)
+    public void AddPage(PdfDocument from, PdfObject page)
         => Check(Qpdf.qpdf_add_page(_q, from._q, page.H, 0));
 
     /// <summary>Delete a page from the page tree, wherever it sits, rewiring the Pages /Kids and
     /// /Count around it.</summary>
-    public void RemovePage(O page) => Check(Qpdf.qpdf_remove_page(_q, page.H));
+    public void RemovePage(PdfObject page) => Check(Qpdf.qpdf_remove_page(_q, page.H));
 
     /// <summary>Re-seat every page handle after structural page edits (AddPage/RemovePage).</summary>
     public void RefreshPages() => Check(Qpdf.qpdf_update_all_pages_cache(_q));

@@ -7,10 +7,10 @@ namespace Veil.Formats;
 /// One object inside a PDF, seen through qpdf. A light handle: the underlying object belongs
 /// to the document (PdfDocument) and lives exactly as long as it does.
 /// </summary>
-public readonly struct O
+public readonly struct PdfObject
 {
     public readonly PdfDocument Q; public readonly uint H;
-    public O(PdfDocument q, uint h) { Q = q; H = h; }
+    public PdfObject(PdfDocument q, uint h) { Q = q; H = h; }
     IntPtr P => Q.P;
 
     // ── kind ─────────────────────────────────────────────────────
@@ -31,11 +31,11 @@ public readonly struct O
     public int Id => Qpdf.qpdf_oh_get_object_id(P, H);
 
     /// <summary>The dictionary this object hangs off (the stream's own, or itself).</summary>
-    public O D => IsStream ? Q.Own(Qpdf.qpdf_oh_get_dict(P, H)) : this;
+    public PdfObject D => IsStream ? Q.Own(Qpdf.qpdf_oh_get_dict(P, H)) : this;
 
     /// <summary>Null when the key is absent or this is not a dictionary, so chains read
     /// as straight lines: o["Parent"]["Kids"].</summary>
-    public O this[string key]
+    public PdfObject this[string key]
     {
         get { var d = D; return d.IsDict ? Q.Own(Qpdf.qpdf_oh_get_key(P, d.H, Qpdf.Z(key))) : Q.Null(); }
     }
@@ -61,9 +61,9 @@ public readonly struct O
     // ── arrays ───────────────────────────────────────────────────
 
     public int Count => IsArray ? Qpdf.qpdf_oh_get_array_n_items(P, H) : 0;
-    public O At(int i) => Q.Own(Qpdf.qpdf_oh_get_array_item(P, H, i));
+    public PdfObject At(int i) => Q.Own(Qpdf.qpdf_oh_get_array_item(P, H, i));
     /// <summary>Every element; or, for a value that is not an array at all, just that one thing.</summary>
-    public IEnumerable<O> Items
+    public IEnumerable<PdfObject> Items
     {
         get
         {
@@ -112,18 +112,18 @@ public readonly struct O
 
     // ── writing ──────────────────────────────────────────────────
 
-    public O Set(string key, O value) { Qpdf.qpdf_oh_replace_key(P, D.H, Qpdf.Z(key), value.H); return this; }
-    public O Set(string key, string name) => Set(key, Q.Name(name));
-    public O Set(string key, long value) => Set(key, Q.Int(value));
+    public PdfObject Set(string key, PdfObject value) { Qpdf.qpdf_oh_replace_key(P, D.H, Qpdf.Z(key), value.H); return this; }
+    public PdfObject Set(string key, string name) => Set(key, Q.Name(name));
+    public PdfObject Set(string key, long value) => Set(key, Q.Int(value));
     public void Remove(string key) { var d = D; if (d.IsDict) Qpdf.qpdf_oh_remove_key(P, d.H, Qpdf.Z(key)); }
-    public O Add(O item) { Qpdf.qpdf_oh_append_item(P, H, item.H); return this; }
-    public void Insert(int at, O item) => Qpdf.qpdf_oh_insert_item(P, H, at, item.H);
-    public void SetAt(int at, O item) => Qpdf.qpdf_oh_set_array_item(P, H, at, item.H);
+    public PdfObject Add(PdfObject item) { Qpdf.qpdf_oh_append_item(P, H, item.H); return this; }
+    public void Insert(int at, PdfObject item) => Qpdf.qpdf_oh_insert_item(P, H, at, item.H);
+    public void SetAt(int at, PdfObject item) => Qpdf.qpdf_oh_set_array_item(P, H, at, item.H);
     public void Erase(int at) => Qpdf.qpdf_oh_erase_item(P, H, at);
 
     /// <summary>Give a direct value an object number of its own, so page content or an image
     /// can be rebuilt against it. Returns the handle that now refers to the same value.</summary>
-    public O Indirect() => Q.Own(Qpdf.qpdf_make_indirect_object(P, H));
+    public PdfObject Indirect() => Q.Own(Qpdf.qpdf_make_indirect_object(P, H));
 
     // ── streams ──────────────────────────────────────────────────
 
@@ -142,7 +142,7 @@ public readonly struct O
     }
     /// <summary>Replace a stream's data, raw or through a filter. Filter names are without
     /// the leading slash: "FlateDecode".</summary>
-    public void Replace(byte[] data, string? filter = null, O? parms = null)
+    public void Replace(byte[] data, string? filter = null, PdfObject? parms = null)
         => Qpdf.qpdf_oh_replace_stream_data(P, H, data.Length == 0 ? [(byte)0] : data, (nuint)data.Length,
                filter == null ? Q.Null().H : Q.Name(filter).H, parms is { } p ? p.H : Q.Null().H);
 }

@@ -4,7 +4,7 @@ using System.Text;
 namespace Veil.Formats;
 
 /// <summary>
-/// qpdf's C API (qpdf-c.h), as PdfDocument and O call it. qpdf.dll sits beside the program on Windows;
+/// qpdf's C API (qpdf-c.h), as PdfDocument and PdfObject call it. qpdf.dll sits beside the program on Windows;
 /// elsewhere the runtime finds libqpdf.so. Handles are qpdf_data (IntPtr) and qpdf_oh (uint);
 /// every text goes in as NUL-terminated bytes (<see cref="Z"/>) and comes out through <see cref="S"/>.
 /// </summary>
