@@ -10,7 +10,7 @@ namespace Veil.Formats;
 /// </summary>
 internal static class Qpdf
 {
-    const string L = "qpdf";
+    const string Library = "qpdf";
 
     /// <summary>What qpdf calls while it writes, with how far it has got.</summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -32,132 +32,132 @@ internal static class Qpdf
     }
 
     // ── the document ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_qpdf_version();
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_init();
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_cleanup(ref IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_silence_errors(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_suppress_warnings(IntPtr qpdf, int value);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_read(IntPtr qpdf, byte[] filename, byte[]? password);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_empty_pdf(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_pdf_version(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_is_encrypted(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_qpdf_version();
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_init();
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_cleanup(ref IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_silence_errors(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_suppress_warnings(IntPtr qpdf, int value);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_read(IntPtr qpdf, byte[] filename, byte[]? password);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_empty_pdf(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_pdf_version(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_is_encrypted(IntPtr qpdf);
 
     // ── errors and warnings ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_has_error(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_error(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_more_warnings(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_next_warning(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_error_full_text(IntPtr qpdf, IntPtr e);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_get_error_code(IntPtr qpdf, IntPtr e);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_has_error(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_error(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_more_warnings(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_next_warning(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_get_error_full_text(IntPtr qpdf, IntPtr e);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_get_error_code(IntPtr qpdf, IntPtr e);
 
     // ── permissions ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_extract_all(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_print_low_res(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_print_high_res(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_assembly(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_form(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_annotation(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_other(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_extract_all(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_print_low_res(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_print_high_res(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_assembly(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_form(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_annotation(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_allow_modify_other(IntPtr qpdf);
 
     // ── writing ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_init_write(IntPtr qpdf, byte[] filename);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_object_stream_mode(IntPtr qpdf, int mode);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_stream_data_mode(IntPtr qpdf, int mode);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_preserve_encryption(IntPtr qpdf, int value);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_minimum_pdf_version(IntPtr qpdf, byte[] version);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_init_write(IntPtr qpdf, byte[] filename);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_object_stream_mode(IntPtr qpdf, int mode);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_stream_data_mode(IntPtr qpdf, int mode);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_preserve_encryption(IntPtr qpdf, int value);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_set_minimum_pdf_version(IntPtr qpdf, byte[] version);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern void qpdf_set_r2_encryption_parameters_insecure(IntPtr qpdf, byte[] user_password, byte[] owner_password,
         int allow_print, int allow_modify, int allow_extract, int allow_annotate);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern void qpdf_set_r3_encryption_parameters_insecure(IntPtr qpdf, byte[] user_password, byte[] owner_password,
         int allow_accessibility, int allow_extract, int allow_assemble, int allow_annotate_and_form, int allow_form_filling,
         int allow_modify_other, int print);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern void qpdf_set_r4_encryption_parameters_insecure(IntPtr qpdf, byte[] user_password, byte[] owner_password,
         int allow_accessibility, int allow_extract, int allow_assemble, int allow_annotate_and_form, int allow_form_filling,
         int allow_modify_other, int print, int encrypt_metadata, int use_aes);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern void qpdf_set_r6_encryption_parameters2(IntPtr qpdf, byte[] user_password, byte[] owner_password,
         int allow_accessibility, int allow_extract, int allow_assemble, int allow_annotate_and_form, int allow_form_filling,
         int allow_modify_other, int print, int encrypt_metadata);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_register_progress_reporter(IntPtr qpdf, ProgressFn report_progress, IntPtr data);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_write(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_register_progress_reporter(IntPtr qpdf, ProgressFn report_progress, IntPtr data);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_write(IntPtr qpdf);
 
     // ── structure and pages ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_root(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_trailer(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_object_by_id(IntPtr qpdf, int objid, int generation);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_make_indirect_object(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_get_num_pages(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_page_n(IntPtr qpdf, nuint zero_based_index);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_find_page_by_id(IntPtr qpdf, int objid, int generation);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_update_all_pages_cache(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_add_page(IntPtr qpdf, IntPtr newpage_qpdf, uint newpage, int first);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_remove_page(IntPtr qpdf, uint page);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_copy_foreign_object(IntPtr qpdf, IntPtr other_qpdf, uint foreign_oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_release(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_root(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_trailer(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_object_by_id(IntPtr qpdf, int objid, int generation);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_make_indirect_object(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_get_num_pages(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_get_page_n(IntPtr qpdf, nuint zero_based_index);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_find_page_by_id(IntPtr qpdf, int objid, int generation);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_update_all_pages_cache(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_add_page(IntPtr qpdf, IntPtr newpage_qpdf, uint newpage, int first);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_remove_page(IntPtr qpdf, uint page);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_copy_foreign_object(IntPtr qpdf, IntPtr other_qpdf, uint foreign_oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_release(IntPtr qpdf, uint oh);
 
     // ── objects: kind ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_initialized(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_null(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_bool(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_integer(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_real(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_number(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_name(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_string(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_array(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_dictionary(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_stream(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_indirect(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_object_id(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_initialized(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_null(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_bool(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_integer(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_real(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_number(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_name(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_string(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_array(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_dictionary(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_stream(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_is_indirect(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_object_id(IntPtr qpdf, uint oh);
 
     // ── objects: values ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_bool_value(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern long qpdf_oh_get_int_value(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern double qpdf_oh_get_numeric_value(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_real_value(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_name(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_binary_string_value(IntPtr qpdf, uint oh, out nuint length);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_binary_utf8_value(IntPtr qpdf, uint oh, out nuint length);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_unparse(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_unparse_resolved(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_bool_value(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern long qpdf_oh_get_int_value(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern double qpdf_oh_get_numeric_value(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_real_value(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_name(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_binary_string_value(IntPtr qpdf, uint oh, out nuint length);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_get_binary_utf8_value(IntPtr qpdf, uint oh, out nuint length);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_unparse(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_unparse_resolved(IntPtr qpdf, uint oh);
 
     // ── objects: new ones ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_null(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_bool(IntPtr qpdf, int value);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_integer(IntPtr qpdf, long value);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_real_from_string(IntPtr qpdf, byte[] value);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_name(IntPtr qpdf, byte[] name);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_binary_string(IntPtr qpdf, byte[] str, nuint length);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_binary_unicode_string(IntPtr qpdf, byte[] str, nuint length);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_array(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_dictionary(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_stream(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_parse(IntPtr qpdf, byte[] object_str);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_null(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_bool(IntPtr qpdf, int value);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_integer(IntPtr qpdf, long value);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_real_from_string(IntPtr qpdf, byte[] value);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_name(IntPtr qpdf, byte[] name);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_binary_string(IntPtr qpdf, byte[] str, nuint length);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_binary_unicode_string(IntPtr qpdf, byte[] str, nuint length);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_array(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_dictionary(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_new_stream(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_parse(IntPtr qpdf, byte[] object_str);
 
     // ── dictionaries ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_get_dict(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_get_key(IntPtr qpdf, uint oh, byte[] key);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_has_key(IntPtr qpdf, uint oh, byte[] key);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_begin_dict_key_iter(IntPtr qpdf, uint dict);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_dict_more_keys(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_dict_next_key(IntPtr qpdf);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_replace_key(IntPtr qpdf, uint oh, byte[] key, uint item);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_remove_key(IntPtr qpdf, uint oh, byte[] key);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_get_dict(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_get_key(IntPtr qpdf, uint oh, byte[] key);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_has_key(IntPtr qpdf, uint oh, byte[] key);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_begin_dict_key_iter(IntPtr qpdf, uint dict);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_dict_more_keys(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr qpdf_oh_dict_next_key(IntPtr qpdf);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_replace_key(IntPtr qpdf, uint oh, byte[] key, uint item);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_remove_key(IntPtr qpdf, uint oh, byte[] key);
 
     // ── arrays ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_array_n_items(IntPtr qpdf, uint oh);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_get_array_item(IntPtr qpdf, uint oh, int n);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_append_item(IntPtr qpdf, uint oh, uint item);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_insert_item(IntPtr qpdf, uint oh, int at, uint item);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_set_array_item(IntPtr qpdf, uint oh, int at, uint item);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_erase_item(IntPtr qpdf, uint oh, int at);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_array_n_items(IntPtr qpdf, uint oh);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern uint qpdf_oh_get_array_item(IntPtr qpdf, uint oh, int n);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_append_item(IntPtr qpdf, uint oh, uint item);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_insert_item(IntPtr qpdf, uint oh, int at, uint item);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_set_array_item(IntPtr qpdf, uint oh, int at, uint item);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern void qpdf_oh_erase_item(IntPtr qpdf, uint oh, int at);
 
     // ── streams ──
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern int qpdf_oh_get_stream_data(IntPtr qpdf, uint stream_oh, int decode_level, out int filtered, out IntPtr bufp, out nuint len);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_page_content_data(IntPtr qpdf, uint page_oh, out IntPtr bufp, out nuint len);
-    [DllImport(L, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] public static extern int qpdf_oh_get_page_content_data(IntPtr qpdf, uint page_oh, out IntPtr bufp, out nuint len);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern void qpdf_oh_replace_stream_data(IntPtr qpdf, uint stream_oh, byte[] buf, nuint len, uint filter, uint decode_parms);
 }
