@@ -29,17 +29,17 @@ public sealed class PdfDocument : IDisposable
     public static PdfDocument Open(string path, string? password = null)
     {
         if (!File.Exists(path)) throw new PdfException(path + " is no longer there.");
-        var passwords = new List<byte[]?> { password == null ? null : Qpdf.Z(password) };
+        var passwords = new List<byte[]?> { password == null ? null : Qpdf.CString(password) };
         // 40-bit RC4 passwords were taken as Latin-1 on both sides, and files with such users
         // are still out there. If the text was not ASCII, it is worth one more try that way.
-        if (password != null && password.Any(c => c > 127 && c < 256)) passwords.Add(Qpdf.Z(password, System.Text.Encoding.Latin1));
+        if (password != null && password.Any(c => c > 127 && c < 256)) passwords.Add(Qpdf.CString(password, System.Text.Encoding.Latin1));
         PdfException? last = null;
         foreach (var pw in passwords)
         {
             var d = new PdfDocument { Path = path };
             try
             {
-                d.Check(Qpdf.qpdf_read(d._q, Qpdf.Z(path), pw));
+                d.Check(Qpdf.qpdf_read(d._q, Qpdf.CString(path), pw));
                 return d;
             }
             catch (PdfException ex) { d.Dispose(); last = ex; if (!ex.WrongPassword) break; }
@@ -140,12 +140,12 @@ public sealed class PdfDocument : IDisposable
     public PdfObject Null() => Own(Qpdf.qpdf_oh_new_null(_q));
     public PdfObject Bool(bool v) => Own(Qpdf.qpdf_oh_new_bool(_q, v ? 1 : 0));
     public PdfObject Int(long v) => Own(Qpdf.qpdf_oh_new_integer(_q, v));
-    public PdfObject Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_q, Qpdf.Z(Num(v))));
-    public PdfObject Name(string name) => Own(Qpdf.qpdf_oh_new_name(_q, Qpdf.Z(name)));
+    public PdfObject Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_q, Qpdf.CString(Num(v))));
+    public PdfObject Name(string name) => Own(Qpdf.qpdf_oh_new_name(_q, Qpdf.CString(name)));
     public PdfObject Dict() => Own(Qpdf.qpdf_oh_new_dictionary(_q));
     public PdfObject Array() => Own(Qpdf.qpdf_oh_new_array(_q));
     public PdfObject Stream() => Own(Qpdf.qpdf_oh_new_stream(_q));
-    public PdfObject Parse(string text) => Own(Qpdf.qpdf_oh_parse(_q, Qpdf.Z(text)));
+    public PdfObject Parse(string text) => Own(Qpdf.qpdf_oh_parse(_q, Qpdf.CString(text)));
     public PdfObject Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(Qpdf.qpdf_oh_new_binary_unicode_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
     public PdfObject Bytes(byte[] b) => Own(Qpdf.qpdf_oh_new_binary_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
     public PdfObject Rect(double x0, double y0, double x1, double y1) => Parse($"[{Num(x0)} {Num(y0)} {Num(x1)} {Num(y1)}]");
@@ -191,7 +191,7 @@ public sealed class PdfDocument : IDisposable
     // ── writing ──────────────────────────────────────────────────
     public void Write(string path, WriteOptions o, Action<int>? progress = null)
     {
-        Check(Qpdf.qpdf_init_write(_q, Qpdf.Z(path)));
+        Check(Qpdf.qpdf_init_write(_q, Qpdf.CString(path)));
         Qpdf.qpdf_set_object_stream_mode(_q, o.ObjectStreams ? 2 : 1);
         Qpdf.qpdf_set_stream_data_mode(_q, 1);   // keep each stream's compression as it is
 
@@ -199,16 +199,16 @@ public sealed class PdfDocument : IDisposable
         {
             string user = o.UserPassword ?? "", owner = string.IsNullOrEmpty(o.OwnerPassword) ? user : o.OwnerPassword!;
             int ex = o.AllowCopy ? 1 : 0, mod = o.AllowEdit ? 1 : 0;
-            if (o.OldRevision == 2) Qpdf.qpdf_set_r2_encryption_parameters_insecure(_q, Qpdf.Z(user, System.Text.Encoding.Latin1), Qpdf.Z(owner, System.Text.Encoding.Latin1), o.Print == Print.None ? 0 : 1, mod, ex, mod);
-            else if (o.OldRevision == 3) Qpdf.qpdf_set_r3_encryption_parameters_insecure(_q, Qpdf.Z(user, System.Text.Encoding.Latin1), Qpdf.Z(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print);
-            else if (o.OldRevision == 4) Qpdf.qpdf_set_r4_encryption_parameters_insecure(_q, Qpdf.Z(user, System.Text.Encoding.Latin1), Qpdf.Z(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print, 1, 1);
-            else Qpdf.qpdf_set_r6_encryption_parameters2(_q, Qpdf.Z(user), Qpdf.Z(owner), 1,
+            if (o.OldRevision == 2) Qpdf.qpdf_set_r2_encryption_parameters_insecure(_q, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), o.Print == Print.None ? 0 : 1, mod, ex, mod);
+            else if (o.OldRevision == 3) Qpdf.qpdf_set_r3_encryption_parameters_insecure(_q, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print);
+            else if (o.OldRevision == 4) Qpdf.qpdf_set_r4_encryption_parameters_insecure(_q, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print, 1, 1);
+            else Qpdf.qpdf_set_r6_encryption_parameters2(_q, Qpdf.CString(user), Qpdf.CString(owner), 1,
                 o.AllowCopy ? 1 : 0, o.AllowEdit ? 1 : 0, o.AllowEdit ? 1 : 0,
                 o.AllowEdit ? 1 : 0, o.AllowEdit ? 1 : 0, (int)o.Print, 1);
         }
         else if (o.KeepEncryption == false) Qpdf.qpdf_set_preserve_encryption(_q, 0);
         // A minimum version, when one is asked for, raises the version the file declares.
-        if (o.MinVersion is { Length: > 0 }) Qpdf.qpdf_set_minimum_pdf_version(_q, Qpdf.Z(o.MinVersion!));
+        if (o.MinVersion is { Length: > 0 }) Qpdf.qpdf_set_minimum_pdf_version(_q, Qpdf.CString(o.MinVersion!));
 
         if (progress != null)
         {

@@ -37,10 +37,10 @@ public readonly struct PdfObject
     /// as straight lines: o["Parent"]["Kids"].</summary>
     public PdfObject this[string key]
     {
-        get { var d = D; return d.IsDict ? Q.Own(Qpdf.qpdf_oh_get_key(P, d.H, Qpdf.Z(key))) : Q.Null(); }
+        get { var d = D; return d.IsDict ? Q.Own(Qpdf.qpdf_oh_get_key(P, d.H, Qpdf.CString(key))) : Q.Null(); }
     }
 
-    public bool Has(string key) => D is { IsDict: true } d && Qpdf.qpdf_oh_has_key(P, d.H, Qpdf.Z(key)) != 0;
+    public bool Has(string key) => D is { IsDict: true } d && Qpdf.qpdf_oh_has_key(P, d.H, Qpdf.CString(key)) != 0;
 
     /// <summary>Visit the keys of a dictionary or the dictionary part of a stream, which is the
     /// part that holds the metadata worth looking for.</summary>
@@ -112,10 +112,10 @@ public readonly struct PdfObject
 
     // ── writing ──────────────────────────────────────────────────
 
-    public PdfObject Set(string key, PdfObject value) { Qpdf.qpdf_oh_replace_key(P, D.H, Qpdf.Z(key), value.H); return this; }
+    public PdfObject Set(string key, PdfObject value) { Qpdf.qpdf_oh_replace_key(P, D.H, Qpdf.CString(key), value.H); return this; }
     public PdfObject Set(string key, string name) => Set(key, Q.Name(name));
     public PdfObject Set(string key, long value) => Set(key, Q.Int(value));
-    public void Remove(string key) { var d = D; if (d.IsDict) Qpdf.qpdf_oh_remove_key(P, d.H, Qpdf.Z(key)); }
+    public void Remove(string key) { var d = D; if (d.IsDict) Qpdf.qpdf_oh_remove_key(P, d.H, Qpdf.CString(key)); }
     public PdfObject Add(PdfObject item) { Qpdf.qpdf_oh_append_item(P, H, item.H); return this; }
     public void Insert(int at, PdfObject item) => Qpdf.qpdf_oh_insert_item(P, H, at, item.H);
     public void SetAt(int at, PdfObject item) => Qpdf.qpdf_oh_set_array_item(P, H, at, item.H);

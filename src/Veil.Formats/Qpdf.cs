@@ -6,7 +6,7 @@ namespace Veil.Formats;
 /// <summary>
 /// qpdf's C API (qpdf-c.h), as PdfDocument and PdfObject call it. qpdf.dll sits beside the program on Windows;
 /// elsewhere the runtime finds libqpdf.so. Handles are qpdf_data (IntPtr) and qpdf_oh (uint);
-/// every text goes in as NUL-terminated bytes (<see cref="Z"/>) and comes out through <see cref="S"/>.
+/// every text goes in as NUL-terminated bytes (<see cref="CString"/>) and comes out through <see cref="S"/>.
 /// </summary>
 internal static class Qpdf
 {
@@ -17,7 +17,7 @@ internal static class Qpdf
     public delegate void ProgressFn(int percent, IntPtr data);
 
     /// <summary>The text as NUL-terminated bytes, UTF-8 unless another encoding is given.</summary>
-    public static byte[] Z(string s, Encoding? encoding = null) => [.. (encoding ?? Encoding.UTF8).GetBytes(s), 0];
+    public static byte[] CString(string s, Encoding? encoding = null) => [.. (encoding ?? Encoding.UTF8).GetBytes(s), 0];
 
     /// <summary>A UTF-8 string qpdf hands back; empty for none.</summary>
     public static string S(IntPtr p) => Marshal.PtrToStringUTF8(p) ?? "";
