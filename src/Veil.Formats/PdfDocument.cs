@@ -24,7 +24,7 @@ public sealed class PdfDocument : IDisposable
     }
     internal IntPtr P => _q;
 
-    public static string LibraryVersion => Qpdf.S(Qpdf.qpdf_get_qpdf_version());
+    public static string LibraryVersion => Qpdf.ReadString(Qpdf.qpdf_get_qpdf_version());
 
     public static PdfDocument Open(string path, string? password = null)
     {
@@ -67,7 +67,7 @@ public sealed class PdfDocument : IDisposable
         while (Qpdf.qpdf_more_warnings(_q) != 0)
         {
             var e = Qpdf.qpdf_next_warning(_q);
-            var w = Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, e));
+            var w = Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_q, e));
             if (Warnings.Count < 40) Warnings.Add(w);
         }
     }
@@ -78,14 +78,14 @@ public sealed class PdfDocument : IDisposable
         if ((code & 2) == 0) return;
         if (Qpdf.qpdf_has_error(_q) == 0) throw new PdfException("The PDF library reported an error it did not describe.");
         var e = Qpdf.qpdf_get_error(_q);
-        throw new PdfException(Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, e)), Qpdf.qpdf_get_error_code(_q, e));
+        throw new PdfException(Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_q, e)), Qpdf.qpdf_get_error_code(_q, e));
     }
 
     /// <summary>The error left behind by a qpdf_oh_* call, or null when there is none.</summary>
     public string? TakeObjectError()
     {
         Drain();
-        return Qpdf.qpdf_has_error(_q) == 0 ? null : Qpdf.S(Qpdf.qpdf_get_error_full_text(_q, Qpdf.qpdf_get_error(_q)));
+        return Qpdf.qpdf_has_error(_q) == 0 ? null : Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_q, Qpdf.qpdf_get_error(_q)));
     }
 
     internal PdfObject Own(uint h) { _live.Add(h); return new PdfObject(this, h); }
@@ -121,7 +121,7 @@ public sealed class PdfDocument : IDisposable
     /// destination can be checked for what it points to.</summary>
     public int FindPage(int id, int gen = 0) => Qpdf.qpdf_find_page_by_id(_q, id, gen);
 
-    public string Version => Qpdf.S(Qpdf.qpdf_get_pdf_version(_q));
+    public string Version => Qpdf.ReadString(Qpdf.qpdf_get_pdf_version(_q));
     public bool Encrypted => Qpdf.qpdf_is_encrypted(_q) != 0;
 
     // ── permissions ──

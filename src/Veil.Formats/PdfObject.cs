@@ -53,7 +53,7 @@ public readonly struct PdfObject
             if (!d.IsDict) return keys;
             Qpdf.qpdf_oh_begin_dict_key_iter(P, d.H);
             while (Qpdf.qpdf_oh_dict_more_keys(P) != 0)
-                keys.Add(Qpdf.S(Qpdf.qpdf_oh_dict_next_key(P)));
+                keys.Add(Qpdf.ReadString(Qpdf.qpdf_oh_dict_next_key(P)));
             return keys;
         }
     }
@@ -78,7 +78,7 @@ public readonly struct PdfObject
     public long Int(long otherwise = 0) => IsInt ? Qpdf.qpdf_oh_get_int_value(P, H) : IsReal ? (long)Qpdf.qpdf_oh_get_numeric_value(P, H) : otherwise;
     public double Num(double otherwise = 0) => IsNumber ? Qpdf.qpdf_oh_get_numeric_value(P, H) : otherwise;
     public bool Bool(bool otherwise = false) => IsBool ? Qpdf.qpdf_oh_get_bool_value(P, H) != 0 : otherwise;
-    public string Name => IsName ? Qpdf.S(Qpdf.qpdf_oh_get_name(P, H)) : "";
+    public string Name => IsName ? Qpdf.ReadString(Qpdf.qpdf_oh_get_name(P, H)) : "";
 
     /// <summary>Decoded document text: UTF-16 with BOM (or a UTF-8 BOM) or, for a document
     /// that has neither, PDFDocEncoding.</summary>
@@ -104,11 +104,11 @@ public readonly struct PdfObject
         }
     }
     /// <summary>A number's own text, with no reformatting.</summary>
-    public string RealText => IsReal ? Qpdf.S(Qpdf.qpdf_oh_get_real_value(P, H)) : "";
+    public string RealText => IsReal ? Qpdf.ReadString(Qpdf.qpdf_oh_get_real_value(P, H)) : "";
 
     /// <summary>The object back out as one line of PDF syntax, for diagnostics.</summary>
-    public string Unparse => Qpdf.S(Qpdf.qpdf_oh_unparse(P, H));
-    public string UnparseResolved => Qpdf.S(Qpdf.qpdf_oh_unparse_resolved(P, H));
+    public string Unparse => Qpdf.ReadString(Qpdf.qpdf_oh_unparse(P, H));
+    public string UnparseResolved => Qpdf.ReadString(Qpdf.qpdf_oh_unparse_resolved(P, H));
 
     // ── writing ──────────────────────────────────────────────────
 

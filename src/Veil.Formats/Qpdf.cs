@@ -6,7 +6,7 @@ namespace Veil.Formats;
 /// <summary>
 /// qpdf's C API (qpdf-c.h), as PdfDocument and PdfObject call it. qpdf.dll sits beside the program on Windows;
 /// elsewhere the runtime finds libqpdf.so. Handles are qpdf_data (IntPtr) and qpdf_oh (uint);
-/// every text goes in as NUL-terminated bytes (<see cref="CString"/>) and comes out through <see cref="S"/>.
+/// every text goes in as NUL-terminated bytes (<see cref="CString"/>) and comes out through <see cref="ReadString"/>.
 /// </summary>
 internal static class Qpdf
 {
@@ -20,7 +20,7 @@ internal static class Qpdf
     public static byte[] CString(string s, Encoding? encoding = null) => [.. (encoding ?? Encoding.UTF8).GetBytes(s), 0];
 
     /// <summary>A UTF-8 string qpdf hands back; empty for none.</summary>
-    public static string S(IntPtr p) => Marshal.PtrToStringUTF8(p) ?? "";
+    public static string ReadString(IntPtr p) => Marshal.PtrToStringUTF8(p) ?? "";
 
     /// <summary>qpdf has no call of its own for this: the buffers qpdf_oh_get_stream_data and
     /// qpdf_oh_get_page_content_data give are malloc'd for the caller, so they go back through the
