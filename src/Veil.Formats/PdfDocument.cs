@@ -22,7 +22,7 @@ public sealed class PdfDocument : IDisposable
         Qpdf.qpdf_silence_errors(_q);      // read errors through one channel, not two
         Qpdf.qpdf_set_suppress_warnings(_q, 1);
     }
-    internal IntPtr P => _q;
+    internal IntPtr Handle => _q;
 
     public static string LibraryVersion => Qpdf.ReadString(Qpdf.qpdf_get_qpdf_version());
 

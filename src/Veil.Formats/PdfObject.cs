@@ -11,7 +11,7 @@ public readonly struct PdfObject
 {
     public readonly PdfDocument Q; public readonly uint H;
     public PdfObject(PdfDocument q, uint h) { Q = q; H = h; }
-    IntPtr P => Q.P;
+    IntPtr P => Q.Handle;
 
     // ── kind ─────────────────────────────────────────────────────
 
