@@ -10,7 +10,7 @@ namespace Veil.Formats;
 /// </summary>
 public sealed class PdfDocument : IDisposable
 {
-    private IntPtr _q;
+    private IntPtr _handle;
     public string Path { get; private set; } = "";
     public List<string> Warnings { get; } = new();
     Qpdf.ProgressFn? _progress;
@@ -18,11 +18,11 @@ public sealed class PdfDocument : IDisposable
 
     private PdfDocument()
     {
-        _q = Qpdf.qpdf_init();
-        Qpdf.qpdf_silence_errors(_q);      // read errors through one channel, not two
-        Qpdf.qpdf_set_suppress_warnings(_q, 1);
+        _handle = Qpdf.qpdf_init();
+        Qpdf.qpdf_silence_errors(_handle);      // read errors through one channel, not two
+        Qpdf.qpdf_set_suppress_warnings(_handle, 1);
     }
-    internal IntPtr Handle => _q;
+    internal IntPtr Handle => _handle;
 
     public static string LibraryVersion => Qpdf.ReadString(Qpdf.qpdf_get_qpdf_version());
 
@@ -39,7 +39,7 @@ public sealed class PdfDocument : IDisposable
             var d = new PdfDocument { Path = path };
             try
             {
-                d.Check(Qpdf.qpdf_read(d._q, Qpdf.CString(path), pw));
+                d.Check(Qpdf.qpdf_read(d._handle, Qpdf.CString(path), pw));
                 return d;
             }
             catch (PdfException ex) { d.Dispose(); last = ex; if (!ex.WrongPassword) break; }
@@ -51,23 +51,23 @@ public sealed class PdfDocument : IDisposable
     public static PdfDocument Empty()
     {
         var d = new PdfDocument();
-        d.Check(Qpdf.qpdf_empty_pdf(d._q));
+        d.Check(Qpdf.qpdf_empty_pdf(d._handle));
         return d;
     }
 
     public void Dispose()
     {
-        if (_q != IntPtr.Zero) Qpdf.qpdf_cleanup(ref _q);
-        _q = IntPtr.Zero;
+        if (_handle != IntPtr.Zero) Qpdf.qpdf_cleanup(ref _handle);
+        _handle = IntPtr.Zero;
     }
 
     void Drain()
     {
         // Keep the first 40 warnings; the rest are taken off the queue and dropped.
-        while (Qpdf.qpdf_more_warnings(_q) != 0)
+        while (Qpdf.qpdf_more_warnings(_handle) != 0)
         {
-            var e = Qpdf.qpdf_next_warning(_q);
-            var w = Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_q, e));
+            var e = Qpdf.qpdf_next_warning(_handle);
+            var w = Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_handle, e));
             if (Warnings.Count < 40) Warnings.Add(w);
         }
     }
@@ -76,16 +76,16 @@ public sealed class PdfDocument : IDisposable
     {
         Drain();
         if ((code & 2) == 0) return;
-        if (Qpdf.qpdf_has_error(_q) == 0) throw new PdfException("The PDF library reported an error it did not describe.");
-        var e = Qpdf.qpdf_get_error(_q);
-        throw new PdfException(Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_q, e)), Qpdf.qpdf_get_error_code(_q, e));
+        if (Qpdf.qpdf_has_error(_handle) == 0) throw new PdfException("The PDF library reported an error it did not describe.");
+        var e = Qpdf.qpdf_get_error(_handle);
+        throw new PdfException(Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_handle, e)), Qpdf.qpdf_get_error_code(_handle, e));
     }
 
     /// <summary>The error left behind by a qpdf_oh_* call, or null when there is none.</summary>
     public string? TakeObjectError()
     {
         Drain();
-        return Qpdf.qpdf_has_error(_q) == 0 ? null : Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_q, Qpdf.qpdf_get_error(_q)));
+        return Qpdf.qpdf_has_error(_handle) == 0 ? null : Qpdf.ReadString(Qpdf.qpdf_get_error_full_text(_handle, Qpdf.qpdf_get_error(_handle)));
     }
 
     internal PdfObject Own(uint h) { _live.Add(h); return new PdfObject(this, h); }
@@ -104,7 +104,7 @@ public sealed class PdfDocument : IDisposable
             if (keep.Length > 0 && System.Array.Exists(keep, k => k.H == h && ReferenceEquals(k.Q, this)))
                 (kept ??= new()).Add(h);
             else
-                Qpdf.qpdf_oh_release(_q, h);
+                Qpdf.qpdf_oh_release(_handle, h);
         }
         _live.RemoveRange(mark, _live.Count - mark);
         if (kept != null) _live.AddRange(kept);
@@ -112,42 +112,42 @@ public sealed class PdfDocument : IDisposable
 
     // ── document structure ───────────────────────────────────────
 
-    public PdfObject Root => Own(Qpdf.qpdf_get_root(_q));
-    public PdfObject Trailer => Own(Qpdf.qpdf_get_trailer(_q));
-    public int PageCount => Qpdf.qpdf_get_num_pages(_q);
-    public PdfObject Page(int index) => Own(Qpdf.qpdf_get_page_n(_q, (nuint)index));
-    public PdfObject ById(int id, int gen = 0) => Own(Qpdf.qpdf_get_object_by_id(_q, id, gen));
+    public PdfObject Root => Own(Qpdf.qpdf_get_root(_handle));
+    public PdfObject Trailer => Own(Qpdf.qpdf_get_trailer(_handle));
+    public int PageCount => Qpdf.qpdf_get_num_pages(_handle);
+    public PdfObject Page(int index) => Own(Qpdf.qpdf_get_page_n(_handle, (nuint)index));
+    public PdfObject ById(int id, int gen = 0) => Own(Qpdf.qpdf_get_object_by_id(_handle, id, gen));
     /// <summary>The page holding the object with this id, so a link target or an outline
     /// destination can be checked for what it points to.</summary>
-    public int FindPage(int id, int gen = 0) => Qpdf.qpdf_find_page_by_id(_q, id, gen);
+    public int FindPage(int id, int gen = 0) => Qpdf.qpdf_find_page_by_id(_handle, id, gen);
 
-    public string Version => Qpdf.ReadString(Qpdf.qpdf_get_pdf_version(_q));
-    public bool Encrypted => Qpdf.qpdf_is_encrypted(_q) != 0;
+    public string Version => Qpdf.ReadString(Qpdf.qpdf_get_pdf_version(_handle));
+    public bool Encrypted => Qpdf.qpdf_is_encrypted(_handle) != 0;
 
     // ── permissions ──
     // A document encrypted with an empty user password is why a viewer silently refuses to
     // print: the print bit is off. Reading these now means we can say so when we rewrite it.
-    public bool AllowExtract => Qpdf.qpdf_allow_extract_all(_q) != 0;
-    public bool AllowPrintLow => Qpdf.qpdf_allow_print_low_res(_q) != 0;
-    public bool AllowPrintHigh => Qpdf.qpdf_allow_print_high_res(_q) != 0;
-    public bool AllowAssembly => Qpdf.qpdf_allow_modify_assembly(_q) != 0;
-    public bool AllowForm => Qpdf.qpdf_allow_modify_form(_q) != 0;
-    public bool AllowAnnotate => Qpdf.qpdf_allow_modify_annotation(_q) != 0;
-    public bool AllowModifyOther => Qpdf.qpdf_allow_modify_other(_q) != 0;
+    public bool AllowExtract => Qpdf.qpdf_allow_extract_all(_handle) != 0;
+    public bool AllowPrintLow => Qpdf.qpdf_allow_print_low_res(_handle) != 0;
+    public bool AllowPrintHigh => Qpdf.qpdf_allow_print_high_res(_handle) != 0;
+    public bool AllowAssembly => Qpdf.qpdf_allow_modify_assembly(_handle) != 0;
+    public bool AllowForm => Qpdf.qpdf_allow_modify_form(_handle) != 0;
+    public bool AllowAnnotate => Qpdf.qpdf_allow_modify_annotation(_handle) != 0;
+    public bool AllowModifyOther => Qpdf.qpdf_allow_modify_other(_handle) != 0;
 
     // ── creating objects ─────────────────────────────────────────
 
-    public PdfObject Null() => Own(Qpdf.qpdf_oh_new_null(_q));
-    public PdfObject Bool(bool v) => Own(Qpdf.qpdf_oh_new_bool(_q, v ? 1 : 0));
-    public PdfObject Int(long v) => Own(Qpdf.qpdf_oh_new_integer(_q, v));
-    public PdfObject Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_q, Qpdf.CString(Num(v))));
-    public PdfObject Name(string name) => Own(Qpdf.qpdf_oh_new_name(_q, Qpdf.CString(name)));
-    public PdfObject Dict() => Own(Qpdf.qpdf_oh_new_dictionary(_q));
-    public PdfObject Array() => Own(Qpdf.qpdf_oh_new_array(_q));
-    public PdfObject Stream() => Own(Qpdf.qpdf_oh_new_stream(_q));
-    public PdfObject Parse(string text) => Own(Qpdf.qpdf_oh_parse(_q, Qpdf.CString(text)));
-    public PdfObject Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(Qpdf.qpdf_oh_new_binary_unicode_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
-    public PdfObject Bytes(byte[] b) => Own(Qpdf.qpdf_oh_new_binary_string(_q, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
+    public PdfObject Null() => Own(Qpdf.qpdf_oh_new_null(_handle));
+    public PdfObject Bool(bool v) => Own(Qpdf.qpdf_oh_new_bool(_handle, v ? 1 : 0));
+    public PdfObject Int(long v) => Own(Qpdf.qpdf_oh_new_integer(_handle, v));
+    public PdfObject Real(double v) => Own(Qpdf.qpdf_oh_new_real_from_string(_handle, Qpdf.CString(Num(v))));
+    public PdfObject Name(string name) => Own(Qpdf.qpdf_oh_new_name(_handle, Qpdf.CString(name)));
+    public PdfObject Dict() => Own(Qpdf.qpdf_oh_new_dictionary(_handle));
+    public PdfObject Array() => Own(Qpdf.qpdf_oh_new_array(_handle));
+    public PdfObject Stream() => Own(Qpdf.qpdf_oh_new_stream(_handle));
+    public PdfObject Parse(string text) => Own(Qpdf.qpdf_oh_parse(_handle, Qpdf.CString(text)));
+    public PdfObject Text(string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); return Own(Qpdf.qpdf_oh_new_binary_unicode_string(_handle, b.Length == 0 ? new byte[1] : b, (nuint)b.Length)); }
+    public PdfObject Bytes(byte[] b) => Own(Qpdf.qpdf_oh_new_binary_string(_handle, b.Length == 0 ? new byte[1] : b, (nuint)b.Length));
     public PdfObject Rect(double x0, double y0, double x1, double y1) => Parse($"[{Num(x0)} {Num(y0)} {Num(x1)} {Num(y1)}]");
 
     /// <summary>One place the numbers in a content stream are turned into text. Fixed-point,
@@ -164,19 +164,19 @@ public sealed class PdfDocument : IDisposable
 
     /// <summary>Bring an object from another open document into this one.</summary>
     public PdfObject Copy(PdfDocument from, PdfObject foreign)
-        => Own(Qpdf.qpdf_oh_copy_foreign_object(_q, from._q, foreign.H));
+        => Own(Qpdf.qpdf_oh_copy_foreign_object(_handle, from._handle, foreign.H));
 
     /// <summary>Splice one page from another document into the page tree at the end, updating
     /// the Pages /Kids and /Count for you.</summary>
     public void AddPage(PdfDocument from, PdfObject page)
-        => Check(Qpdf.qpdf_add_page(_q, from._q, page.H, 0));
+        => Check(Qpdf.qpdf_add_page(_handle, from._handle, page.H, 0));
 
     /// <summary>Delete a page from the page tree, wherever it sits, rewiring the Pages /Kids and
     /// /Count around it.</summary>
-    public void RemovePage(PdfObject page) => Check(Qpdf.qpdf_remove_page(_q, page.H));
+    public void RemovePage(PdfObject page) => Check(Qpdf.qpdf_remove_page(_handle, page.H));
 
     /// <summary>Re-seat every page handle after structural page edits (AddPage/RemovePage).</summary>
-    public void RefreshPages() => Check(Qpdf.qpdf_update_all_pages_cache(_q));
+    public void RefreshPages() => Check(Qpdf.qpdf_update_all_pages_cache(_handle));
 
     public int MaxId()
     {
@@ -191,31 +191,31 @@ public sealed class PdfDocument : IDisposable
     // ── writing ──────────────────────────────────────────────────
     public void Write(string path, WriteOptions o, Action<int>? progress = null)
     {
-        Check(Qpdf.qpdf_init_write(_q, Qpdf.CString(path)));
-        Qpdf.qpdf_set_object_stream_mode(_q, o.ObjectStreams ? 2 : 1);
-        Qpdf.qpdf_set_stream_data_mode(_q, 1);   // keep each stream's compression as it is
+        Check(Qpdf.qpdf_init_write(_handle, Qpdf.CString(path)));
+        Qpdf.qpdf_set_object_stream_mode(_handle, o.ObjectStreams ? 2 : 1);
+        Qpdf.qpdf_set_stream_data_mode(_handle, 1);   // keep each stream's compression as it is
 
         if (o.UserPassword != null || o.OwnerPassword != null)
         {
             string user = o.UserPassword ?? "", owner = string.IsNullOrEmpty(o.OwnerPassword) ? user : o.OwnerPassword!;
             int ex = o.AllowCopy ? 1 : 0, mod = o.AllowEdit ? 1 : 0;
-            if (o.OldRevision == 2) Qpdf.qpdf_set_r2_encryption_parameters_insecure(_q, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), o.Print == Print.None ? 0 : 1, mod, ex, mod);
-            else if (o.OldRevision == 3) Qpdf.qpdf_set_r3_encryption_parameters_insecure(_q, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print);
-            else if (o.OldRevision == 4) Qpdf.qpdf_set_r4_encryption_parameters_insecure(_q, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print, 1, 1);
-            else Qpdf.qpdf_set_r6_encryption_parameters2(_q, Qpdf.CString(user), Qpdf.CString(owner), 1,
+            if (o.OldRevision == 2) Qpdf.qpdf_set_r2_encryption_parameters_insecure(_handle, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), o.Print == Print.None ? 0 : 1, mod, ex, mod);
+            else if (o.OldRevision == 3) Qpdf.qpdf_set_r3_encryption_parameters_insecure(_handle, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print);
+            else if (o.OldRevision == 4) Qpdf.qpdf_set_r4_encryption_parameters_insecure(_handle, Qpdf.CString(user, System.Text.Encoding.Latin1), Qpdf.CString(owner, System.Text.Encoding.Latin1), 1, ex, mod, mod, mod, mod, (int)o.Print, 1, 1);
+            else Qpdf.qpdf_set_r6_encryption_parameters2(_handle, Qpdf.CString(user), Qpdf.CString(owner), 1,
                 o.AllowCopy ? 1 : 0, o.AllowEdit ? 1 : 0, o.AllowEdit ? 1 : 0,
                 o.AllowEdit ? 1 : 0, o.AllowEdit ? 1 : 0, (int)o.Print, 1);
         }
-        else if (o.KeepEncryption == false) Qpdf.qpdf_set_preserve_encryption(_q, 0);
+        else if (o.KeepEncryption == false) Qpdf.qpdf_set_preserve_encryption(_handle, 0);
         // A minimum version, when one is asked for, raises the version the file declares.
-        if (o.MinVersion is { Length: > 0 }) Qpdf.qpdf_set_minimum_pdf_version(_q, Qpdf.CString(o.MinVersion!));
+        if (o.MinVersion is { Length: > 0 }) Qpdf.qpdf_set_minimum_pdf_version(_handle, Qpdf.CString(o.MinVersion!));
 
         if (progress != null)
         {
             _progress = (percent, _) => progress(percent);
-            Qpdf.qpdf_register_progress_reporter(_q, _progress, IntPtr.Zero);
+            Qpdf.qpdf_register_progress_reporter(_handle, _progress, IntPtr.Zero);
         }
-        Check(Qpdf.qpdf_write(_q));
+        Check(Qpdf.qpdf_write(_handle));
         GC.KeepAlive(_progress);
     }
 }
