@@ -101,7 +101,7 @@ public sealed class PdfDocument : IDisposable
         for (int i = mark; i < _live.Count; i++)
         {
             uint h = _live[i];
-            if (keep.Length > 0 && System.Array.Exists(keep, k => k.H == h && ReferenceEquals(k.Q, this)))
+            if (keep.Length > 0 && System.Array.Exists(keep, k => k.H == h && ReferenceEquals(k.Document, this)))
                 (kept ??= new()).Add(h);
             else
                 Qpdf.qpdf_oh_release(_handle, h);

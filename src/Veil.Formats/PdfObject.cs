@@ -9,9 +9,9 @@ namespace Veil.Formats;
 /// </summary>
 public readonly struct PdfObject
 {
-    public readonly PdfDocument Q; public readonly uint H;
-    public PdfObject(PdfDocument q, uint h) { Q = q; H = h; }
-    IntPtr P => Q.Handle;
+    public readonly PdfDocument Document; public readonly uint H;
+    public PdfObject(PdfDocument q, uint h) { Document = q; H = h; }
+    IntPtr P => Document.Handle;
 
     // ── kind ─────────────────────────────────────────────────────
 
@@ -31,13 +31,13 @@ public readonly struct PdfObject
     public int Id => Qpdf.qpdf_oh_get_object_id(P, H);
 
     /// <summary>The dictionary this object hangs off (the stream's own, or itself).</summary>
-    public PdfObject D => IsStream ? Q.Own(Qpdf.qpdf_oh_get_dict(P, H)) : this;
+    public PdfObject D => IsStream ? Document.Own(Qpdf.qpdf_oh_get_dict(P, H)) : this;
 
     /// <summary>Null when the key is absent or this is not a dictionary, so chains read
     /// as straight lines: o["Parent"]["Kids"].</summary>
     public PdfObject this[string key]
     {
-        get { var d = D; return d.IsDict ? Q.Own(Qpdf.qpdf_oh_get_key(P, d.H, Qpdf.CString(key))) : Q.Null(); }
+        get { var d = D; return d.IsDict ? Document.Own(Qpdf.qpdf_oh_get_key(P, d.H, Qpdf.CString(key))) : Document.Null(); }
     }
 
     public bool Has(string key) => D is { IsDict: true } d && Qpdf.qpdf_oh_has_key(P, d.H, Qpdf.CString(key)) != 0;
@@ -61,7 +61,7 @@ public readonly struct PdfObject
     // ── arrays ───────────────────────────────────────────────────
 
     public int Count => IsArray ? Qpdf.qpdf_oh_get_array_n_items(P, H) : 0;
-    public PdfObject At(int i) => Q.Own(Qpdf.qpdf_oh_get_array_item(P, H, i));
+    public PdfObject At(int i) => Document.Own(Qpdf.qpdf_oh_get_array_item(P, H, i));
     /// <summary>Every element; or, for a value that is not an array at all, just that one thing.</summary>
     public IEnumerable<PdfObject> Items
     {
@@ -113,8 +113,8 @@ public readonly struct PdfObject
     // ── writing ──────────────────────────────────────────────────
 
     public PdfObject Set(string key, PdfObject value) { Qpdf.qpdf_oh_replace_key(P, D.H, Qpdf.CString(key), value.H); return this; }
-    public PdfObject Set(string key, string name) => Set(key, Q.Name(name));
-    public PdfObject Set(string key, long value) => Set(key, Q.Int(value));
+    public PdfObject Set(string key, string name) => Set(key, Document.Name(name));
+    public PdfObject Set(string key, long value) => Set(key, Document.Int(value));
     public void Remove(string key) { var d = D; if (d.IsDict) Qpdf.qpdf_oh_remove_key(P, d.H, Qpdf.CString(key)); }
     public PdfObject Add(PdfObject item) { Qpdf.qpdf_oh_append_item(P, H, item.H); return this; }
     public void Insert(int at, PdfObject item) => Qpdf.qpdf_oh_insert_item(P, H, at, item.H);
@@ -123,7 +123,7 @@ public readonly struct PdfObject
 
     /// <summary>Give a direct value an object number of its own, so page content or an image
     /// can be rebuilt against it. Returns the handle that now refers to the same value.</summary>
-    public PdfObject Indirect() => Q.Own(Qpdf.qpdf_make_indirect_object(P, H));
+    public PdfObject Indirect() => Document.Own(Qpdf.qpdf_make_indirect_object(P, H));
 
     // ── streams ──────────────────────────────────────────────────
 
@@ -131,18 +131,18 @@ public readonly struct PdfObject
     /// whether the filters were undone.</summary>
     public byte[] Data(int level, out bool decoded)
     {
-        Q.Check(Qpdf.qpdf_oh_get_stream_data(P, H, level, out int was, out var b, out var n));
+        Document.Check(Qpdf.qpdf_oh_get_stream_data(P, H, level, out int was, out var b, out var n));
         decoded = was != 0; var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) Qpdf.qpdf_oh_free_buffer(ref b); return d;
     }
     /// <summary>What a page actually draws: the /Contents streams joined.</summary>
     public byte[] PageContent()
     {
-        Q.Check(Qpdf.qpdf_oh_get_page_content_data(P, H, out var b, out var n));
+        Document.Check(Qpdf.qpdf_oh_get_page_content_data(P, H, out var b, out var n));
         var d = new byte[(long)n]; if (n > 0) Marshal.Copy(b, d, 0, d.Length); if (b != IntPtr.Zero) Qpdf.qpdf_oh_free_buffer(ref b); return d;
     }
     /// <summary>Replace a stream's data, raw or through a filter. Filter names are without
     /// the leading slash: "FlateDecode".</summary>
     public void Replace(byte[] data, string? filter = null, PdfObject? parms = null)
         => Qpdf.qpdf_oh_replace_stream_data(P, H, data.Length == 0 ? [(byte)0] : data, (nuint)data.Length,
-               filter == null ? Q.Null().H : Q.Name(filter).H, parms is { } p ? p.H : Q.Null().H);
+               filter == null ? Document.Null().H : Document.Name(filter).H, parms is { } p ? p.H : Document.Null().H);
 }
