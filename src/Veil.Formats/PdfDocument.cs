@@ -101,7 +101,7 @@ public sealed class PdfDocument : IDisposable
         for (int i = mark; i < _live.Count; i++)
         {
             uint h = _live[i];
-            if (keep.Length > 0 && System.Array.Exists(keep, k => k.H == h && ReferenceEquals(k.Document, this)))
+            if (keep.Length > 0 && System.Array.Exists(keep, k => k.Handle == h && ReferenceEquals(k.Document, this)))
                 (kept ??= new()).Add(h);
             else
                 Qpdf.qpdf_oh_release(_handle, h);
@@ -164,16 +164,16 @@ public sealed class PdfDocument : IDisposable
 
     /// <summary>Bring an object from another open document into this one.</summary>
     public PdfObject Copy(PdfDocument from, PdfObject foreign)
-        => Own(Qpdf.qpdf_oh_copy_foreign_object(_handle, from._handle, foreign.H));
+        => Own(Qpdf.qpdf_oh_copy_foreign_object(_handle, from._handle, foreign.Handle));
 
     /// <summary>Splice one page from another document into the page tree at the end, updating
     /// the Pages /Kids and /Count for you.</summary>
     public void AddPage(PdfDocument from, PdfObject page)
-        => Check(Qpdf.qpdf_add_page(_handle, from._handle, page.H, 0));
+        => Check(Qpdf.qpdf_add_page(_handle, from._handle, page.Handle, 0));
 
     /// <summary>Delete a page from the page tree, wherever it sits, rewiring the Pages /Kids and
     /// /Count around it.</summary>
-    public void RemovePage(PdfObject page) => Check(Qpdf.qpdf_remove_page(_handle, page.H));
+    public void RemovePage(PdfObject page) => Check(Qpdf.qpdf_remove_page(_handle, page.Handle));
 
     /// <summary>Re-seat every page handle after structural page edits (AddPage/RemovePage).</summary>
     public void RefreshPages() => Check(Qpdf.qpdf_update_all_pages_cache(_handle));
