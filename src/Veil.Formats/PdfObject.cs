@@ -18,7 +18,7 @@ public readonly struct PdfObject
     public bool IsNull => Qpdf.qpdf_oh_is_null(DocumentHandle, Handle) != 0 || Qpdf.qpdf_oh_is_initialized(DocumentHandle, Handle) == 0;
     public bool IsDict => Qpdf.qpdf_oh_is_dictionary(DocumentHandle, Handle) != 0;
     public bool IsStream => Qpdf.qpdf_oh_is_stream(DocumentHandle, Handle) != 0;
-    /// <summary>A stream has a dictionary too. Every key and <see cref="D"/> reach into it.</summary>
+    /// <summary>A stream has a dictionary too. Every key and <see cref="Dict"/> reach into it.</summary>
     public bool HasKeys => IsDict || IsStream;
     public bool IsArray => Qpdf.qpdf_oh_is_array(DocumentHandle, Handle) != 0;
     public bool IsName => Qpdf.qpdf_oh_is_name(DocumentHandle, Handle) != 0;
@@ -31,16 +31,16 @@ public readonly struct PdfObject
     public int Id => Qpdf.qpdf_oh_get_object_id(DocumentHandle, Handle);
 
     /// <summary>The dictionary this object hangs off (the stream's own, or itself).</summary>
-    public PdfObject D => IsStream ? Document.Own(Qpdf.qpdf_oh_get_dict(DocumentHandle, Handle)) : this;
+    public PdfObject Dict => IsStream ? Document.Own(Qpdf.qpdf_oh_get_dict(DocumentHandle, Handle)) : this;
 
     /// <summary>Null when the key is absent or this is not a dictionary, so chains read
     /// as straight lines: o["Parent"]["Kids"].</summary>
     public PdfObject this[string key]
     {
-        get { var d = D; return d.IsDict ? Document.Own(Qpdf.qpdf_oh_get_key(DocumentHandle, d.Handle, Qpdf.CString(key))) : Document.Null(); }
+        get { var d = Dict; return d.IsDict ? Document.Own(Qpdf.qpdf_oh_get_key(DocumentHandle, d.Handle, Qpdf.CString(key))) : Document.Null(); }
     }
 
-    public bool Has(string key) => D is { IsDict: true } d && Qpdf.qpdf_oh_has_key(DocumentHandle, d.Handle, Qpdf.CString(key)) != 0;
+    public bool Has(string key) => Dict is { IsDict: true } d && Qpdf.qpdf_oh_has_key(DocumentHandle, d.Handle, Qpdf.CString(key)) != 0;
 
     /// <summary>Visit the keys of a dictionary or the dictionary part of a stream, which is the
     /// part that holds the metadata worth looking for.</summary>
@@ -49,7 +49,7 @@ public readonly struct PdfObject
         get
         {
             var keys = new List<string>();
-            var d = D;
+            var d = Dict;
             if (!d.IsDict) return keys;
             Qpdf.qpdf_oh_begin_dict_key_iter(DocumentHandle, d.Handle);
             while (Qpdf.qpdf_oh_dict_more_keys(DocumentHandle) != 0)
@@ -112,10 +112,10 @@ public readonly struct PdfObject
 
     // ── writing ──────────────────────────────────────────────────
 
-    public PdfObject Set(string key, PdfObject value) { Qpdf.qpdf_oh_replace_key(DocumentHandle, D.Handle, Qpdf.CString(key), value.Handle); return this; }
+    public PdfObject Set(string key, PdfObject value) { Qpdf.qpdf_oh_replace_key(DocumentHandle, Dict.Handle, Qpdf.CString(key), value.Handle); return this; }
     public PdfObject Set(string key, string name) => Set(key, Document.Name(name));
     public PdfObject Set(string key, long value) => Set(key, Document.Int(value));
-    public void Remove(string key) { var d = D; if (d.IsDict) Qpdf.qpdf_oh_remove_key(DocumentHandle, d.Handle, Qpdf.CString(key)); }
+    public void Remove(string key) { var d = Dict; if (d.IsDict) Qpdf.qpdf_oh_remove_key(DocumentHandle, d.Handle, Qpdf.CString(key)); }
     public PdfObject Add(PdfObject item) { Qpdf.qpdf_oh_append_item(DocumentHandle, Handle, item.Handle); return this; }
     public void Insert(int at, PdfObject item) => Qpdf.qpdf_oh_insert_item(DocumentHandle, Handle, at, item.Handle);
     public void SetAt(int at, PdfObject item) => Qpdf.qpdf_oh_set_array_item(DocumentHandle, Handle, at, item.Handle);
