@@ -243,8 +243,7 @@ public sealed class Png : ByteHandler
             if (edit && !made && !gone && c.Type is "IDAT" or "IEND")
             {
                 gone = true;
-                byte[]? fresh = null;
-                byte[]? made2 = Exif.Clean(fresh, plan);
+                byte[]? made2 = Exif.Clean(null, plan);
                 if (made2 != null) { o.Write(Make("eXIf", made2)); changed = true; }
             }
             // The older case: an Exif chunk already present, with what it holds filtered.
