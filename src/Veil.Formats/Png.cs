@@ -234,17 +234,17 @@ public sealed class Png : ByteHandler
         using var o = new MemoryStream(d.Length);
         o.Write(Signature);
         bool changed = false;
-        bool made = chunks.Any(c => c.Type == "eXIf");
+        bool hasExif = chunks.Any(c => c.Type == "eXIf");
         bool gone = false;
         bool edit = plan.Edits is { Any: true };
         foreach (var c in chunks)
         {
             // A new Exif chunk written by the edit sits before the first picture chunk.
-            if (edit && !made && !gone && c.Type is "IDAT" or "IEND")
+            if (edit && !hasExif && !gone && c.Type is "IDAT" or "IEND")
             {
                 gone = true;
-                byte[]? made2 = Exif.Clean(null, plan);
-                if (made2 != null) { o.Write(Make("eXIf", made2)); changed = true; }
+                byte[]? minted = Exif.Clean(null, plan);
+                if (minted != null) { o.Write(Make("eXIf", minted)); changed = true; }
             }
             // The older case: an Exif chunk already present, with what it holds filtered.
             if (c.Type == "eXIf")
