@@ -214,11 +214,11 @@ public sealed class Png : ByteHandler
                     catch (VeilException) { r.Add(Cat.Other, "XMP block that cannot be read", Fmt.Size(bytes.Length), "XMP", ""); }
                     continue;
                 }
-                Cat name = Classify(d, c);
+                Cat cat = Classify(d, c);
                 if (keyword.StartsWith("Raw profile type", StringComparison.OrdinalIgnoreCase))
-                    r.Add(name, "Metadata block added by a converter", keyword[16..].Trim() + ", " + Fmt.Size(c.DataLength)
-                        + (name == Cat.Gps ? ": it holds a location" : ""), "PNG text", keyword);
-                else r.Add(name, keyword.Length == 0 ? "Text" : keyword, text, "PNG text", c.Type + " " + keyword);
+                    r.Add(cat, "Metadata block added by a converter", keyword[16..].Trim() + ", " + Fmt.Size(c.DataLength)
+                        + (cat == Cat.Gps ? ": it holds a location" : ""), "PNG text", keyword);
+                else r.Add(cat, keyword.Length == 0 ? "Text" : keyword, text, "PNG text", c.Type + " " + keyword);
                 continue;
             }
             Cat w = Classify(d, c);
