@@ -243,8 +243,8 @@ public sealed class Png : ByteHandler
             if (edit && !hasExif && !gone && c.Type is "IDAT" or "IEND")
             {
                 gone = true;
-                byte[]? minted = Exif.Clean(null, plan);
-                if (minted != null) { o.Write(Make("eXIf", minted)); changed = true; }
+                byte[]? exif = Exif.Clean(null, plan);
+                if (exif != null) { o.Write(Make("eXIf", exif)); changed = true; }
             }
             // The older case: an Exif chunk already present, with what it holds filtered.
             if (c.Type == "eXIf")
