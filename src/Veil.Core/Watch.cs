@@ -92,7 +92,7 @@ public sealed class Watcher : IDisposable
     {
         if (_stopped) return;
         var name = Path.GetFileName(path);
-        if (name.StartsWith("~veil-", StringComparison.Ordinal) ||     // our own temp files
+        if (name.StartsWith(Cleaner.TempPrefix, StringComparison.Ordinal) || // our own temp files
             name.StartsWith('.') ||                                    // dotfiles (incl. .DS_Store)
             name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) ||
             name.EndsWith(".crdownload", StringComparison.OrdinalIgnoreCase) ||
@@ -169,7 +169,7 @@ public sealed class Watcher : IDisposable
         }
         if (!before.Hit(plan).Any(f => !f.Fixed)) { Remember(); return; }  // already clean: no noise
 
-        var temp = Path.Combine(_folder, $"~veil-{Guid.NewGuid():N}"[..18] + info.Extension);
+        var temp = Path.Combine(_folder, $"{Cleaner.TempPrefix}{Guid.NewGuid():N}"[..18] + info.Extension);
         if (!Cleaner.Produce(result, format, plan, temp)) { Remember(); Cleaned?.Invoke(result); return; }
 
         string? original = null;
