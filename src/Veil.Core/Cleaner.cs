@@ -337,8 +337,8 @@ public static class Cleaner
                         if (Path.GetFileName(f).StartsWith(TempPrefix, StringComparison.Ordinal)) continue;
                         if (!Formats.Registry.Wanted(f, music)) continue;
                         var inside = Path.GetRelativePath(p, f).Split(Path.DirectorySeparatorChar)[..^1];
-                        if (inside.Any(part => part.Equals("Veil", StringComparison.OrdinalIgnoreCase)
-                            || part.Equals("Veil originals", StringComparison.OrdinalIgnoreCase))) continue;
+                        if (inside.Any(part => part.Equals(Options.BesideName, StringComparison.OrdinalIgnoreCase)
+                            || part.Equals(Watcher.OriginalsName, StringComparison.OrdinalIgnoreCase))) continue;
                         if (seen.Add(f)) keep.Add(f);                     // NTFS is not case sensitive
                     }
                 }
