@@ -98,7 +98,7 @@ public sealed class Watcher : IDisposable
             name.EndsWith(".crdownload", StringComparison.OrdinalIgnoreCase) ||
             name.EndsWith(".part", StringComparison.OrdinalIgnoreCase)) return;
         _queue.AddOrUpdate(path, _ => (Environment.TickCount64 + Debounce, -1, 0),
-            (_, old) => (Environment.TickCount64 + Debounce, old.Item2, old.Item3));
+            (_, old) => (Environment.TickCount64 + Debounce, old.size, old.tries));
     }
 
     private void Tick()
