@@ -330,9 +330,9 @@ public static class Cleaner
             {
                 if (Directory.Exists(p))
                 {
-                    var gone = Directory.EnumerateFiles(p, "*", opts)
+                    var found = Directory.EnumerateFiles(p, "*", opts)
                         .Order(NaturalComparer.Instance);
-                    foreach (var f in gone)
+                    foreach (var f in found)
                     {
                         if (Path.GetFileName(f).StartsWith(TempPrefix, StringComparison.Ordinal)) continue;
                         if (!Formats.Registry.Wanted(f, music)) continue;
