@@ -154,12 +154,12 @@ public static class Session
                 }, token));
 
             report.Source = source;
-            var keepName = Data!.LoadSettings();
-            Data.AddBatch(report.Row(keepName.NamesInHistory));
+            var settings = Data!.LoadSettings();
+            Data.AddBatch(report.Row(settings.NamesInHistory));
             if (report.OutputFolder is not null)
             {
-                keepName.LastOutputFolder = report.OutputFolder;
-                Data.SaveSettings(keepName);
+                settings.LastOutputFolder = report.OutputFolder;
+                Data.SaveSettings(settings);
             }
 
             // Anything cleaned in place changed on disk; its row must say so.
