@@ -155,11 +155,11 @@ public sealed class Watcher : IDisposable
         catch (IOException) { Again(path, state.size, state.tries); return; }
         catch (UnauthorizedAccessException) { Again(path, state.size, state.tries); return; }
 
-        var before = Registry.Inspect(path, out var format);
+        var before = Registry.Inspect(path, out var handler);
         var result = new Result { Source = path, Before = before };
         var plan = _plan();
 
-        if (format is null || before.Problem is not null || !before.CanClean)
+        if (handler is null || before.Problem is not null || !before.CanClean)
         {
             result.Outcome = Outcome.Skipped;
             result.Why = before.Problem ?? before.ViewOnly ?? "It is not a kind of file Veil reads.";
@@ -170,7 +170,7 @@ public sealed class Watcher : IDisposable
         if (!before.Hit(plan).Any(f => !f.Fixed)) { Remember(); return; }  // already clean: no noise
 
         var temp = Path.Combine(_folder, $"{Cleaner.TempPrefix}{Guid.NewGuid():N}"[..18] + info.Extension);
-        if (!Cleaner.Produce(result, format, plan, temp)) { Remember(); Cleaned?.Invoke(result); return; }
+        if (!Cleaner.Produce(result, handler, plan, temp)) { Remember(); Cleaned?.Invoke(result); return; }
 
         string? original = null;
         try
