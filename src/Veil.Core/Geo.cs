@@ -28,10 +28,8 @@ public static class Geo
     {
         var ms = Regex.Matches(text, @"[-+]?\d+(?:[.,]\d+)?");
         if (ms.Count != 2) return null;
-        var a = ms[0].Value;
-        var b = ms[1].Value;
-        var x = Num(a);
-        var y = Num(b);
+        var x = Num(ms[0].Value);
+        var y = Num(ms[1].Value);
         var u = text.ToUpperInvariant();
         if (u.Contains('S')) x = -Math.Abs(x);
         if (u.Contains('W')) y = -Math.Abs(y);
