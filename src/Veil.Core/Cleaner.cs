@@ -24,7 +24,7 @@ public sealed class BatchReport
     public int Left(Group g) => Results.Where(r => r.After != null).Sum(r => r.Remaining.Count(f => f.Group == g));
 
     /// <summary>The history line for this run.</summary>
-    public Veil.Core.BatchRow Row(bool names) => new()
+    public BatchRow Row(bool names) => new()
     {
         Ts = At,
         Level = Plan.Edits is { Any: true } && Plan.Remove.Count == 0 ? "Edit" : Cats.Name(Plan.Level),
