@@ -79,7 +79,7 @@ public sealed class SharePage : PageBase
         };
         _originals.Click += (_, _) =>
         {
-            string originals = Path.Combine(Session.Data.LoadSettings().WatchFolder, "Veil originals");
+            string originals = Path.Combine(Session.Data.LoadSettings().WatchFolder, Watcher.OriginalsName);
             if (Directory.Exists(originals))
             {
                 Kit.OpenPath(originals);
