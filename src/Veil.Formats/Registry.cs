@@ -10,7 +10,7 @@ public static class Registry
     /// </summary>
     public static bool Wanted(string path, bool music)
     {
-        string e = System.IO.Path.GetExtension(path).ToLowerInvariant();
+        string e = Path.GetExtension(path).ToLowerInvariant();
         if (AudioExtensions.Contains(e)) return music;
         return e switch
         {
@@ -35,17 +35,17 @@ public static class Registry
     public static Handler? For(string path, out string why)
     {
         why = "";
-        string e = System.IO.Path.GetExtension(path).ToLowerInvariant();
+        string e = Path.GetExtension(path).ToLowerInvariant();
         byte[] head;
-        using (var fs = new System.IO.FileStream(path, System.IO.FileMode.Open,
-            System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete))
+        using (var fs = new FileStream(path, FileMode.Open,
+            FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
         {
             if (fs.Length == 0) { why = "The file is empty."; return null; }
-            head = new byte[System.Math.Min(fs.Length, 4096)];
+            head = new byte[Math.Min(fs.Length, 4096)];
             fs.ReadExactly(head);
         }
 
-        var h = (System.ReadOnlySpan<byte>)head;
+        var h = (ReadOnlySpan<byte>)head;
         if (Jpeg.LooksLike(h)) return new Jpeg();
         if (Png.LooksLike(h)) return new Png();
         if (Gif.LooksLike(h)) return new Gif();
@@ -129,7 +129,7 @@ public static class Registry
         handler = null;
         try
         {
-            r.Size = new System.IO.FileInfo(path).Length;
+            r.Size = new FileInfo(path).Length;
             handler = For(path, out string why);
             if (handler == null)
             {
@@ -147,13 +147,13 @@ public static class Registry
                 r.ThumbDiffers = Preview.Differs(path, r.Thumbnail);
         }
         catch (VeilException ex) { Fail(r, ex.Message); }
-        catch (System.IO.FileNotFoundException) { Fail(r, "The file is no longer there."); }
-        catch (System.IO.DirectoryNotFoundException) { Fail(r, "The file is no longer there."); }
-        catch (System.UnauthorizedAccessException) { Fail(r, "Windows does not allow Veil to read this file."); }
-        catch (System.IO.IOException ex) { Fail(r, "The file could not be read: " + ex.Message); }
-        catch (Exception ex) when (ex is System.IO.EndOfStreamException or System.ArgumentException
-            or System.IndexOutOfRangeException or System.OverflowException or System.IO.InvalidDataException
-            or System.FormatException or System.InvalidCastException or System.NotSupportedException)
+        catch (FileNotFoundException) { Fail(r, "The file is no longer there."); }
+        catch (DirectoryNotFoundException) { Fail(r, "The file is no longer there."); }
+        catch (UnauthorizedAccessException) { Fail(r, "Windows does not allow Veil to read this file."); }
+        catch (IOException ex) { Fail(r, "The file could not be read: " + ex.Message); }
+        catch (Exception ex) when (ex is EndOfStreamException or ArgumentException
+            or IndexOutOfRangeException or OverflowException or InvalidDataException
+            or FormatException or InvalidCastException or NotSupportedException)
         {
             // A box that lies about its length is the usual way these surface;
             // Veil must never go down because of somebody else's file.

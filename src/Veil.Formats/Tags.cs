@@ -26,13 +26,13 @@ public static class Tags
     // Image-description tags that lay the file out: dimensions, strip/tile layout, bit depth,
     // compression, photometric interpretation, plane layout, predictor, sample format and the
     // rest. They are technical detail, not the picture's content, so they belong with the layout.
-    private static readonly System.Collections.Generic.HashSet<ushort> Needed = new()
+    private static readonly HashSet<ushort> Needed = new()
         { 254, 255, 256, 257, 258, 259, 262, 263, 264, 265, 266, 273, 277, 278, 279, 280, 281,
           284, 290, 291, 292, 293, 297, 317, 320, 321, 322, 323, 324, 325, 330, 332, 333, 334,
           336, 338, 339, 340, 341, 342, 347, 512, 513, 514, 515, 517, 518, 519, 520, 521, 529,
           530, 531, 532, 37724 };
 
-    private static readonly System.Collections.Generic.Dictionary<ushort, (string label, Cat cat)> Main = new()
+    private static readonly Dictionary<ushort, (string label, Cat cat)> Main = new()
     {
         [269] = ("Document name", Cat.Caption),
         [270] = ("Description", Cat.Caption),
@@ -81,7 +81,7 @@ public static class Tags
         [50706] = ("DNG version", Cat.Technical),
     };
 
-    private static readonly System.Collections.Generic.Dictionary<ushort, (string, Cat)> ExifTags = new()
+    private static readonly Dictionary<ushort, (string, Cat)> ExifTags = new()
     {
         // Picture capture: exposure settings, focal length, per-tag capture timing and the
         // device's temperature, altitude and motion sensors.
