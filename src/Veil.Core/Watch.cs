@@ -187,9 +187,18 @@ public sealed class Watcher : IDisposable
             result.Output = path;
             result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partly;
         }
+        catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && !File.Exists(temp))
+        {   // the cleaned file is in place: only its timestamps could not be kept
+            result.Output = path;
+            result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partly;
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             try { if (File.Exists(temp)) File.Delete(temp); } catch (IOException) { }
+            if (original != null && File.Exists(original) && !File.Exists(path))
+            {   // the original goes back to its name, and is no longer one of those kept aside
+                try { File.Move(original, path); _db.ForgetOriginal(original); } catch (IOException) { }
+            }
             result.Outcome = Outcome.Failed;
             result.Why = "The cleaned file could not be put in place: " + ex.Message;
             result.After = null;
