@@ -231,12 +231,17 @@ public static class Cleaner
                 File.SetLastWriteTimeUtc(destination, DateTime.UtcNow);
             }
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        catch (Exception e) when ((e is IOException or UnauthorizedAccessException) && File.Exists(temp))
         {
-            TryDelete(temp);
             r.After = null;
+            // the original is already in the Recycle Bin: the cleaned copy is all that is left here
+            if (o.Where == Dest.InPlace)
+                return Skip(r, "The cleaned file could not be put in place: " + e.Message + " The original is in the "
+                    + "Recycle Bin; the cleaned copy is kept as " + Path.GetFileName(temp) + ".", Outcome.Failed);
+            TryDelete(temp);
             return Skip(r, "The cleaned file could not be put in place: " + e.Message, Outcome.Failed);
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }  // in place: only its dates were not set
 
         r.Output = destination;
         // r.After was read from the temp copy; it now names the finished file.
