@@ -42,7 +42,7 @@ public static class Fmt
     /// <summary>"−12%" — how much a size moved, or nothing.</summary>
     public static string Change(long before, long after)
     {
-        if (before <= 0) return "";
+        if (before <= 0 || after == before) return "";
         double p = (after - before) * 100.0 / before;
         return (p > 0 ? "+" : "−") + Math.Abs(p).ToString(Math.Abs(p) < 10 ? "0.0" : "0",
                                                           CultureInfo.InvariantCulture) + "%";
