@@ -50,10 +50,12 @@ namespace Veil.Formats
                 int total = 10 + size + footer;
                 if (p + total > d.Length)
                     throw new VeilException("The file is cut short: its tag runs past its end.");
-                if (p == 0)
+                if (p == 0) l.Version = ver;
+                // a later tag joins the first one's frames; one of another version cannot, so it is read as damaged
+                if (ver != l.Version) l.V2Broken = true;
+                else
                 {
-                    l.Version = ver;
-                    try { Frames(d.AsSpan(10, size), ver, flags, l); }
+                    try { Frames(d.AsSpan(p + 10, size), ver, flags, l); }
                     catch (Exception e) when (e is ArgumentOutOfRangeException or IndexOutOfRangeException)
                     { l.V2Broken = true; l.Frames.Clear(); }
                 }
