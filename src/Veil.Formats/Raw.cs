@@ -41,7 +41,8 @@ public sealed class Raw(string format) : Handler
                 {
                     IfdKind? kind = b.Type switch { "CMT1" => IfdKind.Main, "CMT2" => IfdKind.Exif, "CMT4" => IfdKind.Gps, _ => null };
                     if (b.Type == "CMT3") r.Add(Cat.Maker, "Maker note", Fmt.Size(b.DataLength), "RAW", "CMT3", false);
-                    if (kind is { } k) try { Tiff.Parse(fs, b.DataStart, b.DataLength, false, false, k).Describe(r, "RAW"); } catch (VeilException) { }
+                    if (kind is { } k) try { Tiff.Parse(fs, b.DataStart, b.DataLength, false, false, k).Describe(r, "RAW"); }
+                        catch (VeilException) { r.Add(Cat.Other, "Metadata block that cannot be read", Fmt.Size(b.DataLength), "RAW", b.Type, false); }
                 }
             }
             return;
