@@ -150,7 +150,7 @@ public static class Registry
         catch (FileNotFoundException) { Fail(r, "The file is no longer there."); }
         catch (DirectoryNotFoundException) { Fail(r, "The file is no longer there."); }
         catch (UnauthorizedAccessException) { Fail(r, "Windows does not allow Veil to read this file."); }
-        catch (IOException ex) { Fail(r, "The file could not be read: " + ex.Message); }
+        catch (IOException ex) when (ex is not EndOfStreamException) { Fail(r, "The file could not be read: " + ex.Message); }
         catch (Exception ex) when (ex is EndOfStreamException or ArgumentException
             or IndexOutOfRangeException or OverflowException or InvalidDataException
             or FormatException or InvalidCastException or NotSupportedException)
