@@ -84,7 +84,7 @@ public static class Registry
             return new Mp4(mov ? "MOV" : "MP4", false);
         }
         if (Mp4.LooksLike(h) && e is ".mov" or ".qt" or ".mp4" or ".m4v" or ".m4a" or ".3gp")
-            return new Mp4(e == ".m4a" ? "M4A" : "MOV", e == ".m4a");
+            return new Mp4(e == ".m4a" ? "M4A" : e is ".mov" or ".qt" ? "MOV" : "MP4", e == ".m4a");
         if (Pdf.LooksLike(h)) return new Pdf();
         if (Office.LooksLike(h))
         {
