@@ -71,8 +71,9 @@ public sealed class EditDialog : Dialog
         dialog._problem.Visibility = Visibility.Collapsed;
 
         // Moving the date and setting it exclude each other.
-        dialog._shift.Click += (_, _) => { if (dialog._shift.IsChecked == true) dialog._set.IsChecked = false; };
-        dialog._set.Click   += (_, _) => { if (dialog._set.IsChecked == true) dialog._shift.IsChecked = false; };
+        // Checked, not Click: typing a date ticks its box in code, and that must untick the other one too.
+        dialog._shift.Checked += (_, _) => dialog._set.IsChecked = false;
+        dialog._set.Checked   += (_, _) => dialog._shift.IsChecked = false;
         foreach (var (box, text) in new[] { (dialog._author, dialog._authorText), (dialog._copyright, dialog._copyrightText), (dialog._set, dialog._date), (dialog._gps, dialog._coords) })
         { text.TextChanged += (_, _) => box.IsChecked = true; }
 
