@@ -151,6 +151,7 @@ public sealed class ExistsDialog : Dialog
         replace.Margin = new(10, 0, 0, 0);
         addNumber.Click += (_, _) => { d._what = ExistsKind.AddNumber; d.DialogResult = true; };
         replace.Click += (_, _) => { d._what = ExistsKind.Replace; d.DialogResult = true; };
+        ((Button)d.Buttons.Children[0]).IsDefault = false;   // Enter adds a number; skipping is Esc
         d.Buttons.Children.Add(replace);
         d.Buttons.Children.Add(addNumber);
         return d;
