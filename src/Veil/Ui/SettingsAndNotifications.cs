@@ -147,9 +147,9 @@ public sealed class TrayIcons : IDisposable
         // icon if the file cannot be read, so the tray is never empty.
         try
         {
-            using var i = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)
-                          ?? System.Drawing.SystemIcons.Application;
-            _base = new System.Drawing.Icon(i, 32, 32).ToBitmap();
+            using var i = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+            using var sized = new System.Drawing.Icon(i ?? System.Drawing.SystemIcons.Application, 32, 32);
+            _base = sized.ToBitmap();
         }
         catch
         {
