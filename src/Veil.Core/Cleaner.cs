@@ -241,7 +241,7 @@ public static class Cleaner
             TryDelete(temp);
             return Skip(r, "The cleaned file could not be put in place: " + e.Message, Outcome.Failed);
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }  // in place: only its dates were not set
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }  // it is where it goes: only its dates were not set
 
         r.Output = destination;
         // r.After was read from the temp copy; it now names the finished file.
