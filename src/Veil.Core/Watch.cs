@@ -182,16 +182,12 @@ public sealed class Watcher : IDisposable
             File.Move(path, original);                       // the original goes aside...
             _db.AddOriginal(original, Fmt.Now);
             File.Move(temp, path);                           // ...and the cleaned file takes its name
+            result.Output = path;
+            result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partly;
             File.SetCreationTimeUtc(path, created);          // timestamps kept
             File.SetLastWriteTimeUtc(path, written);
-            result.Output = path;
-            result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partly;
         }
-        catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && !File.Exists(temp))
-        {   // the cleaned file is in place: only its timestamps could not be kept
-            result.Output = path;
-            result.Outcome = result.Remaining.Count == 0 ? Outcome.Cleaned : Outcome.Partly;
-        }
+        catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && !File.Exists(temp)) { }  // in its place: only its timestamps were not kept
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             try { if (File.Exists(temp)) File.Delete(temp); } catch (IOException) { }
